@@ -1,0 +1,6 @@
+namespace Core;
+
+/// <summary>
+/// No-op BagChange tracker.
+/// </summary>
+public class NoBagChangeTracker : IBagChangeTracker;
