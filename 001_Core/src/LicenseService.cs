@@ -214,6 +214,62 @@ public sealed partial class LicenseService : IDisposable
     /// <summary>Тестовый вход: статичный машинный ключ, логин не нужен.</summary>
     public async Task<bool> Trial() => await Check(string.Empty, null, userAction: true, trial: true);
 
+    /// <summary>
+    /// Спрашивает сервер о ключе (или о пробном доступе). Доверяет только токену, который
+    /// прошёл Accept и действует локально; отказ и нет связи доступа не дают.
+    /// </summary>
+    private async Task<bool> Check(string key, string? current, bool userAction, bool trial = false)
+    {
+        if (!trial && string.IsNullOrEmpty(key))
+        {
+            Set(Key is null ? State.NoKey : State.Invalid, "Введите ключ");
+            return false;
+        }
+        // A background recheck never waits behind a user's activation; the user's call waits.
+        if (userAction) await busy.WaitAsync();
+        else if (!await busy.WaitAsync(0)) return false;
+        try
+        {
+            lastCheck = DateTime.UtcNow;
+            if (userAction) Set(State.Checking, "Проверяю ключ…");
+            using var resp = trial
+                ? await http.PostAsJsonAsync(SERVER + "/api/trial", new TrialRequest(hwid, AppVersion), Json)
+                : await http.PostAsJsonAsync(SERVER + "/api/license", new LicenseRequest(key, hwid, current, AppVersion), Json);
+            var data = await resp.Content.ReadFromJsonAsync<LicenseResponse>(Json);
+            LastOnline = DateTime.UtcNow;
+            if (data is { Ok: true, Token: { } tok } && Accept(tok, persist: true) && LocallyValid(DateTime.UtcNow))
+            {
+                Set(State.Valid, data.Message);
+                return true;
+            }
+            var message = data?.Message ?? "Сервер отклонил ключ";
+            LogRejected(logger, data?.Error ?? ((int)resp.StatusCode).ToString(CultureInfo.InvariantCulture), message);
+            // Only the stored key's refusal drops the saved token; a mistyped new key leaves it.
+            if (!trial && key == Key)
+            {
+                Forget();
+                token = null;
+                Expires = null;
+            }
+            Set(State.Invalid, message);
+            return false;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException
+                                       or NotSupportedException or FormatException or CryptographicException)
+        {
+            LogOffline(logger, ex.Message);
+            // Connectivity changes nothing: the offline grace is Tick's business.
+            var still = token is not null && LocallyValid(DateTime.UtcNow);
+            Set(still ? State.Valid : Key is null ? State.NoKey : State.Invalid,
+                userAction ? "Нет связи с сервером: " + ex.Message : Message);
+            return false;
+        }
+        finally
+        {
+            busy.Release();
+        }
+    }
+
     private async Task Tick()
     {
         var now = DateTime.UtcNow;

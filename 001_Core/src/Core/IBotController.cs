@@ -1,0 +1,15 @@
+namespace Core;
+
+/// <summary>What the pages, the hotkeys and the goals talk to: the loaded profile and the bot's run state.</summary>
+public interface IBotController
+{
+    bool IsBotActive { get; }
+    ClassConfiguration? ClassConfig { get; }
+    string? SelectedClassFilename { get; }
+
+    event Action? ProfileLoaded;
+    event Action? StatusChanged;
+
+    /// <summary>Starts a stopped bot and stops a running one; safe to call from any thread.</summary>
+    void ToggleBotStatus(bool showNotification);
+}
