@@ -54,8 +54,11 @@ public static class Program
         WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             Args = args,
+            ApplicationName = typeof(Program).Assembly.GetName().Name,
             ContentRootPath = AppContext.BaseDirectory,
         });
+        // The libraries' wwwroot (Frontend, the BlazorBootstrap stand-in) are served from the build too.
+        builder.WebHost.UseStaticWebAssets();
         // --urls (a test's free port) wins over the window's fixed address.
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DesktopWindowService.URL);
         builder.Host.UseSerilog(Log.Logger, dispose: false);
