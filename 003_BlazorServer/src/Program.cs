@@ -93,10 +93,16 @@ public static class Program
         services.AddSingleton<WowProcess>();
         services.AddSingleton<StartupClientVersion>();
         services.AddSingleton<IconDB>();
+        services.AddSingleton<WorldMapAreaDB>();
         services.AddSingleton<AddonConfigurator>();
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
         services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
+        services.AddSingleton<IPPather, PPather.StraightPather>();
+        services.AddSingleton<PlayerReader>();
+        // The route generator page draws Vector3 points, whose X, Y and Z are fields.
+        services.AddSingleton(new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
+        services.AddSingleton<RouteGenerator>();
 
         services.AddSingleton<LicenseService>();
         services.AddSingleton<UpdateService>();

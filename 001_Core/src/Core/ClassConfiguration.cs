@@ -6,4 +6,6 @@ public sealed class ClassConfiguration
     public Mode Mode { get; set; }
     public bool GatheringMode { get; set; }
     public bool Mail { get; set; }
+
+    public PathSettings[] Paths { get; set; } = [];
 }

@@ -23,3 +23,65 @@ function applyTiltTheme(theme) {
 window.tiltGetTheme = () => localStorage.getItem('tiltTheme') || 'wow';
 window.tiltSetTheme = theme => { localStorage.setItem('tiltTheme', theme); applyTiltTheme(theme); };
 applyTiltTheme(window.tiltGetTheme());
+
+// Mail settings of the Mail page; MainLayout reads them back at the start.
+window.LocalStorageHelper.setItem = (key, value) => localStorage.setItem(key, value);
+window.LocalStorageHelper.setExcludedItems = ids => localStorage.setItem('excludedItems', JSON.stringify(ids));
+
+// The Leaflet map of LeafletComponent: world points {X (north), Y (west), Z} on a plain grid, one
+// layer per name. Leaflet is loaded on first use.
+window.tiltMap = {
+  map: null, edit: false, layers: {}, loading: null,
+  load() {
+    if (!this.loading) this.loading = new Promise((resolve, reject) => {
+      const css = document.createElement('link');
+      css.rel = 'stylesheet';
+      css.href = '_content/Frontend/lib/leaflet/leaflet.css';
+      document.head.appendChild(css);
+      const js = document.createElement('script');
+      js.src = '_content/Frontend/lib/leaflet/leaflet.js';
+      js.onload = resolve;
+      js.onerror = reject;
+      document.head.appendChild(js);
+    });
+    return this.loading;
+  },
+  async open(element, edit) {
+    await this.load();
+    this.close();
+    this.edit = edit;
+    this.map = L.map(element, { crs: L.CRS.Simple, minZoom: -6, maxZoom: 4, zoomSnap: 0.25 });
+    this.map.setView([0, 0], -3);
+  },
+  close() {
+    if (this.map) this.map.remove();
+    this.map = null;
+    this.layers = {};
+  },
+  latLng: p => L.latLng(p.X, -p.Y),
+};
+
+window.setPolyPath = async (name, json, fit) => {
+  const m = window.tiltMap;
+  await m.load();
+  if (!m.map) return;
+  window.clearPolyPath(name);
+  const points = JSON.parse(json).map(m.latLng);
+  const line = L.polyline(points, { color: '#e0a030', weight: 3 });
+  const group = L.layerGroup([line]).addTo(m.map);
+  if (m.edit) {
+    // Circle markers do not drag in Leaflet, so small plain markers carry the editable points.
+    points.forEach((p, i) => {
+      const marker = L.marker(p, { draggable: true, icon: L.divIcon({ className: 'tilt-map-point', iconSize: [8, 8] }) });
+      marker.on('drag', e => { points[i] = e.target.getLatLng(); line.setLatLngs(points); });
+      marker.addTo(group);
+    });
+  }
+  m.layers[name] = group;
+  if (fit && points.length > 0) m.map.fitBounds(line.getBounds(), { padding: [20, 20] });
+};
+
+window.clearPolyPath = name => {
+  const m = window.tiltMap;
+  if (m.layers[name]) { m.layers[name].remove(); delete m.layers[name]; }
+};
