@@ -16,7 +16,8 @@ public sealed partial class GuideChapterCatalog
     {
         var catalog = new GuideChapterCatalog();
         // Three levels above FinalAddonPath is taken as the game root.
-        var wow = Directory.GetParent(addon.FinalAddonPath)?.Parent?.Parent;
+        // Mended: without a game FinalAddonPath is empty, and GetParent("") throws instead of giving the null checked below.
+        var wow = string.IsNullOrEmpty(addon.FinalAddonPath) ? null : Directory.GetParent(addon.FinalAddonPath)?.Parent?.Parent;
         if (wow is null) return catalog;
 
         var accounts = Path.Combine(wow.FullName, "WTF", "Account");

@@ -70,6 +70,14 @@ public sealed class GuideTests
     }
 
     [Fact]
+    public void Blocks_WithoutGameOrAddon_EmptyCatalog()
+    {
+        using var noGame = new StandInGame(start: false);
+        var catalog = GuideChapterCatalog.Read(new AddonConfigurator(new WowProcess()), new PlayerReader());
+        Assert.Empty(catalog.Chapters);
+    }
+
+    [Fact]
     public void Blocks_FromAddonLines_OnlyForTheLastRequest()
     {
         int old = GuideStep.BeginBlockList();
