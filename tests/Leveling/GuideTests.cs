@@ -9,6 +9,8 @@ namespace Tests.Leveling;
 [Collection("Static")]
 public sealed class GuideTests
 {
+    private static readonly WorldMapAreaDB Maps = new(new DataConfig(Path.Join(AppContext.BaseDirectory, DataConfig.DEFAULT_FOLDER)));
+
     private const string SAVED = """
         DataToColorDB = {
         ["guideMetaData"] = {
@@ -57,7 +59,7 @@ public sealed class GuideTests
         Directory.CreateDirectory(saved);
         File.WriteAllText(Path.Join(saved, "DataToColor.lua"), SAVED);
 
-        var player = new PlayerReader();
+        var player = new PlayerReader(Maps);
         int[] cells = new int[AddonCells.COUNT];
         cells[AddonCells.RACE_CLASS] = (int)UnitRace.Human << 8 | (int)UnitClass.Warrior;
         player.Update(cells);
@@ -73,7 +75,7 @@ public sealed class GuideTests
     public void Blocks_WithoutGameOrAddon_EmptyCatalog()
     {
         using var noGame = new StandInGame(start: false);
-        var catalog = GuideChapterCatalog.Read(new AddonConfigurator(new WowProcess()), new PlayerReader());
+        var catalog = GuideChapterCatalog.Read(new AddonConfigurator(new WowProcess()), new PlayerReader(Maps));
         Assert.Empty(catalog.Chapters);
     }
 
