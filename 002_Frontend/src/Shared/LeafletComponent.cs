@@ -16,6 +16,7 @@ public class LeafletComponent : ComponentBase, IAsyncDisposable
     [Parameter] public bool Edit { get; set; }
 
     private ElementReference element;
+    private bool opened;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -28,13 +29,15 @@ public class LeafletComponent : ComponentBase, IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (firstRender)
-            await jsRuntime.InvokeVoidAsync("tiltMap.open", element, Edit);
+        if (!firstRender) return;
+        await jsRuntime.InvokeVoidAsync("tiltMap.open", element, Edit);
+        opened = true;
     }
 
     public async ValueTask DisposeAsync()
     {
-        // The circuit may be gone already; then there is no map left to close.
+        // A prerendered copy never opened a map; a closed circuit has none left to close.
+        if (!opened) return;
         try { await jsRuntime.InvokeVoidAsync("tiltMap.close"); }
         catch (JSDisconnectedException) { }
     }
