@@ -20,6 +20,8 @@ public sealed partial class LicenseService : IDisposable
     public enum State { NoKey, Checking, Valid, Invalid }
 
     public const string SERVER = "https://license.vendor.example:2087";
+    /// <summary>Адрес сервера продавца: SERVER, если старт не указал другой (настройка VendorServer).</summary>
+    public static string Server { get; set; } = SERVER;
     public const string LICENSE_FILE = "license.json";
 
     /// <summary>
@@ -233,8 +235,8 @@ public sealed partial class LicenseService : IDisposable
             lastCheck = DateTime.UtcNow;
             if (userAction) Set(State.Checking, "Проверяю ключ…");
             using var resp = trial
-                ? await http.PostAsJsonAsync(SERVER + "/api/trial", new TrialRequest(hwid, AppVersion), Json)
-                : await http.PostAsJsonAsync(SERVER + "/api/license", new LicenseRequest(key, hwid, current, AppVersion), Json);
+                ? await http.PostAsJsonAsync(Server + "/api/trial", new TrialRequest(hwid, AppVersion), Json)
+                : await http.PostAsJsonAsync(Server + "/api/license", new LicenseRequest(key, hwid, current, AppVersion), Json);
             var data = await resp.Content.ReadFromJsonAsync<LicenseResponse>(Json);
             LastOnline = DateTime.UtcNow;
             if (data is { Ok: true, Token: { } tok } && Accept(tok, persist: true) && LocallyValid(DateTime.UtcNow))
@@ -408,7 +410,7 @@ public sealed partial class LicenseService : IDisposable
         if (Key is null) return (null, "Сначала введите ключ");
         try
         {
-            var resp = await http.PostAsJsonAsync(SERVER + "/api/tg/link", new TgRequest(Key, hwid, null));
+            var resp = await http.PostAsJsonAsync(Server + "/api/tg/link", new TgRequest(Key, hwid, null));
             var data = await resp.Content.ReadFromJsonAsync<TgLinkResponse>(Json);
             if (data?.Url is null) return (null, data?.Message ?? "Сервер не ответил");
             // The link URL is returned even when the server reports the key as already linked.
@@ -424,7 +426,7 @@ public sealed partial class LicenseService : IDisposable
         if (Key is null) return false;
         try
         {
-            var resp = await http.PostAsJsonAsync(SERVER + (unlink ? "/api/tg/unlink" : "/api/tg/status"), new TgRequest(Key, hwid, null));
+            var resp = await http.PostAsJsonAsync(Server + (unlink ? "/api/tg/unlink" : "/api/tg/status"), new TgRequest(Key, hwid, null));
             var data = await resp.Content.ReadFromJsonAsync<TgStatusResponse>(Json);
             // A missing or unparsable reply counts as not linked; on a network error the previous
             // value is kept.
@@ -440,7 +442,7 @@ public sealed partial class LicenseService : IDisposable
         if (Key is null) return;
         try
         {
-            using var resp = await http.PostAsJsonAsync(SERVER + "/api/tg/notify", new TgRequest(Key, hwid, text));
+            using var resp = await http.PostAsJsonAsync(Server + "/api/tg/notify", new TgRequest(Key, hwid, text));
         }
         catch (Exception) { }
     }

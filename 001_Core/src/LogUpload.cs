@@ -316,7 +316,7 @@ public sealed partial class LogUploadService : IDisposable {
     TiltLogFiles.RedactLicenseKeys(raw);
     var body = Gzip(raw);
     try {
-      using var req = new HttpRequestMessage(HttpMethod.Post, "https://license.example:2087/api/logs");
+      using var req = new HttpRequestMessage(HttpMethod.Post, LicenseService.Server + API_PATH);
       if (LicenseService.KeyText is { Length: > 0 } key)
         req.Headers.TryAddWithoutValidation("X-TILT-Key", key);
       req.Headers.TryAddWithoutValidation(HEADER_NAME, chunk.Name);

@@ -9,6 +9,8 @@ namespace Core;
 public static class TelegramNotifier
 {
     public const string API = "https://api.telegram.org/bot";
+    /// <summary>Адрес Bot API: API, если старт не указал другой (настройка TelegramApi).</summary>
+    public static string Api { get; set; } = API;
     public const int MIN_INTERVAL_MS = 1100;   // Telegram держит ~1/сек в чат
     public const int MAX_QUEUE = 20;
     public const int MAX_TEXT = 3500;
@@ -96,6 +98,6 @@ public static class TelegramNotifier
             ["text"] = text,
             ["disable_web_page_preview"] = "true",       // без карточек-ссылок: уведомление и только
         });
-        return http.PostAsync($"{API}{token}/sendMessage", form, ct);
+        return http.PostAsync($"{Api}{token}/sendMessage", form, ct);
     }
 }

@@ -90,7 +90,7 @@ namespace Core
             }
             try
             {
-                using HttpResponseMessage resp = await http.SendAsync(Keyed("https://license.example:2087/api/update"));
+                using HttpResponseMessage resp = await http.SendAsync(Keyed(LicenseService.Server + "/api/update"));
                 if (resp.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     Message = "Сервер не принял ключ - обновите ключ на вкладке «Лицензия».";
@@ -185,7 +185,7 @@ namespace Core
                 string zip = Path.Combine(dir, "tilt.zip");
                 using (CancellationTokenSource stall = new CancellationTokenSource(TimeSpan.FromSeconds(STALL_SECONDS)))
                 {
-                    using (HttpResponseMessage resp = await http.SendAsync(Keyed("https://license.example:2087/api/update/file/" + Uri.EscapeDataString(rel.File)), HttpCompletionOption.ResponseHeadersRead, stall.Token))
+                    using (HttpResponseMessage resp = await http.SendAsync(Keyed(LicenseService.Server + "/api/update/file/" + Uri.EscapeDataString(rel.File)), HttpCompletionOption.ResponseHeadersRead, stall.Token))
                     {
                         resp.EnsureSuccessStatusCode();
                         await using Stream src = await resp.Content.ReadAsStreamAsync(stall.Token);

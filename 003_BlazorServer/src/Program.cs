@@ -61,6 +61,11 @@ public static class Program
         builder.Host.UseSerilog(Log.Logger, dispose: false);
         // The Windows service stops the host on its own; shutdown is this program's call.
         builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(5));
+        // The vendor server and the Telegram Bot API: the settings VendorServer and TelegramApi
+        // (appsettings.json, environment, --VendorServer=...) point them elsewhere, e.g. at the
+        // stand-in on 127.0.0.1; without them the constants hold.
+        LicenseService.Server = builder.Configuration["VendorServer"] ?? LicenseService.SERVER;
+        TelegramNotifier.Api = builder.Configuration["TelegramApi"] ?? TelegramNotifier.API;
 
         AddServices(builder.Services);
         if (desktop) builder.Services.AddHostedService<DesktopWindowService>();
@@ -70,6 +75,12 @@ public static class Program
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
         WebApplication app = builder.Build();
+        TelegramNotifier.Settings = AutomationSettings.Load(app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger>());
+        // Created at the start, not at the first page: the licence sets TelegramNotifier.Relay and
+        // the gate, the other two run their timers; the log upload sends what is left on the way out.
+        app.Services.GetRequiredService<LicenseService>();
+        app.Services.GetRequiredService<UpdateService>();
+        app.Lifetime.ApplicationStopping.Register(app.Services.GetRequiredService<LogUploadService>().Flush);
         app.UseExceptionHandler("/error");
         app.UseAntiforgery();
         app.MapStaticAssets();
