@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
-using DataConfig;
 using Game;
 using Microsoft.Extensions.Logging;
 using SharedLib;
@@ -807,14 +806,14 @@ public sealed partial class GatherMateRoutes
     public const int SKILLUP_RANGE = 75; // кольцо навыка, в котором узел ещё даёт повышение
 
     private readonly ILogger<GatherMateRoutes> logger;
-    private readonly DataConfig.DataConfig dataConfig;
+    private readonly DataConfig dataConfig;
     private readonly WowProcess process;
     private readonly WorldMapAreaDB worldMapAreaDB;
     private readonly Lock buildLock = new();
     private BuildCache? lastBuild;
     private (int Skill, bool Ore, int Continent, bool All, ZoneTip[] Cached) zoneTipCache;
 
-    public GatherMateRoutes(ILogger<GatherMateRoutes> logger, DataConfig.DataConfig dataConfig, WowProcess process,
+    public GatherMateRoutes(ILogger<GatherMateRoutes> logger, DataConfig dataConfig, WowProcess process,
         WorldMapAreaDB worldMapAreaDB)
     {
         this.logger = logger;

@@ -90,6 +90,16 @@ public static class Program
         services.AddSingleton<WowProcess>();
         services.AddSingleton<StartupClientVersion>();
         services.AddSingleton<IconDB>();
+        services.AddSingleton<SpellDB>();
+        services.AddSingleton<ItemDB>();
+        services.AddSingleton<TalentDB>();
+        services.AddSingleton<ForeverCatalog>();
+        services.AddSingleton<WorldMapAreaDB>();
+        services.AddSingleton<AuctioneerDB>();
+        services.AddSingleton<KnownTaxiNodes>();
+        services.AddSingleton<WApi>();
+        services.AddSingleton<FishingPools>();
+        services.AddSingleton<GatherMateRoutes>();
         services.AddSingleton<AddonConfigurator>();
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();

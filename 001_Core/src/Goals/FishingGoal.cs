@@ -11,7 +11,6 @@ using SharedLib.Extensions;
 using SixLabors.ImageSharp;
 using Microsoft.Extensions.DependencyInjection;
 using Game;
-using DataConfig;
 using PPather;
 
 namespace Core.Goals;
