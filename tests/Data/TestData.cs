@@ -1,0 +1,22 @@
+using Core;
+using Core.Database;
+using Microsoft.Extensions.Configuration;
+
+namespace Tests.Data;
+
+/// <summary>The data folder the build copies beside the tests, and a scratch folder per test.</summary>
+internal static class TestData
+{
+    public static DataConfig Shipped => new(Path.Join(AppContext.BaseDirectory, DataConfig.DEFAULT_FOLDER));
+
+    public static IConfiguration Settings(string? iconHost = null) => new ConfigurationBuilder()
+        .AddInMemoryCollection(iconHost is null ? [] : new Dictionary<string, string?> { [IconDB.HOST_SETTING] = iconHost })
+        .Build();
+
+    public static string Scratch()
+    {
+        var dir = Path.Join(Path.GetTempPath(), "tilt-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
