@@ -31,7 +31,8 @@ public sealed partial class LogCollector(ILogger<LogCollector> logger, WowProces
         var path = Path.Join(dir, $"{ARCHIVE_PREFIX}{DateTime.Now:yyyyMMdd_HHmmss}.zip");
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
         {
-            foreach (var file in new DirectoryInfo(dir).GetFiles("out*.log")
+            // Журнал сессий пишется в TiltLogFiles.LogsDirectory() (оттуда же его берёт отправка), а не рядом с exe.
+            foreach (var file in Directory.CreateDirectory(TiltLogFiles.LogsDirectory()).GetFiles("out*.log")
                                                        .OrderByDescending(f => f.LastWriteTimeUtc)
                                                        .Take(LOG_FILES)
                                                        .Select(f => f.FullName))

@@ -32,7 +32,7 @@ namespace Frontend.Pages
                 message = "Готово: " + path;
                 // Opens Windows Explorer with the new file selected. An exception here also lands
                 // in the catch and replaces the success message.
-                Process.Start("explorer.exe", "/select,\"" + path + "\"");
+                if (OperatingSystem.IsWindows()) Process.Start("explorer.exe", "/select,\"" + path + "\"");
             }
             catch (Exception ex)
             {
