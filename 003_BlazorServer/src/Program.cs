@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Core;
 using Core.Database;
 using Frontend.Shared;
@@ -31,7 +32,9 @@ public static class Program
 
         bool desktop = DesktopWindowService.Enabled(args);
         if (desktop) DesktopWindowService.OpenEarly();
-        Console.CancelKeyPress += (_, _) => ExitRequested = true;
+        // Ctrl+C and a stop request from the system end the program; the host's own handlers stop it.
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => ExitRequested = true);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => ExitRequested = true);
 
         try
         {
@@ -62,7 +65,7 @@ public static class Program
         // --urls (a test's free port) wins over the window's fixed address.
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DesktopWindowService.URL);
         builder.Host.UseSerilog(Log.Logger, dispose: false);
-        // The Windows service stops the host on its own; shutdown is this program's call.
+        // A restart from /RestartServer waits at most this long for the old host.
         builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(5));
         // The vendor server and the Telegram Bot API: the settings VendorServer and TelegramApi
         // (appsettings.json, environment, --VendorServer=...) point them elsewhere, e.g. at the
