@@ -2,9 +2,11 @@ using Core;
 using Core.Database;
 using Frontend.Shared;
 using Game;
+using GameStandIns;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Serilog;
 using SharedLib;
+using WinAPI;
 
 namespace BlazorServer;
 
@@ -88,6 +90,19 @@ public static class Program
 
         services.AddSingleton(DataConfig.Load());
         services.AddSingleton<WowProcess>();
+        // The game's screen and input: captured and posted on Windows, the stand-ins in stubs/ elsewhere.
+        services.AddSingleton<IWowScreen>(sp => OperatingSystem.IsWindows() ? ActivatorUtilities.CreateInstance<WowScreenDXGI>(sp) : new FileScreen(FileScreen.Setting()));
+        services.AddSingleton<IScreenImageProvider>(sp => sp.GetRequiredService<IWowScreen>());
+        services.AddSingleton<IMinimapImageProvider>(sp => (IMinimapImageProvider)sp.GetRequiredService<IWowScreen>());
+        services.AddSingleton<IKeyboardInput>(sp => OperatingSystem.IsWindows() ? ActivatorUtilities.CreateInstance<WindowKeyboard>(sp) : new FileKeyboard(FileKeyboard.Setting()));
+        services.AddSingleton<WowProcessInput>();
+        services.AddSingleton<IMouseInput>(sp => sp.GetRequiredService<WowProcessInput>());
+        services.AddSingleton<CancellationTokenSource>();
+        services.AddSingleton<AddonInstaller>();
+        services.AddHostedService<BundledAddons>();
+        services.AddSingleton<ExecGameCommand>();
+        services.AddSingleton<GameSettingsGuard>();
+        services.AddSingleton<DisplayDiagnostics>();
         services.AddSingleton<StartupClientVersion>();
         services.AddSingleton<IconDB>();
         services.AddSingleton<AddonConfigurator>();
