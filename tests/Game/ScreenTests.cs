@@ -133,10 +133,9 @@ public sealed class ScreenTests
         Assert.Null(DisplayEnvironment.IsHdrActive(1));
         Assert.False(DisplayEnvironment.IsAutoHdrEnabled("/games/WowClassic.exe"));
         Assert.Empty(OverlayWindows.Above(1));
-        var meter = new WowAudioMeter();
-        Assert.False(meter.Attach(Environment.ProcessId));
-        Assert.False(meter.Available);
-        Assert.Equal(0f, meter.Peak());
+        using var horn = new Core.Goals.TransportSoundListener();
+        Assert.False(horn.Attach(Environment.ProcessId));
+        Assert.False(horn.Attached);
         var screen = new WowScreenDXGI(new WowProcess());
         screen.Update();
         Assert.Equal(Rectangle.Empty, screen.ScreenRect);
