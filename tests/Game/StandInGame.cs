@@ -33,7 +33,8 @@ public sealed class StandInGame : IDisposable
         return services.BuildServiceProvider();
     }
 
-    public string[] Input() => File.Exists(InputLog) ? File.ReadAllLines(InputLog) : [];
+    /// <summary>The input stand-in's lines without their times.</summary>
+    public string[] Input() => File.Exists(InputLog) ? File.ReadAllLines(InputLog).Select(l => l[(l.IndexOf(' ') + 1)..]).ToArray() : [];
 
     public void Stop()
     {

@@ -1,7 +1,7 @@
 // Stand-in for the keys and text posted to the game window (WinAPI.WindowKeyboard) off Windows:
 // each key, modifier and chat line is appended as one line to the file that the setting
-// TILT_INPUT_LOG names (default: input.log beside the program), in the order given:
-// "down Enter", "up Enter", "down Shift", "up Shift", "text /run ...".
+// TILT_INPUT_LOG names (default: input.log beside the program), in the order given, after the
+// time it was given at: "12:00:00.000 down Enter", "... up Enter", "... down Shift", "... text /run ...".
 using Game;
 using SharedLib;
 
@@ -30,6 +30,6 @@ public sealed class FileKeyboard(string path) : IKeyboardInput
     private void Write(string line)
     {
         lock (sync)
-            File.AppendAllText(Path, line + "\n");
+            File.AppendAllText(Path, $"{DateTime.UtcNow:HH:mm:ss.fff} {line}{Environment.NewLine}");
     }
 }
