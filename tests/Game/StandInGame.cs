@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using BlazorServer;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Tests.Game;
@@ -28,7 +29,7 @@ public sealed class StandInGame : IDisposable
     /// <summary>The program's own services, as the start registers them.</summary>
     public static ServiceProvider Services()
     {
-        var services = new ServiceCollection().AddLogging();
+        var services = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
         Program.AddServices(services);
         return services.BuildServiceProvider();
     }
