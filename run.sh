@@ -1,6 +1,12 @@
 #!/usr/bin/env bash
 # Starts TILT with its stand-ins on this machine; the UI is served on http://localhost:5000.
+# Stand-ins: stubs/VendorServer on 127.0.0.1:5180 (vendor server, Telegram Bot API, icon host).
 set -euo pipefail
 cd "$(dirname "$0")"
 [ -d 002_Frontend/node_modules ] || (cd 002_Frontend && npm ci --no-audit --no-fund)
-exec dotnet run --project 003_BlazorServer -f net10.0 -- --no-window
+dotnet build TILT.sln -v q -clp:NoSummary
+dotnet run --no-build --project stubs/VendorServer -- 5180 "$PWD/telegram_sent.jsonl" &
+STANDIN=$!
+trap 'kill $STANDIN 2>/dev/null' EXIT
+export VendorServer=http://127.0.0.1:5180 TelegramApi=http://127.0.0.1:5180/bot
+dotnet run --no-build --project 003_BlazorServer -f net10.0 -- --no-window

@@ -1,10 +1,13 @@
+using System.Runtime.InteropServices;
 using Core;
 using Core.Database;
 using Frontend.Shared;
 using Game;
+using GameStandIns;
 using Microsoft.AspNetCore.Components.Server.Circuits;
 using Serilog;
 using SharedLib;
+using WinAPI;
 
 namespace BlazorServer;
 
@@ -31,7 +34,9 @@ public static class Program
 
         bool desktop = DesktopWindowService.Enabled(args);
         if (desktop) DesktopWindowService.OpenEarly();
-        Console.CancelKeyPress += (_, _) => ExitRequested = true;
+        // Ctrl+C and a stop request from the system end the program; the host's own handlers stop it.
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => ExitRequested = true);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => ExitRequested = true);
 
         try
         {
@@ -62,8 +67,13 @@ public static class Program
         // --urls (a test's free port) wins over the window's fixed address.
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DesktopWindowService.URL);
         builder.Host.UseSerilog(Log.Logger, dispose: false);
-        // The Windows service stops the host on its own; shutdown is this program's call.
+        // A restart from /RestartServer waits at most this long for the old host.
         builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(5));
+        // The vendor server and the Telegram Bot API: the settings VendorServer and TelegramApi
+        // (appsettings.json, environment, --VendorServer=...) point them elsewhere, e.g. at the
+        // stand-in on 127.0.0.1; without them the constants hold.
+        LicenseService.Server = builder.Configuration["VendorServer"] ?? LicenseService.SERVER;
+        TelegramNotifier.Api = builder.Configuration["TelegramApi"] ?? TelegramNotifier.API;
 
         AddServices(builder.Services);
         if (desktop) builder.Services.AddHostedService<DesktopWindowService>();
@@ -73,6 +83,12 @@ public static class Program
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
         WebApplication app = builder.Build();
+        TelegramNotifier.Settings = AutomationSettings.Load(app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger>());
+        // Created at the start, not at the first page: the licence sets TelegramNotifier.Relay and
+        // the gate, the other two run their timers; the log upload sends what is left on the way out.
+        app.Services.GetRequiredService<LicenseService>();
+        app.Services.GetRequiredService<UpdateService>();
+        app.Lifetime.ApplicationStopping.Register(app.Services.GetRequiredService<LogUploadService>().Flush);
         app.UseExceptionHandler("/error");
         app.UseAntiforgery();
         app.MapStaticAssets();
@@ -91,9 +107,31 @@ public static class Program
 
         services.AddSingleton(DataConfig.Load());
         services.AddSingleton<WowProcess>();
+        // The game's screen and input: captured and posted on Windows, the stand-ins in stubs/ elsewhere.
+        services.AddSingleton<IWowScreen>(sp => OperatingSystem.IsWindows() ? ActivatorUtilities.CreateInstance<WowScreenDXGI>(sp) : new FileScreen(FileScreen.Setting()));
+        services.AddSingleton<IScreenImageProvider>(sp => sp.GetRequiredService<IWowScreen>());
+        services.AddSingleton<IMinimapImageProvider>(sp => (IMinimapImageProvider)sp.GetRequiredService<IWowScreen>());
+        services.AddSingleton<IKeyboardInput>(sp => OperatingSystem.IsWindows() ? ActivatorUtilities.CreateInstance<WindowKeyboard>(sp) : new FileKeyboard(FileKeyboard.Setting()));
+        services.AddSingleton<WowProcessInput>();
+        services.AddSingleton<IMouseInput>(sp => sp.GetRequiredService<WowProcessInput>());
+        services.AddSingleton<CancellationTokenSource>();
+        services.AddSingleton<AddonInstaller>();
+        services.AddHostedService<BundledAddons>();
+        services.AddSingleton<ExecGameCommand>();
+        services.AddSingleton<GameSettingsGuard>();
+        services.AddSingleton<DisplayDiagnostics>();
         services.AddSingleton<StartupClientVersion>();
         services.AddSingleton<IconDB>();
+        services.AddSingleton<SpellDB>();
+        services.AddSingleton<ItemDB>();
+        services.AddSingleton<TalentDB>();
+        services.AddSingleton<ForeverCatalog>();
         services.AddSingleton<WorldMapAreaDB>();
+        services.AddSingleton<AuctioneerDB>();
+        services.AddSingleton<KnownTaxiNodes>();
+        services.AddSingleton<WApi>();
+        services.AddSingleton<FishingPools>();
+        services.AddSingleton<GatherMateRoutes>();
         services.AddSingleton<AddonConfigurator>();
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
