@@ -1,5 +1,6 @@
 using Core;
 using Game;
+using Microsoft.Extensions.DependencyInjection;
 using SharedLib;
 using Tests.Game;
 
@@ -98,15 +99,34 @@ public sealed class GuideTests
     }
 
     [Fact]
-    public void Selection_IsStampedWhenItArrives()
+    public async Task Start_SelectCommandTyped_SelectedRouteStartsTheGuideProfile()
     {
-        DateTime asked = DateTime.UtcNow;
-        Assert.True(GuideStep.Receive("R selected"));
-        Assert.Equal("selected", GuideStep.RouteSelection.Status);
-        Assert.True(GuideStep.RouteSelection.At >= asked);
+        using var game = new StandInGame(start: false);
+        string data = Path.Join(game.Work, "data");
+        Directory.CreateDirectory(Path.Join(data, "class"));
+        File.WriteAllText(Path.Join(data, "class", "Guide.json"), """{"Mode":"Guide"}""");
+        Environment.SetEnvironmentVariable(DataConfig.ENV_ROOT, data);
+        try
+        {
+            await using var sp = StandInGame.Services();
+            sp.GetRequiredService<ExecGameCommand>().Run("/run DataToColor:SelectForeverRoute()--");
+            Assert.Equal(["down Enter", "up Enter", "text /run DataToColor:SelectForeverRoute()--", "down Enter", "up Enter"], game.Input());
 
-        Assert.True(GuideStep.Receive("R no-match"));
-        Assert.Equal("no-match", GuideStep.RouteSelection.Status);
+            DateTime asked = DateTime.UtcNow;
+            Assert.True(GuideStep.Receive("R selected"));
+            Assert.Equal("selected", GuideStep.RouteSelection.Status);
+            Assert.True(GuideStep.RouteSelection.At >= asked);
+
+            var bot = sp.GetRequiredService<IBotController>();
+            Assert.Equal("Маршрут выбран, бот запущен.", ActivatorUtilities.GetServiceOrCreateInstance<GatherAutoStarter>(sp).StartGuide());
+            Assert.True(bot.IsBotActive);
+            Assert.Equal(Mode.Guide, bot.ClassConfig!.Mode);
+            bot.ToggleBotStatus(false);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(DataConfig.ENV_ROOT, null);
+        }
     }
 
     [Fact]
