@@ -277,7 +277,7 @@ public sealed partial class GatherMateRoutes
         205 or 210 => 155,
         206 or 207 => 175,
         208 or 211 => 230,
-        212 => 255,
+        212 => 275,
         213 or 214 => 245,
         215 => 275,
         217 => 230,
