@@ -87,7 +87,7 @@ public class Swag : ComponentBase, IDisposable
 
   /// <summary>
   /// Both finger slots share one label, as do both trinket slots. Every value not listed, including
-  /// Bag_0-Bag_3, falls through to the bag label.
+  /// Bag0-Bag3, falls through to the bag label.
   /// </summary>
   private static string SlotName(InventorySlotId s) => s switch
   {
