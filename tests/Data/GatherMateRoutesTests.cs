@@ -1,23 +1,19 @@
-using System.Diagnostics;
 using System.Numerics;
 using Core;
 using Game;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using Tests.Game;
 using Xunit;
 
 namespace Tests.Data;
 
-/// <summary>
-/// Runs a stand-in game: a process with the game's name (a copy of sleep) in a folder laid out like
-/// a game install, holding GatherMate2's saved variables and data files.
-/// </summary>
+/// <summary>The stand-in game, with GatherMate2's saved variables and data files in its folders.</summary>
 [Collection("Static")]
 public sealed class GatherMateRoutesTests : IDisposable
 {
     private readonly string root = TestData.Scratch();
-    private readonly string game;
-    private readonly Process process;
+    private readonly StandInGame game = new();
     private readonly GatherMateRoutes routes;
 
     // x and y in hundredths of a percent, packed as the add-on stores them.
@@ -27,10 +23,8 @@ public sealed class GatherMateRoutesTests : IDisposable
 
     public GatherMateRoutesTests()
     {
-        game = Path.Join(root, "Game");
-        var saved = Path.Join(game, "WTF", "Account", "ACC", "SavedVariables");
-        var data = Path.Join(game, "Interface", "AddOns", "GatherMate2_Data", "Era");
-        Directory.CreateDirectory(saved);
+        var saved = Path.Join(game.Dir, "WTF", "Account", "TILT", "SavedVariables");
+        var data = Path.Join(game.Dir, "Interface", "AddOns", "GatherMate2_Data", "Era");
         Directory.CreateDirectory(data);
         // Elwynn: three copper veins of the player's own, three more in the data file plus a
         // duplicate of one of them 0.1 % away; herbs in the data file.
@@ -46,29 +40,20 @@ public sealed class GatherMateRoutesTests : IDisposable
         File.WriteAllText(Path.Join(data, GatherMateRoutes.DATA_HERB_FILE),
             Db(GatherMateRoutes.DATA_HERB_DB, (1429, Node(60, 40, 401) + Node(62, 44, 401))));
 
-        var exe = Path.Join(game, WowProcess.PROCESS_NAMES[0]);
-        File.Copy("/bin/sleep", exe);
-        File.SetUnixFileMode(exe, File.GetUnixFileMode("/bin/sleep"));
-        process = Process.Start(exe, "60");
         var wow = new WowProcess();
-        for (int i = 0; i < 100 && wow.Path != game; i++) Thread.Sleep(20);
-        Assert.Equal(game, wow.Path);
+        for (int i = 0; i < 100 && wow.Path != game.Dir; i++) Thread.Sleep(20);
+        Assert.Equal(game.Dir, wow.Path);
         routes = new GatherMateRoutes(NullLogger<GatherMateRoutes>.Instance, new DataConfig(root), wow, new WorldMapAreaDB(TestData.Shipped));
     }
 
-    public void Dispose()
-    {
-        process.Kill();
-        process.WaitForExit();
-        process.Dispose();
-    }
+    public void Dispose() => game.Dispose();
 
     private string RouteFile(string name) => Path.Join(root, "path", GatherMateRoutes.GM_FOLDER, name);
 
     [Fact]
     public void Build_writes_a_looping_route_from_the_games_gathermate_data()
     {
-        Assert.EndsWith(Path.Join("ACC", "SavedVariables", "GatherMate2.lua"), routes.FindSavedVariables());
+        Assert.EndsWith(Path.Join("TILT", "SavedVariables", "GatherMate2.lua"), routes.FindSavedVariables());
 
         var file = routes.Build(1429, ore: true, herbs: true, new Vector3(40, 60, 0));
 
