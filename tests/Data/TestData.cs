@@ -4,7 +4,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace Tests.Data;
 
-/// <summary>The data folder the build copies beside the tests, and a scratch folder per test.</summary>
+/// <summary>The data folder the build copies beside the tests, and scratch folders removed at exit.</summary>
 internal static class TestData
 {
     public static DataConfig Shipped => new(Path.Join(AppContext.BaseDirectory, DataConfig.DEFAULT_FOLDER));
@@ -17,6 +17,7 @@ internal static class TestData
     {
         var dir = Path.Join(Path.GetTempPath(), "tilt-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dir, true);
         return dir;
     }
 }
