@@ -1,4 +1,3 @@
-using System.Numerics;
 using Newtonsoft.Json;
 using SharedLib;
 
@@ -9,10 +8,7 @@ public sealed class KnownTaxiNodes
 {
     public const string FILE = "taxinodes.json";
 
-    public sealed record Node(int Id, string Name, int MapID, Faction Faction, float X, float Y, float Z)
-    {
-        public Vector3 World => new(X, Y, Z);
-    }
+    public sealed record Node(int Id, string Name, int MapID, Faction Faction, float X, float Y, float Z);
 
     public IReadOnlyList<Node> Nodes { get; }
 
