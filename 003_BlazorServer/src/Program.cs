@@ -70,6 +70,10 @@ public static class Program
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
         WebApplication app = builder.Build();
+        WowProcess process = app.Services.GetRequiredService<WowProcess>();
+        GameBindingsFile.GameFolder = () => process.Path;
+        // The recognizer expects Update() often; it runs after each addon frame, on the reader's thread.
+        app.Services.GetRequiredService<IAddonReader>().AddonDataChanged += app.Services.GetRequiredService<BuffBarRecognizer>().Update;
         app.UseExceptionHandler("/error");
         app.UseAntiforgery();
         app.MapStaticAssets();
@@ -91,6 +95,28 @@ public static class Program
         services.AddSingleton<StartupClientVersion>();
         services.AddSingleton<IconDB>();
         services.AddSingleton<AddonConfigurator>();
+        services.AddSingleton<ItemDB>();
+        services.AddSingleton<SpellDB>();
+        services.AddSingleton<TalentDB>();
+        services.AddSingleton<ForeverCatalog>();
+        services.AddSingleton<WApi>();
+        // The addon's data: the frame's cells, the readers they feed, and the reader's thread started with the host.
+        services.AddSingleton<IAddonDataProvider, AddonDataProvider>();
+        services.AddSingleton<PlayerReader>();
+        services.AddSingleton<AddonBits>();
+        services.AddSingleton<BagReader>();
+        services.AddSingleton<EquipmentReader>();
+        services.AddSingleton<SpellBookReader>();
+        services.AddSingleton<TalentReader>();
+        services.AddSingleton<ActionBarTextureReader>();
+        services.AddSingleton<ActionBarCastTimeReader>();
+        services.AddSingleton<ActionBarCostReader>();
+        services.AddSingleton<GossipReader>();
+        services.AddSingleton<KeyBindingsReader>();
+        services.AddSingleton<AddonReader>();
+        services.AddSingleton<IAddonReader>(sp => sp.GetRequiredService<AddonReader>());
+        services.AddHostedService(sp => sp.GetRequiredService<AddonReader>());
+        services.AddSingleton<BuffBarRecognizer>();
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
         services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());

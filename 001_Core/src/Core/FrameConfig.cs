@@ -1,4 +1,5 @@
 using System.IO;
+using Newtonsoft.Json;
 
 namespace Core;
 
@@ -8,4 +9,7 @@ public static class FrameConfig
     public const string FILENAME = "frame_config.json";
 
     public static bool Exists() => File.Exists(FILENAME);
+
+    public static DataFrameConfig Load()
+        => JsonConvert.DeserializeObject<DataFrameConfig>(File.ReadAllText(FILENAME)) ?? throw new InvalidDataException(FILENAME);
 }
