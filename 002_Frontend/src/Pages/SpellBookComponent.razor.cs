@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Core;
 using Core.Database;
-using Frontend.Extensions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using SharedLib;

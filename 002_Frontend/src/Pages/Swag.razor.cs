@@ -71,9 +71,9 @@ public class Swag : ComponentBase, IDisposable
   [
     InventorySlotId.Head, InventorySlotId.Neck, InventorySlotId.Shoulders, InventorySlotId.Back,
     InventorySlotId.Chest, InventorySlotId.Wrists, InventorySlotId.Hands, InventorySlotId.Waist,
-    InventorySlotId.Legs, InventorySlotId.Feet, InventorySlotId.Finger1, InventorySlotId.Finger2,
-    InventorySlotId.Trinket1, InventorySlotId.Trinket2, InventorySlotId.MainHand, InventorySlotId.OffHand,
-    InventorySlotId.Ranged, InventorySlotId.Bag0, InventorySlotId.Bag1, InventorySlotId.Bag2, InventorySlotId.Bag3
+    InventorySlotId.Legs, InventorySlotId.Feet, InventorySlotId.Finger_1, InventorySlotId.Finger_2,
+    InventorySlotId.Trinket_1, InventorySlotId.Trinket_2, InventorySlotId.MainHand, InventorySlotId.OffHand,
+    InventorySlotId.Ranged, InventorySlotId.Bag_0, InventorySlotId.Bag_1, InventorySlotId.Bag_2, InventorySlotId.Bag_3
   ];
 
   private static readonly string[] Qualities =
@@ -101,8 +101,8 @@ public class Swag : ComponentBase, IDisposable
     InventorySlotId.Waist => "Пояс",
     InventorySlotId.Legs => "Ноги",
     InventorySlotId.Feet => "Ступни",
-    InventorySlotId.Finger1 or InventorySlotId.Finger2 => "Палец",
-    InventorySlotId.Trinket1 or InventorySlotId.Trinket2 => "Аксессуар",
+    InventorySlotId.Finger_1 or InventorySlotId.Finger_2 => "Палец",
+    InventorySlotId.Trinket_1 or InventorySlotId.Trinket_2 => "Аксессуар",
     InventorySlotId.MainHand => "Правая рука",
     InventorySlotId.OffHand => "Левая рука",
     InventorySlotId.Ranged => "Дальний бой",
