@@ -95,11 +95,15 @@ public static class Program
         services.AddSingleton<StartupClientVersion>();
         services.AddSingleton<IconDB>();
         services.AddSingleton<AddonConfigurator>();
-        services.AddSingleton<ItemDB>();
-        services.AddSingleton<SpellDB>();
-        services.AddSingleton<TalentDB>();
-        services.AddSingleton<ForeverCatalog>();
-        services.AddSingleton<WApi>();
+        services.AddSingleton<IMailSettingsService, MailSettingsService>();
+        services.AddSingleton<BotController>();
+        services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
+
+        services.AddSingleton<LicenseService>();
+        services.AddSingleton<UpdateService>();
+        services.AddSingleton<LogUploadService>();
+        services.AddSingleton<LogCollector>();
+
         // The addon's data: the frame's cells, the readers they feed, and the reader's thread started with the host.
         services.AddSingleton<IAddonDataProvider, AddonDataProvider>();
         services.AddSingleton<PlayerReader>();
@@ -117,13 +121,5 @@ public static class Program
         services.AddSingleton<IAddonReader>(sp => sp.GetRequiredService<AddonReader>());
         services.AddHostedService(sp => sp.GetRequiredService<AddonReader>());
         services.AddSingleton<BuffBarRecognizer>();
-        services.AddSingleton<IMailSettingsService, MailSettingsService>();
-        services.AddSingleton<BotController>();
-        services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
-
-        services.AddSingleton<LicenseService>();
-        services.AddSingleton<UpdateService>();
-        services.AddSingleton<LogUploadService>();
-        services.AddSingleton<LogCollector>();
     }
 }

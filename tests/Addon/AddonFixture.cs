@@ -12,7 +12,7 @@ internal sealed class AddonFixture : IDisposable
 
     public readonly PaintedScreen Screen = new();
     public readonly DataConfig Data = new(Path.Join(AppContext.BaseDirectory, "Json"));
-    public readonly PlayerReader Player = new();
+    public readonly PlayerReader Player;
     public readonly AddonBits Bits = new();
     public readonly BagReader Bags;
     public readonly EquipmentReader Equipment;
@@ -31,6 +31,7 @@ internal sealed class AddonFixture : IDisposable
         PaintedScreen.WriteConfig(lut);
         ItemDB items = new(Data, new IconDB(Data, new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build()));
         SpellDB spells = new(Data);
+        Player = new(new WorldMapAreaDB(Data));
         Bags = new(items);
         Equipment = new(items);
         SpellBook = new(spells);

@@ -19,7 +19,7 @@ public sealed class AddonReaderTests
             .Paint(AddonCells.RACE_CLASS, (int)UnitRace.Gnome << 8 | (int)UnitClass.Mage)
             .Paint(AddonCells.HEALTH, 50).Paint(AddonCells.HEALTH_MAX, 200)
             .Paint(AddonCells.MONEY_HIGH, 1).Paint(AddonCells.MONEY_LOW, 234_567)
-            .Paint(AddonCells.MAP_X, 45_500).Paint(AddonCells.WORLD_X, AddonCells.WORLD_OFFSET - 123_450)
+            .Paint(AddonCells.MAP_X, 45_500).Paint(AddonCells.UI_MAP_ID, 1411).Paint(AddonCells.WORLD_X, AddonCells.WORLD_OFFSET - 123_450)
             .Paint(AddonCells.BITS, 0b11)
             .PaintText(AddonCells.TARGET_NAME, AddonCells.TARGET_NAME_CELLS, "Кабан")
             .Paint(AddonCells.BAG, 0 << 16 | 16 << 8).Paint(AddonCells.BAG_SLOT, 0 << 16 | 3 << 8 | 5).Paint(AddonCells.BAG_SLOT_ITEM, 2589)
@@ -41,6 +41,7 @@ public sealed class AddonReaderTests
         Assert.Equal(25, f.Player.HealthPercent());
         Assert.Equal(1_234_567, f.Player.Money.Value);
         Assert.Equal(45.5f, f.Player.MapPos.X);
+        Assert.Equal("Durotar", f.Player.WorldMapArea.AreaName);
         Assert.Equal(-1234.5f, f.Player.WorldPos.X);
         Assert.True(f.Bits.Combat() && f.Bits.Target() && !f.Bits.Dead());
         Assert.Equal("Кабан", f.Reader.TargetName);

@@ -52,6 +52,9 @@ public sealed class AddonTextTests
         Assert.True(GuideMobs.Known);
         Assert.Equal("Boar", GuideMobs.Near);
 
+        Assert.True(AddonText.Dispatch("G 10-20 Elwynn Forest|34|33|TK|0"));
+        Assert.Equal(34, GuideStep.Index);
+
         Assert.False(AddonText.Dispatch("Z nothing"));
     }
 }

@@ -70,6 +70,11 @@ public sealed class AddonText
             case 'N':
                 GuideMobs.Receive(line);
                 return true;
+            case GuideStep.STEP:
+            case GuideStep.PROGRESS:
+            case GuideStep.BLOCK:
+            case GuideStep.SELECTION:
+                return GuideStep.Receive(line);
             default:
                 return false;
         }
