@@ -48,7 +48,7 @@ public sealed class BindingCheckTests
             Assert.DoesNotContain(missing, n => n.Id is BindingID.CUSTOM_FLUSH or BindingID.MULTIACTIONBAR1BUTTON2);
             // Interact is bound, but to Alt+Home, not to the Ctrl+F the bot was told.
             Assert.Contains(missing, n => n.Id == BindingID.INTERACTTARGET && n.WowKey == "CTRL-F");
-            Assert.Empty(BindingCheck.Missing(f.Bindings, "Alt+Home", "TILT", false)!.Where(n => n.Id == BindingID.INTERACTTARGET));
+            Assert.DoesNotContain(BindingCheck.Missing(f.Bindings, "Alt+Home", "TILT", false)!, n => n.Id == BindingID.INTERACTTARGET);
         }
         finally
         {
