@@ -36,7 +36,7 @@ internal sealed class AddonFixture : IDisposable
         Equipment = new(items);
         SpellBook = new(spells);
         Talents = new(Player, new TalentDB(Data), spells);
-        Reader = new(NullLogger<AddonReader>.Instance, new AddonDataProvider(Screen), Player, Bits, Bags, Equipment,
+        Reader = new(NullLogger<AddonReader>.Instance, new AddonDataProvider(Screen), Screen, Player, Bits, Bags, Equipment,
             SpellBook, Talents, Textures, CastTimes, Costs, Gossip, Bindings);
     }
 

@@ -30,6 +30,7 @@ public sealed class AddonReaderTests
             .Paint(AddonCells.ACTION_CAST, 3 << 17 | 2500)
             .Paint(AddonCells.ACTION_COST, 3 << 8 | 1 << 4 | (int)PowerType.Mana).Paint(AddonCells.ACTION_COST_VALUE, 30)
             .Paint(AddonCells.GOSSIP, 1)
+            .Paint(AddonCells.MINIMAP, 140 << 12 | 3 << 8 | 6 << 4 | 1)
             .Paint(AddonCells.BINDING, (int)BindingID.INTERACTTARGET << 16 | (int)ModifierKey.Alt << 8 | (int)ConsoleKey.Home)
             .Paint(AddonCells.BINDING_COUNT, 1);
 
@@ -56,6 +57,7 @@ public sealed class AddonReaderTests
         Assert.Equal(2500, f.CastTimes.GetBySlotIndex(2));
         Assert.Equal(new ActionBarCost(PowerType.Mana, 30), f.Costs.Costs[2 * ActionBarCostReader.COSTS_PER_SLOT + 1]);
         Assert.True(f.Gossip.AuctionSelling());
+        Assert.Equal(new Game.MinimapSettings(140, 3, 6, true), f.Screen.MinimapSettings);
         Assert.Equal((ConsoleKey.Home, ModifierKey.Alt), f.Bindings.Bindings[BindingID.INTERACTTARGET]);
     }
 

@@ -8,21 +8,21 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace Tests.Addon;
 
 /// <summary>A screen whose frame is painted in the addon's cell layout: cell i is a 3x3 block at (3i, 0).</summary>
-internal sealed class PaintedScreen : IWowScreen
+internal sealed class PaintedScreen : WowScreenBase
 {
     public const int CELL = 3;
 
     /// <summary>Added to every channel on the way to the screen, as a display that shifts colours.</summary>
     public int Shift { get; set; }
 
-    public Image<Bgra32> ScreenImage { get; } = new(AddonCells.COUNT * CELL, CELL);
-    public bool Enabled { get; set; } = true;
-    public bool EnablePostProcess { get; set; }
-    public Rectangle ScreenRect => new(0, 0, ScreenImage.Width, ScreenImage.Height);
-    public event Action? OnChanged;
-    public int Updates { get; private set; }
+    private readonly Image<Bgra32> painted = new(AddonCells.COUNT * CELL, CELL);
 
-    public void Update() => Updates++;
+    protected override bool Capture(ref Image<Bgra32> frame, out Rectangle rect)
+    {
+        frame = painted;
+        rect = painted.Bounds();
+        return true;
+    }
 
     public PaintedScreen() => Paint(AddonCells.CONTROL, Control());
 
@@ -38,7 +38,7 @@ internal sealed class PaintedScreen : IWowScreen
         Bgra32 px = new(S(value >> 16 & 0xFF), S(value >> 8 & 0xFF), S(value & 0xFF), 255);
         for (int x = 0; x < CELL; x++)
             for (int y = 0; y < CELL; y++)
-                ScreenImage[cell * CELL + x, y] = px;
+                painted[cell * CELL + x, y] = px;
         return this;
     }
 

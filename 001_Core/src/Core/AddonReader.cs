@@ -1,4 +1,5 @@
 using System.Text;
+using Game;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -12,6 +13,7 @@ namespace Core;
 public sealed partial class AddonReader(
     ILogger<AddonReader> logger,
     IAddonDataProvider provider,
+    IWowScreen screen,
     PlayerReader playerReader,
     AddonBits bits,
     BagReader bagReader,
@@ -59,6 +61,8 @@ public sealed partial class AddonReader(
             costReader.Update(data);
             gossipReader.Update(data);
             keyBindingsReader.Update(data);
+            int minimap = data[AddonCells.MINIMAP];
+            ((WowScreenBase)screen).MinimapSettings = new MinimapSettings(minimap >> 12, (minimap >> 8) & 0xF, (minimap >> 4) & 0xF, (minimap & 1) != 0);
             TargetName = Encoding.UTF8.GetString(AddonText.Cells(data, AddonCells.TARGET_NAME, AddonCells.TARGET_NAME_CELLS));
 
             string? line = text.Update(data);
