@@ -15,8 +15,24 @@ public sealed class EquipmentReader(ItemDB itemDB)
 
     public event EventHandler<(int Slot, int Entry)>? OnEquipmentChanged;
 
+    /// <summary>Gathering professions' ranks, one per addon frame (<see cref="AddonCells.SKILL"/>); 0 = not learnt.</summary>
+    public int MiningSkill { get; private set; }
+    public int HerbalismSkill { get; private set; }
+    public int FishingSkill { get; private set; }
+    public int SkinningSkill { get; private set; }
+
     public void Update(int[] data)
     {
+        int skill = data[AddonCells.SKILL];
+        int rank = skill & 0xFFFF;
+        switch (skill >> 16)
+        {
+            case 1: MiningSkill = rank; break;
+            case 2: HerbalismSkill = rank; break;
+            case 3: FishingSkill = rank; break;
+            case 4: SkinningSkill = rank; break;
+        }
+
         int slot = data[AddonCells.EQUIP_SLOT];
         int entry = data[AddonCells.EQUIP_ITEM];
         if (slot >= SLOTS || Items[slot].Entry == entry) return;
@@ -25,5 +41,9 @@ public sealed class EquipmentReader(ItemDB itemDB)
         OnEquipmentChanged?.Invoke(this, (slot, entry));
     }
 
-    public void Reset() => Array.Fill(Items, Empty);
+    public void Reset()
+    {
+        Array.Fill(Items, Empty);
+        MiningSkill = HerbalismSkill = FishingSkill = SkinningSkill = 0;
+    }
 }

@@ -1,9 +1,23 @@
+using SharedLib;
+
 namespace Core;
 
 /// <summary>The game's names of the keys whose names differ from <see cref="ConsoleKey"/>'s.</summary>
 public static class KeyReader
 {
     public static readonly IReadOnlyDictionary<ConsoleKey, string> ConsoleKeyToWoWKey = Build();
+
+    /// <summary>
+    /// Gives <paramref name="key"/> the key bound to its action bar slot (<see cref="KeyBindingDefaults"/>);
+    /// false when the slot has none.
+    /// </summary>
+    public static bool ResolveFromSlot(KeyAction key)
+    {
+        if (KeyBindingDefaults.GetBySlot(key.Slot) is not { } binding) return false;
+        key.Key = binding.ConsoleKey.ToString();
+        key.Modifier = ModifierKey.None;
+        return true;
+    }
 
     private static Dictionary<ConsoleKey, string> Build()
     {
