@@ -21,9 +21,10 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
     public const uint FRAME_TIMEOUT_MS = 100;
 
     private ID3D11Device? device;
+    private ID3D11DeviceContext? context;
     private IDXGIOutputDuplication? duplication;
     private ID3D11Texture2D? staging;
-    private string output = string.Empty;
+    private nint monitor;
     private Vortice.RawRect desktop;
     private bool hasFrame;
 
@@ -34,13 +35,18 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
         if (!OperatingSystem.IsWindows() || hWnd == 0 || !NativeMethods.GetClientRect(hWnd, ref rect) || rect.Width <= 0 || rect.Height <= 0)
             return false;
 
-        DisplayEnvironment.MonitorInfo monitor = DisplayEnvironment.FindMonitor(hWnd);
-        if (!monitor.Found)
-            return false;
-        if (duplication == null || monitor.Name != output)
-            Open(monitor);
-        if (duplication == null)
-            return false;
+        // The outputs are walked only when the window is on another monitor than the duplicated one.
+        nint hMonitor = NativeMethods.MonitorFromWindow(hWnd, 2); // MONITOR_DEFAULTTONEAREST
+        if (duplication == null || hMonitor != monitor)
+        {
+            DisplayEnvironment.MonitorInfo found = DisplayEnvironment.FindMonitor(hWnd);
+            if (!found.Found)
+                return false;
+            Open(found);
+            if (duplication == null)
+                return false;
+            monitor = hMonitor;
+        }
 
         Result result = duplication.AcquireNextFrame(FRAME_TIMEOUT_MS, out _, out IDXGIResource resource);
         if (result.Code == Vortice.DXGI.ResultCode.WaitTimeout.Code)
@@ -55,7 +61,7 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
         {
             using (resource)
             using (ID3D11Texture2D texture = resource.QueryInterface<ID3D11Texture2D>())
-                device!.ImmediateContext.CopyResource(staging!, texture);
+                context!.CopyResource(staging!, texture);
             if (frame.Width != rect.Width || frame.Height != rect.Height)
                 frame = new Image<Bgra32>(rect.Width, rect.Height);
             Copy(frame, rect);
@@ -72,8 +78,7 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
     // output stays as it was.
     private unsafe void Copy(Image<Bgra32> frame, Rectangle rect)
     {
-        ID3D11DeviceContext context = device!.ImmediateContext;
-        MappedSubresource map = context.Map(staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
+        MappedSubresource map = context!.Map(staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
         try
         {
             int left = rect.X - desktop.Left, top = rect.Y - desktop.Top;
@@ -93,26 +98,26 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
         }
     }
 
-    private void Open(DisplayEnvironment.MonitorInfo monitor)
+    private void Open(DisplayEnvironment.MonitorInfo info)
     {
         Close();
         using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
-        if (factory.EnumAdapters1((uint)monitor.AdapterIndex, out IDXGIAdapter1 adapter).Failure)
+        if (factory.EnumAdapters1((uint)info.AdapterIndex, out IDXGIAdapter1 adapter).Failure)
             return;
         using (adapter)
             for (uint i = 0; adapter.EnumOutputs(i, out IDXGIOutput found).Success; i++)
                 using (found)
                 {
-                    if (found.Description.DeviceName != monitor.Name)
+                    if (found.Description.DeviceName != info.Name)
                         continue;
                     using IDXGIOutput1 output1 = found.QueryInterface<IDXGIOutput1>();
                     D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport, null!, out device).CheckError();
+                    context = device!.ImmediateContext;
                     duplication = output1.DuplicateOutput(device);
                     desktop = found.Description.DesktopCoordinates;
                     staging = device!.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm,
                         (uint)(desktop.Right - desktop.Left), (uint)(desktop.Bottom - desktop.Top), 1, 1,
                         BindFlags.None, ResourceUsage.Staging, CpuAccessFlags.Read));
-                    output = monitor.Name;
                     return;
                 }
     }
@@ -121,11 +126,13 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
     {
         staging?.Dispose();
         duplication?.Dispose();
+        context?.Dispose();
         device?.Dispose();
         staging = null;
+        context = null;
         duplication = null;
         device = null;
-        output = string.Empty;
+        monitor = 0;
         hasFrame = false;
     }
 }
