@@ -29,7 +29,14 @@ public sealed class FileScreen(string path) : WowScreenBase
         DateTime written = File.GetLastWriteTimeUtc(Path);
         if (written != loaded)
         {
-            frame = Image.Load<Bgra32>(Path);
+            try
+            {
+                frame = Image.Load<Bgra32>(Path);
+            }
+            catch (Exception ex) when (ex is IOException or ImageFormatException)
+            {
+                return false; // being written: read on the next frame
+            }
             loaded = written;
         }
         rect = new Rectangle(0, 0, frame.Width, frame.Height);
