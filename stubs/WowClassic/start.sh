@@ -9,4 +9,7 @@ mkdir -p "$dir/Interface/AddOns" "$dir/WTF/Account/$account/SavedVariables"
 cp "$(readlink -f "$(command -v sleep)")" "$dir/WowClassic"
 cd "$dir"
 nohup ./WowClassic infinity >/dev/null 2>&1 &
-echo $!
+pid=$!
+# Returns once the process carries the game's name (nohup has exec'd it).
+until [ "$(ps -o comm= -p "$pid")" = WowClassic ]; do sleep 0.05; done
+echo "$pid"
