@@ -1,5 +1,6 @@
 using Core;
 using Core.Database;
+using Core.Session;
 using Frontend.Shared;
 using Game;
 using Microsoft.AspNetCore.Components.Server.Circuits;
@@ -94,6 +95,9 @@ public static class Program
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
         services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
+        services.AddSingleton<IGrindSessionDAO, LocalGrindSessionDAO>();
+        services.AddSingleton<AutomationGuard>();
+        services.AddSingleton<IPPather, PPather.StraightPather>();
 
         services.AddSingleton<LicenseService>();
         services.AddSingleton<UpdateService>();

@@ -1,17 +1,31 @@
 using System.IO;
+using Core.Goals;
+using Core.GOAP;
+using Core.Session;
+using Game;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
 namespace Core;
 
-public sealed partial class BotController(ILogger<BotController> logger, DataConfig dataConfig) : IBotController
+public sealed partial class BotController(ILogger<BotController> logger, ILoggerFactory loggerFactory, DataConfig dataConfig,
+    IAddonReader addonReader, AddonBits bits, PlayerReader player, WowProcessInput wowInput, IGrindSessionDAO sessions,
+    AutomationGuard automation) : IBotController, IDisposable
 {
+    /// <summary>How long a stop waits for the running goal to finish its step.</summary>
+    public const int STOP_JOIN_MS = 5000;
+
     private readonly Lock sync = new();
     private volatile bool active;
+    private Thread? thread;
+    private CancellationTokenSource? cts;
 
     public bool IsBotActive => active;
     public ClassConfiguration? ClassConfig { get; private set; }
     public string? SelectedClassFilename { get; private set; }
+
+    /// <summary>The agent of the current run, or of the last one until the next start.</summary>
+    public GoapAgent? GoapAgent { get; private set; }
 
     public event Action? ProfileLoaded;
     public event Action? StatusChanged;
@@ -22,14 +36,18 @@ public sealed partial class BotController(ILogger<BotController> logger, DataCon
         string path = Path.Join(dataConfig.Class, filename);
         ClassConfiguration config = JsonConvert.DeserializeObject<ClassConfiguration>(File.ReadAllText(path))
             ?? throw new InvalidDataException(path);
+        bool stopped;
         lock (sync)
         {
+            stopped = active;
             if (active)
                 Stop();
             ClassConfig = config;
             SelectedClassFilename = filename;
         }
         LogProfileLoaded(filename);
+        if (stopped)
+            StatusChanged?.Invoke();
         ProfileLoaded?.Invoke();
     }
 
@@ -39,20 +57,142 @@ public sealed partial class BotController(ILogger<BotController> logger, DataCon
         {
             if (active)
                 Stop();
-            else if (ClassConfig != null)
-                active = true;
-            else
+            else if (ClassConfig == null)
                 return;
+            // The licence is checked here, where every start passes: the button, the hotkey and the pages.
+            else if (!LicenseService.Allowed)
+            {
+                LogNoLicence();
+                return;
+            }
+            else
+                Start(ClassConfig);
         }
         LogStatus(active);
+        if (!active)
+            TelegramNotifier.Notify(automation.Settings.TgStop && showNotification, "Бот остановлен");
         StatusChanged?.Invoke();
     }
 
-    private void Stop() => active = false;
+    /// <summary>
+    /// A node on the minimap while walking the route in attended gathering: the bot stops, so the
+    /// player gathers it.
+    /// </summary>
+    public void MinimapNodeFound()
+    {
+        if (active)
+            ToggleBotStatus(false);
+    }
+
+    private void Start(ClassConfiguration config)
+    {
+        cts = new CancellationTokenSource();
+        Wait wait = new(addonReader, cts);
+        ConfigurableInput input = new(wowInput, cts);
+        MountHandler mount = new(input, config, bits, player);
+
+        // The goals of every mode; each mode's own goals join them as they come into the build.
+        GoapGoal[] goals =
+        [
+            new WaitGoal(loggerFactory.CreateLogger<WaitGoal>(), wait),
+            new DismountSubGoal(mount),
+        ];
+        GoapAgent agent = new(loggerFactory.CreateLogger<GoapAgent>(), goals, new GoapWorldState(bits, player).Read);
+        GoapAgent = agent;
+
+        GrindSessionRecorder recorder = new(sessions, player);
+        recorder.Begin(config.Mode.ToString(), config.Paths.FirstOrDefault()?.PathFilename, agent.SessionStat, DateTime.UtcNow);
+
+        CancellationToken token = cts.Token;
+        thread = new Thread(() => Run(agent, wait, recorder, token)) { IsBackground = true, Name = "GoapAgent" };
+        active = true;
+        thread.Start();
+    }
+
+    private void Stop()
+    {
+        active = false;
+        cts?.Cancel();
+        // A stop asked by the bot's own thread (a goal) cannot wait for that thread.
+        if (thread != null && thread != Thread.CurrentThread)
+            thread.Join(STOP_JOIN_MS);
+        thread = null;
+    }
+
+    private void Run(GoapAgent agent, Wait wait, GrindSessionRecorder recorder, CancellationToken token)
+    {
+        int level = player.Level.Value;
+        int deaths = 0;
+        bool failed = false;
+        try
+        {
+            while (!token.IsCancellationRequested)
+            {
+                DateTime now = DateTime.UtcNow;
+                agent.Tick(now);
+                if (agent.CurrentGoal == null)
+                    wait.Update();
+
+                if (agent.SessionStat.Deaths > deaths)
+                {
+                    deaths = agent.SessionStat.Deaths;
+                    TelegramNotifier.Notify(automation.Settings.TgDeath, "Персонаж погиб");
+                }
+                if (player.Level.Value > level && level > 0)
+                    TelegramNotifier.Notify(automation.Settings.TgLevel, $"Новый уровень: {player.Level.Value}");
+                level = player.Level.Value;
+
+                recorder.Tick(now);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception e)
+        {
+            LogRunFailed(e);
+            failed = true;
+        }
+        finally
+        {
+            agent.Stop();
+            recorder.End(DateTime.UtcNow);
+            wait.Dispose();
+        }
+
+        // The bot stopped on its own: the user hears of it.
+        if (failed)
+        {
+            lock (sync)
+            {
+                if (!active || Thread.CurrentThread != thread)
+                    return;
+                Stop();
+            }
+            LogStatus(false);
+            TelegramNotifier.Notify(automation.Settings.TgStop, "Бот остановлен: ошибка");
+            StatusChanged?.Invoke();
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (sync)
+        {
+            if (active)
+                Stop();
+        }
+    }
 
     [LoggerMessage(EventId = 100, Level = LogLevel.Information, Message = "Profile loaded: {filename}")]
     private partial void LogProfileLoaded(string filename);
 
     [LoggerMessage(EventId = 101, Level = LogLevel.Information, Message = "Bot active: {active}")]
     private partial void LogStatus(bool active);
+
+    [LoggerMessage(EventId = 102, Level = LogLevel.Warning, Message = "No valid licence: the bot does not start")]
+    private partial void LogNoLicence();
+
+    [LoggerMessage(EventId = 103, Level = LogLevel.Error, Message = "The bot stopped on an error")]
+    private partial void LogRunFailed(Exception e);
 }
