@@ -46,14 +46,15 @@ public static class AddonCells
     public const int ACTION_SLOT = 41;      // slot 1..120
     public const int ACTION_TEXTURE = 42;   // the slot's texture, 0 = empty
     public const int ACTION_CAST = 43;      // slot << 17 | cast time ms
-    public const int ACTION_COST = 44;      // slot << 16 | power type << 12 | cost (0..4095)
-    public const int GOSSIP = 45;           // auction state
-    public const int BINDING = 46;          // binding id << 16 | secondary << 15 | modifier << 8 | console key
-    public const int BINDING_COUNT = 47;    // bindings the addon will send
-    public const int TEXT_PART = 48;        // line id << 16 | part << 8 | parts
-    public const int TEXT = 49;             // TEXT_CELLS cells of UTF-8, 3 bytes each, zero padded
+    public const int ACTION_COST = 44;      // slot << 8 | cost index (0..3) << 4 | power type
+    public const int ACTION_COST_VALUE = 45;
+    public const int GOSSIP = 46;           // auction state: 0 none, 1 selling, 2 finished
+    public const int BINDING = 47;          // binding id << 16 | secondary << 15 | modifier << 8 | console key
+    public const int BINDING_COUNT = 48;    // bindings the addon will send
+    public const int TEXT_PART = 49;        // line id << 16 | part << 8 | parts
+    public const int TEXT = 50;             // TEXT_CELLS cells of UTF-8, 3 bytes each, zero padded
     public const int TEXT_CELLS = 10;
-    public const int CONTROL = 59;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
+    public const int CONTROL = 60;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
 
     public const int COUNT = CONTROL + 1;
 

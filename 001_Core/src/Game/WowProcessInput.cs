@@ -1,55 +1,42 @@
-using System.IO;
-using System.Runtime.InteropServices;
+using SharedLib;
 
 namespace Game;
 
 /// <summary>
-/// Keys to the game window. On Windows each key goes to the window as a key message; elsewhere
-/// (the input stand-in) each key is written, in order, as a line to the file that the setting
-/// <c>TILT_INPUT_LOG</c> names ("input.log" beside the program by default).
+/// Presses keys in the game as a player would: each key is held a random time a little longer than
+/// asked. <see cref="ChatLock"/> keeps two chat commands from typing into one chat box at once.
 /// </summary>
-public sealed partial class WowProcessInput(WowProcess process)
+public sealed class WowProcessInput(IKeyboardInput keyboard) : IMouseInput
 {
-    public const string ENV_LOG = "TILT_INPUT_LOG";
+    public const int DEFAULT_PRESS_MS = 40;
 
-    private const uint WM_KEYDOWN = 0x0100;
-    private const uint WM_KEYUP = 0x0101;
+    /// <summary>The addon's flush button, bound to Shift+PageDown (BindingCheck's CUSTOM_FLUSH).</summary>
+    public const ConsoleKey FLUSH_KEY = ConsoleKey.PageDown;
+    public const ModifierKey FLUSH_MODIFIER = ModifierKey.Shift;
 
-    private readonly Lock sync = new();
+    public Lock ChatLock { get; } = new();
 
-    public static string LogFile
-    {
-        get
-        {
-            string? env = Environment.GetEnvironmentVariable(ENV_LOG);
-            return string.IsNullOrWhiteSpace(env) ? Path.Join(AppContext.BaseDirectory, "input.log") : env;
-        }
-    }
+    public void KeyDown(ConsoleKey key) => keyboard.KeyDown(key);
 
-    public void KeyDown(ConsoleKey key) => Send(WM_KEYDOWN, key, "down");
+    public void KeyUp(ConsoleKey key) => keyboard.KeyUp(key);
 
-    public void KeyUp(ConsoleKey key) => Send(WM_KEYUP, key, "up");
-
-    /// <summary>Holds <paramref name="key"/> for <paramref name="milliseconds"/> and a random extra 0-20 ms.</summary>
-    public void PressRandom(ConsoleKey key, int milliseconds, CancellationToken token)
+    /// <summary>Holds <paramref name="key"/> for <paramref name="ms"/> and up to half as long again; a cancelled token ends the hold early.</summary>
+    public void PressRandom(ConsoleKey key, int ms, CancellationToken token)
     {
         KeyDown(key);
-        token.WaitHandle.WaitOne(milliseconds + Random.Shared.Next(0, 20));
+        token.WaitHandle.WaitOne(ms + Random.Shared.Next(ms / 2 + 1));
         KeyUp(key);
     }
 
-    private void Send(uint message, ConsoleKey key, string text)
+    public void PressRandomWithModifier(ConsoleKey key, ModifierKey modifier, int ms, CancellationToken token)
     {
-        if (OperatingSystem.IsWindows())
-        {
-            PostMessageW(process.MainWindowHandle, message, (nint)key, 0);
-            return;
-        }
-        lock (sync)
-            File.AppendAllText(LogFile, $"{DateTime.UtcNow:HH:mm:ss.fff} {text} {key}{Environment.NewLine}");
+        keyboard.ModifierDown(modifier);
+        PressRandom(key, ms, token);
+        keyboard.ModifierUp(modifier);
     }
 
-    [LibraryImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool PostMessageW(nint hWnd, uint msg, nint wParam, nint lParam);
+    public void SendText(string text) => keyboard.SendText(text);
+
+    /// <summary>Makes the addon send all its data again.</summary>
+    public void PressFlushKey() => PressRandomWithModifier(FLUSH_KEY, FLUSH_MODIFIER, DEFAULT_PRESS_MS, CancellationToken.None);
 }

@@ -1,6 +1,6 @@
 namespace SharedLib;
 
-/// <summary>The game's class ids.</summary>
+/// <summary>Character classes by the game's class id.</summary>
 public enum UnitClass
 {
     None = 0,

@@ -1,5 +1,6 @@
 namespace SharedLib;
 
+/// <summary>Character races by the game's race id.</summary>
 public enum UnitRace
 {
     None,
@@ -11,11 +12,4 @@ public enum UnitRace
     Tauren,
     Gnome,
     Troll,
-}
-
-public enum Faction
-{
-    None,
-    Alliance,
-    Horde,
 }
