@@ -10,7 +10,7 @@ namespace Core;
 
 public sealed partial class BotController(ILogger<BotController> logger, ILoggerFactory loggerFactory, DataConfig dataConfig,
     IAddonReader addonReader, AddonBits bits, PlayerReader player, WowProcessInput wowInput, IGrindSessionDAO sessions,
-    AutomationGuard automation) : IBotController, IDisposable
+    AutomationGuard automation, GameSettingsGuard gameSettings) : IBotController, IDisposable
 {
     /// <summary>How long a stop waits for the running goal to finish its step.</summary>
     public const int STOP_JOIN_MS = 5000;
@@ -74,6 +74,9 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         StatusChanged?.Invoke();
     }
 
+    /// <summary>Gives the game back the settings the bot switched for its run.</summary>
+    public void RestoreGameSettings() => gameSettings.Restore();
+
     /// <summary>
     /// A node on the minimap while walking the route in attended gathering: the bot stops, so the
     /// player gathers it.
@@ -126,6 +129,8 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         bool failed = false;
         try
         {
+            // The addon's data must not depend on the player's rendering settings while the bot runs.
+            gameSettings.Apply();
             while (!token.IsCancellationRequested)
             {
                 DateTime now = DateTime.UtcNow;

@@ -22,4 +22,7 @@ public interface IBotController
     void ToggleBotStatus(bool showNotification);
 
     void MinimapNodeFound();
+
+    /// <summary>Gives the game back the settings the bot switched for its run.</summary>
+    void RestoreGameSettings();
 }

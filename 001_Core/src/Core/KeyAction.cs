@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using SharedLib;
 
 namespace Core;
 
@@ -13,6 +14,9 @@ public sealed class KeyAction
     public string Key { get; set; } = string.Empty;
 
     public int Slot { get; set; }
+
+    /// <summary>The modifier held with the key.</summary>
+    public ModifierKey Modifier { get; set; }
 
     /// <summary>The key to press: a digit is its number-row key, any other text names the key.</summary>
     [JsonIgnore]
