@@ -16,8 +16,11 @@ public interface IMountHandler
 /// Mounts and dismounts with the profile's Mount key (the key toggles: pressed while mounted, it
 /// dismounts). The mounted state is the addon's.
 /// </summary>
-public sealed class MountHandler(ConfigurableInput input, ClassConfiguration classConfig, AddonBits bits, PlayerReader player) : IMountHandler
+public sealed class MountHandler(ConfigurableInput input, ClassConfiguration classConfig, AddonBits bits, PlayerReader player, Wait wait) : IMountHandler
 {
+    /// <summary>How long a dismount waits for the addon to report it, so the key is not pressed twice.</summary>
+    public const int DISMOUNT_WAIT_MS = 1000;
+
     /// <summary>A walk shorter than this is not worth the cast.</summary>
     public const float MIN_DISTANCE_TO_MOUNT = 40f;
 
@@ -35,7 +38,9 @@ public sealed class MountHandler(ConfigurableInput input, ClassConfiguration cla
 
     public void Dismount()
     {
-        if (bits.Mounted())
-            input.PressRandom(classConfig.Mount);
+        if (!bits.Mounted())
+            return;
+        input.PressRandom(classConfig.Mount);
+        wait.Until(DISMOUNT_WAIT_MS, () => !bits.Mounted());
     }
 }
