@@ -91,7 +91,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
     {
         cts = new CancellationTokenSource();
         Wait wait = new(addonReader, cts);
-        ConfigurableInput input = new(wowInput, cts);
+        ConfigurableInput input = new(wowInput, config, cts);
         MountHandler mount = new(input, config, bits, player, wait);
 
         // The goals of every mode; each mode's own goals join them as they come into the build.

@@ -6,7 +6,7 @@ namespace Core;
 /// The bot's keys over the game input: movement keys held down and released (pressed again only
 /// when their state changes, unless forced), timed presses and the profile's keys.
 /// </summary>
-public sealed class ConfigurableInput(WowProcessInput input, CancellationTokenSource cts)
+public sealed class ConfigurableInput(WowProcessInput input, ClassConfiguration classConfig, CancellationTokenSource cts)
 {
     /// <summary>How long a profile key is held.</summary>
     public const int PRESS_MS = 50;
@@ -55,4 +55,14 @@ public sealed class ConfigurableInput(WowProcessInput input, CancellationTokenSo
     }
 
     public void PressRandom(KeyAction key) => input.PressRandom(key.ConsoleKey, PRESS_MS, cts.Token);
+
+    public void PressRandom(ConsoleKey key) => input.PressRandom(key, PRESS_MS, cts.Token);
+
+    /// <summary>The profile's Interact key: interacts with the target or the object under it.</summary>
+    public void PressInteract() => PressRandom(classConfig.Interact);
+
+    public void PressJump(CancellationToken token) => input.PressRandom(ConsoleKey.Spacebar, PRESS_MS, token);
+
+    /// <summary>Escape: the game drops the current target first.</summary>
+    public void PressClearTarget(CancellationToken token = default) => input.PressRandom(ConsoleKey.Escape, PRESS_MS, token);
 }

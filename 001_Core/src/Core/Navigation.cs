@@ -158,6 +158,9 @@ public sealed partial class Navigation(ILogger<Navigation> logger, PlayerReader 
         OnWaypointUnreachable?.Invoke();
     }
 
+    /// <summary>Goes on with the route after a pause; the pause does not count as being stuck.</summary>
+    public void Resume() => ResetStuckParameters();
+
     /// <summary>Lets go of the movement keys; the route stays.</summary>
     public void StopMovement() => stopMoving.Stop();
 
