@@ -17,13 +17,18 @@ public sealed class Index : ComponentBase, IDisposable
 
     [SupplyParameterFromQuery(Name = "mode")] public string? StartMode { get; set; }
 
+    /// <summary>The running goal changes without an event: the status line is redrawn each second.</summary>
+    public const int REFRESH_MS = 1000;
+
     private string? message;
     private string? startedMode;
+    private Timer? timer;
 
     protected override void OnInitialized()
     {
         botController.StatusChanged += OnChanged;
         botController.ProfileLoaded += OnChanged;
+        timer = new Timer(_ => { if (botController.IsBotActive) OnChanged(); }, null, REFRESH_MS, REFRESH_MS);
     }
 
     protected override void OnParametersSet()
@@ -124,6 +129,7 @@ public sealed class Index : ComponentBase, IDisposable
 
     public void Dispose()
     {
+        timer?.Dispose();
         botController.StatusChanged -= OnChanged;
         botController.ProfileLoaded -= OnChanged;
     }
