@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Core;
 using Core.Database;
+using Core.Session;
 using Frontend.Shared;
 using Game;
 using GameStandIns;
@@ -140,6 +141,9 @@ public static class Program
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
         services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
+        services.AddSingleton<IGrindSessionDAO, LocalGrindSessionDAO>();
+        services.AddSingleton<AutomationGuard>();
+        services.AddSingleton<IPPather, PPather.StraightPather>();
 
         services.AddSingleton<LicenseService>();
         services.AddSingleton<UpdateService>();
