@@ -107,6 +107,12 @@ public static class Program
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
         services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
+        services.AddSingleton<PlayerReader>();
+        services.AddSingleton<EquipmentReader>();
+        services.AddSingleton<AddonBits>();
+        services.AddSingleton<ActionBarTextureReader>();
+        services.AddSingleton<GatherAutoStarter>();
+        services.AddSingleton<SmeltingService>();
 
         services.AddSingleton<LicenseService>();
         services.AddSingleton<UpdateService>();

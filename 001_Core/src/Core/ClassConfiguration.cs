@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace Core;
 
 /// <summary>A class profile, read from its JSON file under <see cref="DataConfig.Class"/>.</summary>
@@ -6,4 +8,28 @@ public sealed class ClassConfiguration
     public Mode Mode { get; set; }
     public bool GatheringMode { get; set; }
     public bool Mail { get; set; }
+
+    public GatherSettings? Gather { get; set; }
+
+    /// <summary>The key that gathers a node; empty means Interact with the node targeted.</summary>
+    public string? GatherKey { get; set; }
+
+    public PathSettings[] Paths { get; set; } = [];
+
+    public bool UseMount { get; set; }
+
+    public bool PoolFishing { get; set; }
+
+    public Vector3 FishSpot { get; set; }
+
+    public int FishSpotMap { get; set; }
+
+    public KeyAction Interact { get; set; } = new() { Name = "Interact" };
+
+    public KeyAction Mount { get; set; } = new() { Name = "Mount" };
+
+    public KeyActions Fish { get; set; } = new();
+
+    /// <summary>Named integer lists of the profile, e.g. the ranks of a spell ("SPELL_...").</summary>
+    public Dictionary<string, int[]> IntVariables { get; set; } = [];
 }

@@ -10,6 +10,9 @@ public interface IBotController
     event Action? ProfileLoaded;
     event Action? StatusChanged;
 
+    /// <summary>Reads a profile from the class folder and makes it current; a running bot stops.</summary>
+    void LoadClassProfile(string filename);
+
     /// <summary>Starts a stopped bot and stops a running one; safe to call from any thread.</summary>
     void ToggleBotStatus(bool showNotification);
 }

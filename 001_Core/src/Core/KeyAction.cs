@@ -1,0 +1,39 @@
+using Newtonsoft.Json;
+using SharedLib;
+
+namespace Core;
+
+/// <summary>
+/// One key of a class profile: its name, the key text as the profile writes it ("1", "F", "F5")
+/// and the action bar slot it sits on.
+/// </summary>
+public sealed class KeyAction
+{
+    public string Name { get; set; } = string.Empty;
+
+    public string Key { get; set; } = string.Empty;
+
+    public int Slot { get; set; }
+
+    /// <summary>The modifier held with the key.</summary>
+    public ModifierKey Modifier { get; set; }
+
+    /// <summary>The key to press: a digit is its number-row key, any other text names the key.</summary>
+    [JsonIgnore]
+    public ConsoleKey ConsoleKey
+    {
+        get
+        {
+            string text = Key.Trim();
+            if (text.Length == 1 && char.IsDigit(text[0]))
+                text = "D" + text;
+            return Enum.TryParse(text, true, out ConsoleKey key) ? key : default;
+        }
+    }
+}
+
+/// <summary>A list of keys pressed in order.</summary>
+public sealed class KeyActions
+{
+    public KeyAction[] Sequence { get; set; } = [];
+}
