@@ -111,6 +111,7 @@ public static class Program
         services.AddSingleton<EquipmentReader>();
         services.AddSingleton<AddonBits>();
         services.AddSingleton<ActionBarTextureReader>();
+        services.AddSingleton<AutomationGuard>();
         services.AddSingleton<GatherAutoStarter>();
         services.AddSingleton<SmeltingService>();
 

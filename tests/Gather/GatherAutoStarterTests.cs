@@ -14,15 +14,17 @@ public sealed class GatherAutoStarterTests
     }
 
     [Theory]
-    [InlineData(GatherChoice.Herbs, true, false, "12_Elwynn_herb.json")]
-    [InlineData(GatherChoice.Ore, false, true, "12_Elwynn_vein.json")]
-    [InlineData(GatherChoice.Both, true, true, "12_Elwynn_both.json")]
+    [InlineData(GatherChoice.Herbs, true, false, "12_Elwynn_herb")]
+    [InlineData(GatherChoice.Ore, false, true, "12_Elwynn_vein")]
+    [InlineData(GatherChoice.Both, true, true, "12_Elwynn_both")]
     public void Plan_follows_the_choice(GatherChoice choice, bool herbs, bool ore, string route)
     {
         var plan = Elwynn().Starter.Resolve(choice);
 
         Assert.True(plan.Ok, plan.Error);
-        Assert.Equal((GatherAutoStarter.GATHER_PROFILE, route, herbs, ore, "Элвиннский лес"), (plan.BaseProfile, plan.Route, plan.Herbs, plan.Ore, plan.Zone));
+        Assert.Equal((GatherAutoStarter.GATHER_PROFILE, herbs, ore, "Элвиннский лес"), (plan.BaseProfile, plan.Herbs, plan.Ore, plan.Zone));
+        // The zone's ready route, or the one built from a running game's GatherMate2 data (..._gm.json).
+        Assert.StartsWith(route, Path.GetFileName(plan.Route.Replace('\\', '/')));
         Assert.Contains("Элвиннский лес", plan.Summary);
     }
 
@@ -49,7 +51,7 @@ public sealed class GatherAutoStarterTests
         var config = kit.Bot.ClassConfig!;
         Assert.Equal(Mode.AutoGather, config.Mode);
         Assert.Equal((false, true, true), (config.Gather!.Herbs, config.Gather.Ore, config.Gather.ManagesTracking));
-        Assert.Equal("12_Elwynn_vein.json", Assert.Single(config.Paths).PathFilename);
+        Assert.Equal(plan.Route, Assert.Single(config.Paths).PathFilename);
     }
 
     [Fact]
