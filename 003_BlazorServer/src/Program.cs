@@ -23,6 +23,7 @@ public static class Program
 
         Log.Logger = new LoggerConfiguration()
             .WriteTo.Console()
+            .WriteTo.Sink(RecentLog.Shared)
             .WriteTo.File(Path.Combine(TiltLogFiles.LogsDirectory(), TiltLogFiles.FILE_STEM + TiltLogFiles.FILE_EXT),
                 rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true,
                 fileSizeLimitBytes: TiltLogFiles.FILE_LIMIT_BYTES, retainedFileCountLimit: TiltLogFiles.FILES_KEPT,

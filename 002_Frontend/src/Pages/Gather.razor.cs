@@ -667,8 +667,8 @@ public class Gather : ComponentBase, IDisposable
                 { Herbs: true } => "Сейчас: сбор трав",
                 _ => "Сейчас: сбор руды",
             }),
-            Mode.Move => Loc.T("Сейчас: маршрут и поиск жил, добываете вы"),
-            Mode.AutoFish => Loc.T("Сейчас: рыбалка"),
+            Mode.AttendedGather => Loc.T("Сейчас: маршрут и поиск жил, добываете вы"),
+            Mode.Fish => Loc.T("Сейчас: рыбалка"),
             _ => Loc.T("Сбор, рыбалка, шкуры, плавка"),
         };
     }
@@ -693,7 +693,7 @@ public class Gather : ComponentBase, IDisposable
         if (gather == null || !gather.ManagesTracking) return "вручную в игре";
         var current = TrackingGoal()?.Current switch {
             GatherTrackingGoal.Tracking.Herbs => "травы",
-            GatherTrackingGoal.Tracking.Minerals => "минералы",
+            GatherTrackingGoal.Tracking.Ore => "минералы",
             _ => "ещё не включён",
         };
         return gather.Both ? $"{current}, смена каждые {gather.TrackSwitchSeconds} с" : current;
