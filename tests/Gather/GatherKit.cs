@@ -11,7 +11,7 @@ namespace Tests.Gather;
 internal sealed class GatherKit
 {
     public readonly DataConfig Data = new(TestData.Scratch());
-    public readonly PlayerReader Player = new();
+    public readonly PlayerReader Player;
     public readonly EquipmentReader Equipment = new(new ItemDB(TestData.Shipped, new IconDB(TestData.Shipped, TestData.Settings("http://127.0.0.1:5999"))));
     public readonly BotController Bot;
     public readonly GatherAutoStarter Starter;
@@ -27,6 +27,7 @@ internal sealed class GatherKit
             File.WriteAllText(Path.Join(Data.Path, $"12_Elwynn_{kind}.json"), "[{\"X\":40,\"Y\":80},{\"X\":45,\"Y\":75},{\"X\":40,\"Y\":80}]");
 
         var maps = new WorldMapAreaDB(Data);
+        Player = new PlayerReader(maps);
         Bot = new BotController(NullLogger<BotController>.Instance, Data);
         Starter = new GatherAutoStarter(NullLogger<GatherAutoStarter>.Instance, Bot, Data,
             new GatherMateRoutes(NullLogger<GatherMateRoutes>.Instance, Data, new WowProcess(), maps),

@@ -21,7 +21,7 @@ public sealed class SmeltingTests
     }
 
     private readonly Keys keys = new();
-    private readonly PlayerReader player = new();
+    private readonly PlayerReader player = new(new WorldMapAreaDB(TestData.Shipped));
     private readonly AddonBits bits = new();
     private readonly ActionBarTextureReader textures = new();
     private readonly AddonConfigurator addon = new(new WowProcess());

@@ -36,4 +36,5 @@ public sealed class AddonBits
     public bool ChatInputIsVisible() => Is(10);
     public bool GameMenuWindowShown() => Is(11);
     public bool MainHandTempEnchant() => Is(12);
+    public bool Mounted() => Is(13);
 }

@@ -51,13 +51,14 @@ public static class AddonCells
     public const int GOSSIP = 46;           // auction state: 0 none, 1 selling, 2 finished
     public const int BINDING = 47;          // binding id << 16 | secondary << 15 | modifier << 8 | console key
     public const int BINDING_COUNT = 48;    // bindings the addon will send
-    public const int TEXT_PART = 49;        // line id << 16 | part << 8 | parts
-    public const int TEXT = 50;             // TEXT_CELLS cells of UTF-8, 3 bytes each, zero padded
+    public const int MINIMAP = 49;          // width << 12 | zoom << 8 | zoom levels << 4 | rotates
+    public const int TEXT_PART = 50;        // line id << 16 | part << 8 | parts
+    public const int TEXT = 51;             // TEXT_CELLS cells of UTF-8, 3 bytes each, zero padded
     public const int TEXT_CELLS = 10;
-    public const int CONTROL = 60;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
     public const int SKILL = 61;            // profession (1 mining, 2 herbalism, 3 fishing, 4 skinning) << 16 | rank
+    public const int CONTROL = 62;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
 
-    public const int COUNT = SKILL + 1;
+    public const int COUNT = CONTROL + 1;
 
     public const int WORLD_OFFSET = 8_000_000;
 }

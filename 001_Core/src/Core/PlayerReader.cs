@@ -4,7 +4,7 @@ using SharedLib;
 namespace Core;
 
 /// <summary>The player's and the target's values from the addon's cells.</summary>
-public sealed class PlayerReader
+public sealed class PlayerReader(WorldMapAreaDB worldMapAreaDB)
 {
     public RecordInt Level { get; } = new();
     public RecordInt UIMapId { get; } = new();
@@ -30,6 +30,9 @@ public sealed class PlayerReader
     public Vector3 MapPos { get; private set; }
     public Vector3 MapPosNoZ => new(MapPos.X, MapPos.Y, 0);
     public Vector3 WorldPos { get; private set; }
+
+    /// <summary>The zone of <see cref="UIMapId"/>; default when the map data does not know it.</summary>
+    public WorldMapArea WorldMapArea => worldMapAreaDB.TryGet(UIMapId.Value, out WorldMapArea area) ? area : default;
 
     /// <summary>Facing, radians.</summary>
     public float Direction { get; private set; }

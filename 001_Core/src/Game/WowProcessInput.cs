@@ -16,12 +16,16 @@ public sealed class WowProcessInput(IKeyboardInput keyboard) : IMouseInput
 
     public Lock ChatLock { get; } = new();
 
+    public void KeyDown(ConsoleKey key) => keyboard.KeyDown(key);
+
+    public void KeyUp(ConsoleKey key) => keyboard.KeyUp(key);
+
     /// <summary>Holds <paramref name="key"/> for <paramref name="ms"/> and up to half as long again; a cancelled token ends the hold early.</summary>
     public void PressRandom(ConsoleKey key, int ms, CancellationToken token)
     {
-        keyboard.KeyDown(key);
+        KeyDown(key);
         token.WaitHandle.WaitOne(ms + Random.Shared.Next(ms / 2 + 1));
-        keyboard.KeyUp(key);
+        KeyUp(key);
     }
 
     public void PressRandomWithModifier(ConsoleKey key, ModifierKey modifier, int ms, CancellationToken token)
