@@ -55,6 +55,16 @@ public sealed class GatherAutoStarterTests
     }
 
     [Fact]
+    public void A_start_the_bot_refuses_is_an_error()
+    {
+        var kit = Elwynn();
+        kit.BotState.Starts = false;
+
+        Assert.Equal("Бот не запустился - смотрите журнал.", kit.Starter.Start(GatherChoice.Both).Error);
+        Assert.NotNull(kit.Bot.ClassConfig);
+    }
+
+    [Fact]
     public void Fishing_by_the_zone_pools_builds_a_route_and_starts()
     {
         var kit = Elwynn();

@@ -7,13 +7,14 @@ using Tests.Data;
 
 namespace Tests.Gather;
 
-/// <summary>The starter over the real bot, readers and route builders, in a scratch data folder.</summary>
+/// <summary>The starter over the real readers and route builders, in a scratch data folder.</summary>
 internal sealed class GatherKit
 {
     public readonly DataConfig Data = new(TestData.Scratch());
     public readonly PlayerReader Player;
     public readonly EquipmentReader Equipment = new(new ItemDB(TestData.Shipped, new IconDB(TestData.Shipped, TestData.Settings("http://127.0.0.1:5999"))));
-    public readonly BotController Bot;
+    public readonly IBotController Bot;
+    public readonly BotDouble BotState;
     public readonly GatherAutoStarter Starter;
 
     public GatherKit()
@@ -28,7 +29,7 @@ internal sealed class GatherKit
 
         var maps = new WorldMapAreaDB(Data);
         Player = new PlayerReader(maps);
-        Bot = new BotController(NullLogger<BotController>.Instance, Data);
+        (Bot, BotState) = BotDouble.Create(Data);
         Starter = new GatherAutoStarter(NullLogger<GatherAutoStarter>.Instance, Bot, Data,
             new GatherMateRoutes(NullLogger<GatherMateRoutes>.Instance, Data, new WowProcess(), maps),
             new FishingPools(NullLogger<FishingPools>.Instance, Data, maps), maps, Player, Equipment);

@@ -25,16 +25,14 @@ public sealed class SmeltingTests
     private readonly AddonBits bits = new();
     private readonly ActionBarTextureReader textures = new();
     private readonly AddonConfigurator addon = new(new WowProcess());
-    private readonly BotController bot;
+    private readonly IBotController bot;
+    private readonly BotDouble botState;
     private readonly SmeltingService smelter;
 
     public SmeltingTests()
     {
         var data = new DataConfig(TestData.Scratch());
-        Directory.CreateDirectory(data.Class);
-        File.WriteAllText(Path.Join(data.Class, "p.json"), "{\"Mode\":\"AutoGather\"}");
-        bot = new BotController(NullLogger<BotController>.Instance, data);
-        bot.LoadClassProfile("p.json");
+        (bot, botState) = BotDouble.Create(data);
         addon.Config.Title = "Tilt";
         var input = new WowProcessInput(keys);
         smelter = new SmeltingService(NullLogger<SmeltingService>.Instance, bot,
@@ -95,9 +93,9 @@ public sealed class SmeltingTests
     [Fact]
     public async Task Busy_bot_combat_missing_addon_or_full_bars_refuse_before_any_key()
     {
-        bot.ToggleBotStatus(false);
+        botState.Active = true;
         Assert.Equal("Сначала остановите бота.", await smelter.SmeltAsync());
-        bot.ToggleBotStatus(false);
+        botState.Active = false;
 
         var data = new int[AddonCells.COUNT];
         data[AddonCells.BITS] = 1;
