@@ -82,6 +82,8 @@ public class FishPicker : ComponentBase
     private Task OnZone(ChangeEventArgs e)
     {
         starter.FishMapId = int.TryParse(e.Value?.ToString(), out int id) ? id : 0;
+        // Pools belong to a chosen zone.
+        if (starter.FishMapId <= 0) starter.FishPools = false;
         return Changed.InvokeAsync();
     }
 

@@ -41,7 +41,8 @@ public class MiniMapComponent : ComponentBase, IDisposable
         var area = MinimapNodes.Area(frame, settings.Width);
         if (area.Width <= 0 || area.Height <= 0) return;
         nodes = MinimapNodes.Count(frame, area, DownScale);
-        using (Image<Bgra32> part = frame.Clone(x => x.Crop(area).Resize((int)(area.Width * DownScale), (int)(area.Height * DownScale))))
+        int width = Math.Max(1, (int)(area.Width * DownScale)), height = Math.Max(1, (int)(area.Height * DownScale));
+        using (Image<Bgra32> part = frame.Clone(x => x.Crop(area).Resize(width, height)))
         using (var png = new MemoryStream())
         {
             part.SaveAsPng(png);
