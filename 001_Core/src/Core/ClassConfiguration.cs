@@ -30,6 +30,14 @@ public sealed class ClassConfiguration
 
     public KeyActions Fish { get; set; } = new();
 
+    /// <summary>The key sequences of a fight and around it, by when they are pressed.</summary>
+    public KeyActions Pull { get; set; } = new();
+    public KeyActions Combat { get; set; } = new();
+    public KeyActions Adhoc { get; set; } = new();
+    public KeyActions Parallel { get; set; } = new();
+    public KeyActions Flee { get; set; } = new();
+    public KeyActions Form { get; set; } = new();
+
     /// <summary>Named integer lists of the profile, e.g. the ranks of a spell ("SPELL_...").</summary>
     public Dictionary<string, int[]> IntVariables { get; set; } = [];
 }
