@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Core;
 using Core.Database;
+using Core.Session;
 using Frontend.Shared;
 using Game;
 using GameStandIns;
@@ -26,6 +27,7 @@ public static class Program
 
         Log.Logger = new LoggerConfiguration()
             .WriteTo.Console()
+            .WriteTo.Sink(RecentLog.Shared)
             .WriteTo.File(Path.Combine(TiltLogFiles.LogsDirectory(), TiltLogFiles.FILE_STEM + TiltLogFiles.FILE_EXT),
                 rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true,
                 fileSizeLimitBytes: TiltLogFiles.FILE_LIMIT_BYTES, retainedFileCountLimit: TiltLogFiles.FILES_KEPT,
@@ -140,7 +142,11 @@ public static class Program
         services.AddSingleton<IMailSettingsService, MailSettingsService>();
         services.AddSingleton<BotController>();
         services.AddSingleton<IBotController>(sp => sp.GetRequiredService<BotController>());
+        services.AddSingleton<IGrindSessionDAO, LocalGrindSessionDAO>();
+        services.AddSingleton<AutomationGuard>();
         services.AddSingleton<IPPather, PPather.StraightPather>();
+        services.AddSingleton<GatherAutoStarter>();
+        services.AddSingleton<SmeltingService>();
         // The route generator page draws Vector3 points, whose X, Y and Z are fields.
         services.AddSingleton(new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
         services.AddSingleton<RouteGenerator>();

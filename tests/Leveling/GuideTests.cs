@@ -116,12 +116,18 @@ public sealed class GuideTests
     }
 
     [Fact]
-    public async Task Start_SelectCommandTyped_SelectedRouteStartsTheGuideProfile()
+    public async Task Start_SelectCommandTyped_SelectedRouteLoadsTheGuideProfile()
     {
         using var game = new StandInGame(start: false);
+        // A copy of the shipped data folder, with its base profiles, so the started profile is written there.
         string data = Path.Join(game.Work, "data");
-        Directory.CreateDirectory(Path.Join(data, "class"));
-        File.WriteAllText(Path.Join(data, "class", "Guide.json"), """{"Mode":"Guide"}""");
+        string shipped = Path.Join(AppContext.BaseDirectory, DataConfig.DEFAULT_FOLDER);
+        foreach (string file in Directory.EnumerateFiles(shipped, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Join(data, Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
         Environment.SetEnvironmentVariable(DataConfig.ENV_ROOT, data);
         try
         {
@@ -134,11 +140,11 @@ public sealed class GuideTests
             Assert.Equal("selected", GuideStep.RouteSelection.Status);
             Assert.True(GuideStep.RouteSelection.At >= asked);
 
+            // The guide's profile is loaded; without a licence the bot stays stopped.
             var bot = sp.GetRequiredService<IBotController>();
-            Assert.Equal("Маршрут выбран, бот запущен.", ActivatorUtilities.GetServiceOrCreateInstance<GatherAutoStarter>(sp).StartGuide());
-            Assert.True(bot.IsBotActive);
+            Assert.Equal("Бот не запустился - смотрите журнал.", sp.GetRequiredService<GatherAutoStarter>().StartGuide());
             Assert.Equal(Mode.Guide, bot.ClassConfig!.Mode);
-            bot.ToggleBotStatus(false);
+            Assert.False(bot.IsBotActive);
         }
         finally
         {

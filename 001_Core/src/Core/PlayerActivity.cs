@@ -6,6 +6,8 @@ public static class PlayerActivity
     public static string Describe(IBotController bot)
     {
         if (!bot.IsBotActive) return "Бот остановлен";
+        // The goal that runs says what the character does right now.
+        if (bot.GoapAgent?.CurrentGoal is { } goal) return goal.DisplayName;
         Mode? mode = bot.ClassConfig?.Mode;
         // The guide's own step says more than the mode while the addon keeps reporting it.
         if (mode == Mode.Guide && GuideStep.IsFresh)
