@@ -56,7 +56,8 @@ public static class AddonCells
     public const int TEXT = 51;             // TEXT_CELLS cells of UTF-8, 3 bytes each, zero padded
     public const int TEXT_CELLS = 10;
     public const int SKILL = 61;            // profession (1 mining, 2 herbalism, 3 fishing, 4 skinning) << 16 | rank
-    public const int CONTROL = 62;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
+    public const int FISHING = 62;          // fishing outfit in the bags << 23 | fishing food item id
+    public const int CONTROL = 63;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
 
     public const int COUNT = CONTROL + 1;
 

@@ -21,8 +21,17 @@ public sealed class EquipmentReader(ItemDB itemDB)
     public int FishingSkill { get; private set; }
     public int SkinningSkill { get; private set; }
 
+    /// <summary>The fishing outfit is in the bags, ready to put on.</summary>
+    public bool FishingGearAvailable { get; private set; }
+
+    /// <summary>The fishing food in the bags (item id); 0 = none.</summary>
+    public int FishingFood { get; private set; }
+
     public void Update(int[] data)
     {
+        FishingGearAvailable = (data[AddonCells.FISHING] & 1 << 23) != 0;
+        FishingFood = data[AddonCells.FISHING] & 0x7FFFFF;
+
         int skill = data[AddonCells.SKILL];
         int rank = skill & 0xFFFF;
         switch (skill >> 16)
