@@ -15,7 +15,8 @@ internal sealed class PaintedScreen : WowScreenBase
     /// <summary>Added to every channel on the way to the screen, as a display that shifts colours.</summary>
     public int Shift { get; set; }
 
-    private readonly Image<Bgra32> painted = new(AddonCells.COUNT * CELL, CELL);
+    /// <summary>Tall enough below the cells for a buff bar button.</summary>
+    private readonly Image<Bgra32> painted = new(AddonCells.COUNT * CELL, 40);
 
     protected override bool Capture(ref Image<Bgra32> frame, out Rectangle rect)
     {
