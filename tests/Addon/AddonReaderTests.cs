@@ -57,7 +57,7 @@ public sealed class AddonReaderTests
         Assert.Equal(2500, f.CastTimes.GetBySlotIndex(2));
         Assert.Equal(new ActionBarCost(PowerType.Mana, 30), f.Costs.Costs[2 * ActionBarCostReader.COSTS_PER_SLOT + 1]);
         Assert.True(f.Gossip.AuctionSelling());
-        Assert.Equal(new Game.MinimapSettings(140, 3, 6, true), f.Screen.MinimapSettings);
+        Assert.Equal(new global::Game.MinimapSettings(140, 3, 6, true), f.Screen.MinimapSettings);
         Assert.Equal((ConsoleKey.Home, ModifierKey.Alt), f.Bindings.Bindings[BindingID.INTERACTTARGET]);
     }
 
