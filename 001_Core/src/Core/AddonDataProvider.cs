@@ -27,7 +27,6 @@ public sealed class AddonDataProvider(IWowScreen screen) : IAddonDataProvider
 
         screen.Update();
         Image<Bgra32> image = screen.ScreenImage;
-        if (image == null) return false;
 
         ColorLut lut = config.Colors ?? ColorLut.Identity;
         Bgra32 control = default;
