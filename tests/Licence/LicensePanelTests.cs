@@ -2,6 +2,7 @@ using Xunit;
 using Core;
 using Frontend.Shared;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -15,11 +16,10 @@ public sealed class LicensePanelTests(VendorStandIn vendor) : IClassFixture<Vend
     public async Task WithoutLicence_OffersActivationAndPurchase_NoConsentSwitch()
     {
         using var box = new Sandbox(vendor.Url);
-        await using var sp = new ServiceCollection().AddLogging()
-            .AddSingleton(new DataConfig(box.Dir))
-            .AddSingleton<IBotController, BotController>()
-            .AddSingleton<LicenseService>()
-            .AddSingleton<UpdateService>()
+        // The program's services, with the log folder in the sandbox.
+        var services = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(new ConfigurationBuilder().Build());
+        BlazorServer.Program.AddServices(services);
+        await using var sp = services
             .AddSingleton(s => new LogUploadService(s.GetRequiredService<ILogger<LogUploadService>>(),
                 Path.Combine(box.Dir, "logs"), Path.Combine(box.Dir, "state.json"), Path.Combine(box.Dir, "consent.json"), null))
             .BuildServiceProvider();
