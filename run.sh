@@ -9,6 +9,9 @@ cd "$(dirname "$0")"
 dotnet build TILT.sln -v q -clp:NoSummary
 export TILT_GAME_DIR=${TILT_GAME_DIR:-/tmp/tilt-game}
 export TILT_INPUT_LOG=${TILT_INPUT_LOG:-$PWD/input.log}
+export TILT_SCREEN_IMAGE=${TILT_SCREEN_IMAGE:-$PWD/stubs/AddonFrame/screen.png}
+# The stand-in screen's calibration; the program reads it from its working folder.
+[ -f frame_config.json ] || cp stubs/AddonFrame/frame_config.json .
 GAME=$(stubs/WowClassic/start.sh "$TILT_GAME_DIR")
 dotnet run --no-build --project stubs/VendorServer -- 5180 "$PWD/telegram_sent.jsonl" &
 STANDIN=$!
