@@ -14,6 +14,7 @@ public sealed class Index : ComponentBase, IDisposable
 {
     [Inject] private IBotController botController { get; set; }
     [Inject] private DataConfig dataConfig { get; set; }
+    [Inject] private GatherAutoStarter starter { get; set; }
 
     [SupplyParameterFromQuery(Name = "mode")] public string? StartMode { get; set; }
 
@@ -37,23 +38,15 @@ public sealed class Index : ComponentBase, IDisposable
         if (StartMode == null || StartMode == startedMode)
             return;
         startedMode = StartMode;
-        Mode? mode = StartMode.ToLowerInvariant() switch
+        if (botController.IsBotActive)
+            return;
+        // The Gather page's links: the starter picks the profile and route and starts the bot.
+        message = StartMode.ToLowerInvariant() switch
         {
-            "gather" => Mode.AutoGather,
-            "fish" => Mode.Fish,
+            "gather" => starter.Start(starter.Choice) is { Ok: false } plan ? plan.Error : null,
+            "fish" => starter.StartFish(),
             _ => null,
         };
-        if (mode == null || botController.IsBotActive)
-            return;
-        if (botController.ClassConfig == null)
-        {
-            message = "Сначала выберите профиль";
-            return;
-        }
-        botController.ClassConfig.Mode = mode.Value;
-        botController.ToggleBotStatus(false);
-        if (!botController.IsBotActive)
-            message = "Бот не запустился: нужен действующий ключ";
     }
 
     private string[] Profiles()
@@ -99,6 +92,9 @@ public sealed class Index : ComponentBase, IDisposable
         builder.OpenComponent<ToggleButton>(23);
         builder.CloseComponent();
         builder.CloseElement();
+
+        builder.OpenComponent<CurrentStatusCard>(28);
+        builder.CloseComponent();
 
         builder.OpenElement(30, "div");
         builder.AddAttribute(31, "class", "wf-desc");
