@@ -10,6 +10,8 @@ using SharedLib.Extensions;
 namespace Tests.Leveling;
 
 /// <summary>The route generator page's jobs below the page, on the shipped spawn data and the pathfinder stand-in.</summary>
+/// <remarks>The program's services read the data folder setting, which another test changes for a while.</remarks>
+[Collection("Static")]
 public sealed class RouteGeneratorTests
 {
     private static readonly DataConfig data = new(Path.Join(AppContext.BaseDirectory, DataConfig.DEFAULT_FOLDER));
