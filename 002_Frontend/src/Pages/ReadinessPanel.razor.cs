@@ -19,6 +19,10 @@ public class ReadinessPanel : ComponentBase
     [Inject] private AddonInstaller installer { get; set; }
     [Inject] private DisplayDiagnostics diagnostics { get; set; }
     [Inject] private StartupClientVersion client { get; set; }
+    [Inject] private KeyBindingsReader keyBindings { get; set; }
+    [Inject] private AddonConfigurator addon { get; set; }
+    [Inject] private PlayerReader player { get; set; }
+    [Inject] private IBotController bot { get; set; }
 
     private readonly record struct Line(string Title, bool Ok, bool Blocking, string Text, AddonPackage? Install = null, string? Href = null, string? Fix = null);
 
@@ -43,6 +47,10 @@ public class ReadinessPanel : ComponentBase
         bool maps = DataConfig.HasLeaflet(client.Version.ToString());
         lines.Add(new("Карты", maps, false, maps ? "Карты этой версии игры на месте." : "Карт этой версии игры нет - они приходят с обновлением данных.",
             Href: maps ? null : "/License", Fix: "Обновления"));
+        var missing = BindingCheck.Missing(keyBindings, bot.ClassConfig?.Interact.Key ?? "", addon.Config.Title, BindingCheck.HasPet(player.Class));
+        lines.Add(new("Бинды клавиш", missing is { Count: 0 }, false, missing == null ? "Аддон ещё не прислал бинды - войдите в мир."
+            : missing.Count == 0 ? "Все нужные бинды на месте."
+            : Loc.T("Не заняты: ") + string.Join(", ", missing.Select(n => $"{n.Key} - {(Loc.IsEnglish ? n.En : n.Ru)}"))));
         foreach (DisplayCheck check in diagnostics.Run())
             lines.Add(new(check.Title, check.Ok, check.Blocking, check.Text,
                 Href: check.Ok || check.Title != DisplayDiagnostics.ColorsTitle ? null : "/FrameConfiguration", Fix: "Калибровка"));
