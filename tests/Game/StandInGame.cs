@@ -43,6 +43,8 @@ public sealed class StandInGame : IDisposable
         using Process p = Process.GetProcessById(pid);
         p.Kill();
         p.WaitForExit();
+        // Until the system reaps it, the killed game is still listed by name and WowProcess would find it.
+        for (int i = 0; i < 100 && Directory.Exists("/proc/" + pid); i++) Thread.Sleep(100);
     }
 
     public void Dispose()
