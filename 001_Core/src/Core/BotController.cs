@@ -3,6 +3,7 @@ using Core.Goals;
 using Core.GOAP;
 using Core.Session;
 using Game;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -10,7 +11,7 @@ namespace Core;
 
 public sealed partial class BotController(ILogger<BotController> logger, ILoggerFactory loggerFactory, DataConfig dataConfig,
     IAddonReader addonReader, AddonBits bits, PlayerReader player, WowProcessInput wowInput, IGrindSessionDAO sessions,
-    AutomationGuard automation, GameSettingsGuard gameSettings) : IBotController, IDisposable
+    AutomationGuard automation, GameSettingsGuard gameSettings, IServiceProvider services) : IBotController, IDisposable
 {
     /// <summary>How long a stop waits for the running goal to finish its step.</summary>
     public const int STOP_JOIN_MS = 5000;
@@ -99,6 +100,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         [
             new WaitGoal(loggerFactory.CreateLogger<WaitGoal>(), wait),
             new DismountSubGoal(mount),
+            .. config.Mode == Mode.Fish ? [Fishing(config, input, wait)] : Array.Empty<GoapGoal>(),
         ];
         GoapAgent agent = new(loggerFactory.CreateLogger<GoapAgent>(), goals, new GoapWorldState(bits, player).Read);
         GoapAgent = agent;
@@ -110,6 +112,31 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         thread = new Thread(() => Run(agent, wait, recorder, token)) { IsBackground = true, Name = "GoapAgent" };
         active = true;
         thread.Start();
+    }
+
+    /// <summary>The fishing goal of a run, with the run's input and a walk of its own to the water; the rest comes from the services.</summary>
+    private FishingGoal Fishing(ClassConfiguration config, ConfigurableInput input, Wait wait)
+    {
+        PlayerDirection direction = new(input, player);
+        Navigation navigation = ActivatorUtilities.CreateInstance<Navigation>(services, input, direction, new StopMoving(input), cts!, TimeProvider.System);
+        return ActivatorUtilities.CreateInstance<FishingGoal>(services, input, wait, config, direction, cts!, navigation, (IBotController)this);
+    }
+
+    /// <summary>
+    /// Puts the bot's own macro dcFishing (/cast Fishing, in the client's language) on the first empty
+    /// action bar slot that has a key, in the order 1-12, 49-58, 61-72; the fishing goal takes that
+    /// slot's key (<see cref="KeyReader.AdoptOwnMacro"/>). Without a free slot nothing is placed.
+    /// </summary>
+    public void RequestSpellPlacement()
+    {
+        ActionBarTextureReader bars = services.GetRequiredService<ActionBarTextureReader>();
+        int slot = Enumerable.Range(1, 12).Concat(Enumerable.Range(49, 10)).Concat(Enumerable.Range(61, 12))
+            .FirstOrDefault(s => !bars.HasAction(s) && KeyReader.ResolveFromSlot(new KeyAction { Slot = s }));
+        if (slot == 0)
+            return;
+        services.GetRequiredService<ExecGameCommand>().Run($"/run local n=GetSpellInfo(7620) or GetSpellInfo({FishingGoal.MODERN_FISHING_SPELL_ID}) " +
+            $"if n then local i=GetMacroIndexByName(\"dcFishing\") if i==0 then i=CreateMacro(\"dcFishing\",134400,\"/cast \"..n) end PickupMacro(i) PlaceAction({slot}) ClearCursor() end");
+        KeyReader.OwnMacroSlot = slot;
     }
 
     private void Stop()

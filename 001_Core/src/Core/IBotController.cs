@@ -25,4 +25,7 @@ public interface IBotController
 
     /// <summary>Gives the game back the settings the bot switched for its run.</summary>
     void RestoreGameSettings();
+
+    /// <summary>Puts the bot's own fishing macro on a free action bar slot, for a Fishing action without a key.</summary>
+    void RequestSpellPlacement();
 }

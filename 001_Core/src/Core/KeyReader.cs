@@ -19,6 +19,18 @@ public static class KeyReader
         return true;
     }
 
+    /// <summary>The action bar slot of the bot's own macro, once placed (<see cref="IBotController.RequestSpellPlacement"/>); 0 = none.</summary>
+    public static volatile int OwnMacroSlot;
+
+    /// <summary>Points an action that has no key at the bot's own macro and gives it that slot's key; unchanged while no macro is placed.</summary>
+    public static void AdoptOwnMacro(KeyAction key)
+    {
+        int slot = OwnMacroSlot;
+        if (slot == 0) return;
+        key.Slot = slot;
+        ResolveFromSlot(key);
+    }
+
     private static Dictionary<ConsoleKey, string> Build()
     {
         Dictionary<ConsoleKey, string> map = new()
