@@ -69,6 +69,25 @@ public sealed class FishingGoalTests
         Assert.Equal(sent, kit.Input().Length);
     }
 
+    /// <summary>Pool mode takes a known pool within 24 yards; two casts that do not start leave it, and a left pool is not taken again.</summary>
+    [Fact]
+    public void APoolWhereCastsFailIsLeftAndCooledDown()
+    {
+        using var kit = new FishingKit(pools: true);
+        kit.At(1439, 7252, 700); // 10 yards from a Darkshore pool
+        Assert.True(kit.Goal.CanRun());
+        Assert.Equal(19f, kit.Goal.Cost);
+        Assert.Contains(kit.Log, l => l.Contains("место лунки (blackmouth/firefin) в 10 ярдах"));
+
+        kit.Goal.OnEnter();
+        for (int i = 0; i < 12 && !kit.Log.Any(l => l.Contains("ухожу")); i++)
+            kit.Run(1000);
+
+        Assert.Contains(kit.Log, l => l.Contains("ухожу - заброс не начинается - не та вода"));
+        Assert.Equal(2, kit.Input().Count(l => l == "down D1"));
+        Assert.False(kit.Goal.CanRun());
+    }
+
     /// <summary>Full bags stop the goal before any cast.</summary>
     [Fact]
     public void FullBagsStop()

@@ -27,7 +27,7 @@ internal sealed class FishingKit : IDisposable
     private readonly string frame;
     private int frames;
 
-    public FishingKit(string fishingKey = "1", bool pole = true)
+    public FishingKit(string fishingKey = "1", bool pole = true, bool pools = false)
     {
         frame = Path.Join(Game.Work, "frame.png");
         Environment.SetEnvironmentVariable("TILT_SCREEN_IMAGE", frame);
@@ -39,6 +39,7 @@ internal sealed class FishingKit : IDisposable
         ClassConfiguration config = new()
         {
             Mode = Mode.Fish,
+            PoolFishing = pools,
             Interact = new KeyAction { Name = "Interact", Key = "F" },
             Fish = new KeyActions { Sequence = [new KeyAction { Name = "Fishing", Key = fishingKey, Slot = 1 }] },
         };
@@ -104,6 +105,17 @@ internal sealed class FishingKit : IDisposable
         int[] data = new int[AddonCells.COUNT];
         data[AddonCells.BITS] = channeling ? 1 << 6 : 0;
         Services.GetRequiredService<AddonBits>().Update(data);
+    }
+
+    /// <summary>The player stands at world point (<paramref name="x"/>, <paramref name="y"/>) of zone <paramref name="uiMapId"/>.</summary>
+    public void At(int uiMapId, float x, float y)
+    {
+        int[] data = new int[AddonCells.COUNT];
+        data[AddonCells.UI_MAP_ID] = uiMapId;
+        data[AddonCells.WORLD_X] = (int)(x * 100) + AddonCells.WORLD_OFFSET;
+        data[AddonCells.WORLD_Y] = (int)(y * 100) + AddonCells.WORLD_OFFSET;
+        data[AddonCells.WORLD_Z] = AddonCells.WORLD_OFFSET;
+        Services.GetRequiredService<PlayerReader>().Update(data);
     }
 
     public void Equip(int item)
