@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Tests.Fishing;
 
+/// <summary>Tests of one rule start in the goal's first state (Cast), without OnEnter's client setup.</summary>
 [Collection("Static")]
 public sealed class FishingGoalTests
 {
@@ -39,7 +40,6 @@ public sealed class FishingGoalTests
     {
         using var kit = new FishingKit(pole: false);
         kit.Bag(16, bag);
-        kit.Goal.OnEnter();
         kit.Run(600);
 
         Assert.DoesNotContain(kit.Input(), l => l.EndsWith(" D1"));
@@ -55,7 +55,6 @@ public sealed class FishingGoalTests
     public void WithoutWaterItGivesUpAfterSixFailedCasts()
     {
         using var kit = new FishingKit();
-        kit.Goal.OnEnter();
         for (int i = 0; i < 25 && !kit.Log.Any(l => l.Contains("останавливаюсь")); i++)
             kit.Run(1000);
 
@@ -94,7 +93,6 @@ public sealed class FishingGoalTests
     {
         using var kit = new FishingKit();
         kit.Bag(1, 2589);
-        kit.Goal.OnEnter();
         kit.Run(600);
 
         Assert.Contains(kit.Log, l => l.Contains("сумки полны"));
@@ -106,7 +104,6 @@ public sealed class FishingGoalTests
     public void WithoutAKeyTheBotsOwnMacroIsPlacedAndUsed()
     {
         using var kit = new FishingKit(fishingKey: "");
-        kit.Goal.OnEnter();
         kit.Goal.Update();
         kit.Goal.Update();
 
