@@ -57,7 +57,9 @@ public static class AddonCells
     public const int TEXT_CELLS = 10;
     public const int SKILL = 61;            // profession (1 mining, 2 herbalism, 3 fishing, 4 skinning) << 16 | rank
     public const int FISHING = 62;          // fishing outfit in the bags << 23 | fishing food item id
-    public const int CONTROL = 63;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
+    public const int GUIDE_X = 63;          // the guide step's point: map percent * 1000, 0 = none
+    public const int GUIDE_Y = 64;
+    public const int CONTROL = 65;          // painted in IAddonDataProvider.LastColor: the frame is whole and its colours true
 
     public const int COUNT = CONTROL + 1;
 

@@ -1,8 +1,10 @@
 using System.IO;
+using Core.Database;
 using Core.Goals;
 using Core.GOAP;
 using Core.Session;
 using Game;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -10,7 +12,7 @@ namespace Core;
 
 public sealed partial class BotController(ILogger<BotController> logger, ILoggerFactory loggerFactory, DataConfig dataConfig,
     IAddonReader addonReader, AddonBits bits, PlayerReader player, WowProcessInput wowInput, IGrindSessionDAO sessions,
-    AutomationGuard automation, GameSettingsGuard gameSettings) : IBotController, IDisposable
+    AutomationGuard automation, GameSettingsGuard gameSettings, IServiceProvider services) : IBotController, IDisposable
 {
     /// <summary>How long a stop waits for the running goal to finish its step.</summary>
     public const int STOP_JOIN_MS = 5000;
@@ -99,9 +101,14 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         [
             new WaitGoal(loggerFactory.CreateLogger<WaitGoal>(), wait),
             new DismountSubGoal(mount),
+            .. GatherGoals(config, input, wait),
+            .. GuideGoals(config, input, wait),
+            .. AuctionGoals(config, input, wait, mount),
         ];
         GoapAgent agent = new(loggerFactory.CreateLogger<GoapAgent>(), goals, new GoapWorldState(bits, player).Read);
         GoapAgent = agent;
+        // The auction trip is taken once a run, when its key's requirement (full bags) holds.
+        agent.AvailableGoals.OfType<AuctionGoal>().FirstOrDefault()?.OnGoapEvent(new ResumeEvent());
 
         GrindSessionRecorder recorder = new(sessions, player);
         recorder.Begin(config.Mode.ToString(), config.Paths.FirstOrDefault()?.PathFilename, agent.SessionStat, DateTime.UtcNow);
@@ -187,6 +194,59 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
             if (active)
                 Stop();
         }
+    }
+
+    /// <summary>The planner's cost of the auction trip: before gathering (<see cref="AutoGatherGoal.GOAL_COST"/>).</summary>
+    public const float AUCTION_COST = 5f;
+
+    private Navigation NewNavigation(ConfigurableInput input)
+        => new(loggerFactory.CreateLogger<Navigation>(), player, input, new PlayerDirection(input, player), new StopMoving(input),
+            services.GetRequiredService<IPPather>(), cts!, TimeProvider.System);
+
+    /// <summary>Gathering: tracking switched by the bot when the profile asks for it, and the route walked for nodes.</summary>
+    private IEnumerable<GoapGoal> GatherGoals(ClassConfiguration config, ConfigurableInput input, Wait wait)
+    {
+        if (config.Mode is not (Mode.AutoGather or Mode.AttendedGather) || config.Gather is not { } gather)
+            yield break;
+        // An empty gather key gathers with Interact.
+        KeyAction gatherKey = string.IsNullOrWhiteSpace(config.GatherKey)
+            ? new() { Name = "Gather", Key = config.Interact.Key, Modifier = config.Interact.Modifier }
+            : new() { Name = "Gather", Key = config.GatherKey };
+        GatherTrackingGoal? tracking = null;
+        if (gather.ManagesTracking)
+        {
+            // The profile names no tracking keys: the addon's call or the spells switch it.
+            tracking = new GatherTrackingGoal(loggerFactory.CreateLogger<GatherTrackingGoal>(), input, player, bits, wait, gather,
+                gatherKey, null!, null!, services.GetRequiredService<ExecGameCommand>(),
+                services.GetRequiredService<IMinimapImageProvider>(), services.GetService<AddonConfigurator>()?.Config.Title ?? string.Empty);
+            yield return tracking;
+        }
+        string route = Path.Join(dataConfig.Path, config.Paths.FirstOrDefault()?.PathFilename ?? string.Empty);
+        yield return new AutoGatherGoal(loggerFactory.CreateLogger<AutoGatherGoal>(), input, player, bits, wait, NewNavigation(input),
+            services.GetRequiredService<IScreenImageProvider>(), services.GetRequiredService<IMinimapImageProvider>(),
+            services.GetRequiredService<WorldMapAreaDB>(), gather, gatherKey, tracking, route, config.Mode == Mode.AutoGather, TimeProvider.System);
+    }
+
+    private IEnumerable<GoapGoal> GuideGoals(ClassConfiguration config, ConfigurableInput input, Wait wait)
+    {
+        if (config.Mode == Mode.Guide)
+            yield return new LeaveQuestAreaGoal(player, bits, NewNavigation(input), input, services.GetRequiredService<WorldMapAreaDB>(),
+                wait, loggerFactory.CreateLogger<LeaveQuestAreaGoal>());
+    }
+
+    /// <summary>The auction trip, when the settings sell at the auction in this mode: it goes once the bags are full.</summary>
+    private IEnumerable<GoapGoal> AuctionGoals(ClassConfiguration config, ConfigurableInput input, Wait wait, MountHandler mount)
+    {
+        if (!automation.Settings.AuctionEnabledFor(config.Mode))
+            yield break;
+        BagReader bags = services.GetRequiredService<BagReader>();
+        KeyAction key = new() { Name = AuctionGoal.KeyActionName, Cost = AUCTION_COST, Requirement = bags.BagsFull };
+        yield return new AuctionGoal(key, loggerFactory.CreateLogger<AuctionGoal>(), input, wait, player,
+            services.GetRequiredService<GossipReader>(), bits, NewNavigation(input), new StopMoving(input), config,
+            services.GetRequiredService<AuctioneerDB>(), services.GetRequiredService<KnownTaxiNodes>(),
+            services.GetRequiredService<WorldMapAreaDB>(),
+            new NpcNameTargeting(services.GetRequiredService<ExecGameCommand>(), addonReader, wait), new CursorScan(),
+            wowInput, mount, cts!);
     }
 
     [LoggerMessage(EventId = 100, Level = LogLevel.Information, Message = "Profile loaded: {filename}")]

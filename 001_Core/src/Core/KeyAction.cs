@@ -1,3 +1,4 @@
+using System.Numerics;
 using Newtonsoft.Json;
 using SharedLib;
 
@@ -17,6 +18,21 @@ public sealed class KeyAction
 
     /// <summary>The modifier held with the key.</summary>
     public ModifierKey Modifier { get; set; }
+
+    /// <summary>The planner's cost of the goal that this key drives.</summary>
+    public float Cost { get; set; }
+
+    /// <summary>The world points the key's goal walks; its last point is where the goal acts.</summary>
+    public Vector3[] Path { get; set; } = [];
+
+    /// <summary>The key's goal may mount for the walk.</summary>
+    public bool UseMount { get; set; }
+
+    /// <summary>The condition, set by the bot when it builds the key's goal, under which the goal may run.</summary>
+    [JsonIgnore]
+    public Func<bool> Requirement { get; set; } = () => true;
+
+    public bool CanRun() => Requirement();
 
     /// <summary>The key to press: a digit is its number-row key, any other text names the key.</summary>
     [JsonIgnore]

@@ -44,6 +44,19 @@ public sealed partial class Navigation(ILogger<Navigation> logger, PlayerReader 
 
     public bool HasWaypoint() => index < route.Length;
 
+    /// <summary>The route has a point left to walk to, <see cref="NextMapPoint"/>.</summary>
+    public bool HasNext() => HasWaypoint();
+
+    /// <summary>The point walked to now, on the current zone's map; zero when none is left.</summary>
+    public Vector3 NextMapPoint()
+        => !HasWaypoint() ? default : mapRoute ? route[index] : WorldMapAreaDB.ToMap_FlipXY(route[index], player.WorldMapArea);
+
+    /// <summary>
+    /// While on, a later waypoint that is already nearer than the one walked to is taken at once, so
+    /// the walk does not turn back to points it has cut past.
+    /// </summary>
+    public bool SimplifyRouteToWaypoint { get; set; } = true;
+
     /// <summary>Walks the world points in order.</summary>
     public void SetWayPoints(ReadOnlySpan<Vector3> points)
     {
@@ -136,6 +149,10 @@ public sealed partial class Navigation(ILogger<Navigation> logger, PlayerReader 
             Unreachable();
             return;
         }
+
+        if (SimplifyRouteToWaypoint)
+            while (index + 1 < route.Length && Distance(pos, route[index + 1]) < Distance(pos, route[index]))
+                index++;
 
         Vector3 target = route[index];
         float heading = mapRoute

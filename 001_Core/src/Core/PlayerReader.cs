@@ -31,6 +31,9 @@ public sealed class PlayerReader(WorldMapAreaDB worldMapAreaDB)
     public Vector3 MapPosNoZ => new(MapPos.X, MapPos.Y, 0);
     public Vector3 WorldPos { get; private set; }
 
+    /// <summary>The current guide step's point on the zone's map (map percent); zero when the step has none.</summary>
+    public Vector3 GuideMapPos { get; private set; }
+
     /// <summary>The zone of <see cref="UIMapId"/>; default when the map data does not know it.</summary>
     public WorldMapArea WorldMapArea => worldMapAreaDB.TryGet(UIMapId.Value, out WorldMapArea area) ? area : default;
 
@@ -71,6 +74,7 @@ public sealed class PlayerReader(WorldMapAreaDB worldMapAreaDB)
 
         MapPos = new Vector3(data[AddonCells.MAP_X] / 1000f, data[AddonCells.MAP_Y] / 1000f, 0);
         WorldPos = new Vector3(World(data[AddonCells.WORLD_X]), World(data[AddonCells.WORLD_Y]), World(data[AddonCells.WORLD_Z]));
+        GuideMapPos = new Vector3(data[AddonCells.GUIDE_X] / 1000f, data[AddonCells.GUIDE_Y] / 1000f, 0);
         Direction = data[AddonCells.DIRECTION] / 100_000f;
         CastSpellId = data[AddonCells.CAST_SPELL];
 

@@ -47,4 +47,12 @@ public sealed class AuctioneerDB
         }
         return best;
     }
+
+    /// <summary>A clerk this close to a point stands there.</summary>
+    public const float NAME_YARDS = 30f;
+
+    /// <summary>The name of the clerk standing at <paramref name="worldPos"/>; null for none.</summary>
+    public string? NameAt(Vector3 worldPos)
+        => rows.Where(r => worldPos.WorldDistanceXYTo(new Vector3(r.X, r.Y, r.Z)) <= NAME_YARDS)
+            .MinBy(r => worldPos.WorldDistanceXYTo(new Vector3(r.X, r.Y, r.Z)))?.Name;
 }
