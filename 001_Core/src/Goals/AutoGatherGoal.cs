@@ -205,6 +205,8 @@ public sealed partial class AutoGatherGoal : GoapGoal, IDisposable
 
     private void WalkRoute()
     {
+        if (mapRoute.Length == 0)
+            return;
         Vector3[] world = [.. mapRoute.Select(p => maps.ToWorld_FlipXY(player.UIMapId.Value, p))];
         navigation.SetRoute(routeFile, world);
     }
