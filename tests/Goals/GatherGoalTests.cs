@@ -34,8 +34,8 @@ public class GatherGoalTests
         var tracking = Tracking(settings);
         var goal = Goal(settings, tracking);
         kit.Frame(Start);
-        // 15 px above the minimap's centre at zoom 3 (266⅔ yd across 100 px): 40 yd north.
-        screen.Dot(50, 35);
+        // 15 px above and 12 px right of the minimap's centre at zoom 3 (266⅔ yd across 100 px): 39 yd north, 33 yd east.
+        screen.Dot(62, 35);
 
         Assert.True(goal.CanRun());
         goal.OnEnter();
@@ -44,7 +44,7 @@ public class GatherGoalTests
         Assert.Equal(1, goal.NodesFound);
         Vector3 node = Assert.NotNull(goal.CurrentNode);
         Assert.InRange(node.X - Start.X, 37.5f, 39.5f);
-        Assert.InRange(MathF.Abs(node.Y - Start.Y), 0, 2);
+        Assert.InRange(Start.Y - node.Y, 32.5f, 34.5f);
         // While the node is approached the tracking is not switched.
         Assert.False(tracking.CanRun());
 
@@ -53,7 +53,7 @@ public class GatherGoalTests
         {
             if (key != "down G") return;
             kit.Cell(AddonCells.CAST_SPELL, 2575);
-            screen.Dot(50, 35, on: false);
+            screen.Dot(62, 35, on: false);
             _ = Task.Delay(300).ContinueWith(_ => kit.Cell(AddonCells.CAST_SPELL, 0));
         };
         kit.Frame(node);
@@ -117,5 +117,21 @@ public class GatherGoalTests
         Assert.Equal(1, attended.NodesFound);
         Assert.Null(attended.CurrentNode);
         Assert.DoesNotContain("down G", kit.Keys);
+    }
+
+    [Fact]
+    public void ARotatingMinimapTurnsTheDotWithTheFacing()
+    {
+        var goal = Goal(new GatherSettings { Ore = true });
+        screen.MinimapSettings = new(MinimapScreen.WIDTH, 3, 5, true);
+        // Facing west: up on the minimap is west (+Y), right is north.
+        kit.Frame(Start, direction: MathF.PI / 2);
+        screen.Dot(62, 35);
+        goal.OnEnter();
+        goal.Update();
+
+        Vector3 node = Assert.NotNull(goal.CurrentNode);
+        Assert.InRange(node.Y - Start.Y, 37.5f, 39.5f);
+        Assert.InRange(node.X - Start.X, 32.5f, 34.5f);
     }
 }

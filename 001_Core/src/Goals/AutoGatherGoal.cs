@@ -116,8 +116,11 @@ public sealed partial class AutoGatherGoal : GoapGoal, IDisposable
     {
         if (CurrentNode is { } node)
             Approach(node);
-        else
+        // Another goal's turn (a tracking switch) keeps the place on the route.
+        else if (!navigation.HasWaypoint())
             WalkRoute();
+        else
+            navigation.Resume();
     }
 
     public override void Update()
