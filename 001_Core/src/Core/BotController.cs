@@ -240,7 +240,8 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         if (!automation.Settings.AuctionEnabledFor(config.Mode))
             yield break;
         BagReader bags = services.GetRequiredService<BagReader>();
-        KeyAction key = new() { Name = AuctionGoal.KeyActionName, Cost = AUCTION_COST, Requirement = bags.BagsFull };
+        // N is the key the goal posts with.
+        KeyAction key = new() { Name = AuctionGoal.KeyActionName, Key = "N", Cost = AUCTION_COST, Requirement = bags.BagsFull };
         yield return new AuctionGoal(key, loggerFactory.CreateLogger<AuctionGoal>(), input, wait, player,
             services.GetRequiredService<GossipReader>(), bits, NewNavigation(input), new StopMoving(input), config,
             services.GetRequiredService<AuctioneerDB>(), services.GetRequiredService<KnownTaxiNodes>(),
