@@ -51,25 +51,8 @@ public sealed class GuideTests
         }
         """;
 
-    /// <summary>
-    /// A stopped stand-in game stays a zombie until the system reaps it, and WowProcess would take it for
-    /// the game: the test waits (up to 10 s) for the other tests' games to go before and for its own after.
-    /// </summary>
-    private static void WaitForNoGame()
-    {
-        for (int i = 0; i < 100 && System.Diagnostics.Process.GetProcessesByName("WowClassic").Length > 0; i++)
-            Thread.Sleep(100);
-    }
-
     [Fact]
     public void Blocks_FromSavedVariables_OfThisFaction()
-    {
-        WaitForNoGame();
-        try { ReadCatalog(); }
-        finally { WaitForNoGame(); }
-    }
-
-    private static void ReadCatalog()
     {
         using var game = new StandInGame();
         File.WriteAllText(Path.Join(game.Work, AddonConfig.FILENAME), """{"Title":"DataToColor"}""");

@@ -1,5 +1,4 @@
 using System.Numerics;
-using BlazorServer;
 using Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -134,9 +133,7 @@ public sealed class RouteGeneratorTests
     [Fact]
     public void PageServices_Resolve_AndDrawPointsWithTheirFields()
     {
-        var services = new ServiceCollection().AddLogging();
-        Program.AddServices(services);
-        using var sp = services.BuildServiceProvider();
+        using var sp = Tests.Game.StandInGame.Services();
         Assert.NotNull(sp.GetRequiredService<RouteGenerator>());
         Assert.NotNull(sp.GetRequiredService<ILogger>());
         Assert.NotNull(sp.GetRequiredService<IMailSettingsService>());

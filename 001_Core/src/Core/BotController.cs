@@ -96,7 +96,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         ConfigurableInput input = new(wowInput, config, cts);
         MountHandler mount = new(input, config, bits, player, wait);
 
-        // The goals of every mode; each mode's own goals join them as they come into the build.
+        // The goals of every mode, then each mode's own.
         GoapGoal[] goals =
         [
             new WaitGoal(loggerFactory.CreateLogger<WaitGoal>(), wait),
@@ -124,8 +124,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
     private FishingGoal Fishing(ClassConfiguration config, ConfigurableInput input, Wait wait)
     {
         PlayerDirection direction = new(input, player);
-        Navigation navigation = ActivatorUtilities.CreateInstance<Navigation>(services, input, direction, new StopMoving(input), cts!, TimeProvider.System);
-        return ActivatorUtilities.CreateInstance<FishingGoal>(services, input, wait, config, direction, cts!, navigation, (IBotController)this);
+        return ActivatorUtilities.CreateInstance<FishingGoal>(services, input, wait, config, direction, cts!, NewNavigation(input, direction), (IBotController)this);
     }
 
     /// <summary>
@@ -225,8 +224,8 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
     /// <summary>The planner's cost of the auction trip: before gathering (<see cref="AutoGatherGoal.GOAL_COST"/>).</summary>
     public const float AUCTION_COST = 5f;
 
-    private Navigation NewNavigation(ConfigurableInput input)
-        => new(loggerFactory.CreateLogger<Navigation>(), player, input, new PlayerDirection(input, player), new StopMoving(input),
+    private Navigation NewNavigation(ConfigurableInput input, PlayerDirection? direction = null)
+        => new(loggerFactory.CreateLogger<Navigation>(), player, input, direction ?? new PlayerDirection(input, player), new StopMoving(input),
             services.GetRequiredService<IPPather>(), cts!, TimeProvider.System);
 
     /// <summary>Gathering: tracking switched by the bot when the profile asks for it, and the route walked for nodes.</summary>
