@@ -16,7 +16,7 @@ public sealed partial class GuideChapterCatalog
     {
         var catalog = new GuideChapterCatalog();
         // Three levels above FinalAddonPath is taken as the game root.
-        // Mended: without a game FinalAddonPath is empty, and GetParent("") throws instead of giving the null checked below.
+        // Without a game FinalAddonPath is empty: that is no game folder, as GetParent("") would throw.
         var wow = string.IsNullOrEmpty(addon.FinalAddonPath) ? null : Directory.GetParent(addon.FinalAddonPath)?.Parent?.Parent;
         if (wow is null) return catalog;
 

@@ -85,9 +85,10 @@ public static class Program
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
         WebApplication app = builder.Build();
-        TelegramNotifier.Settings = AutomationSettings.Load(app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger>());
-        // Created at the start, not at the first page: the licence sets TelegramNotifier.Relay and
-        // the gate, the other two run their timers; the log upload sends what is left on the way out.
+        // Created at the start, not at the first page: the automation settings go to
+        // TelegramNotifier.Settings, the licence sets TelegramNotifier.Relay and the gate, the other
+        // two run their timers; the log upload sends what is left on the way out.
+        app.Services.GetRequiredService<AutomationGuard>();
         app.Services.GetRequiredService<LicenseService>();
         app.Services.GetRequiredService<UpdateService>();
         app.Lifetime.ApplicationStopping.Register(app.Services.GetRequiredService<LogUploadService>().Flush);

@@ -3,18 +3,15 @@ using Newtonsoft.Json;
 
 namespace Core;
 
-/// <summary>The addon's settings: its author and title (the title is the addon's folder and Lua global).</summary>
+/// <summary>The addon's settings: its title, which is the addon's folder and Lua global.</summary>
 public sealed class AddonConfig
 {
     public const string FILENAME = "addon_config.json";
 
-    public string Author { get; set; } = string.Empty;
     public string Title { get; set; } = string.Empty;
 
     public static bool Exists() => File.Exists(FILENAME);
 
     public static AddonConfig Load()
         => Exists() ? JsonConvert.DeserializeObject<AddonConfig>(File.ReadAllText(FILENAME)) ?? new() : new();
-
-    public void Save() => File.WriteAllText(FILENAME, JsonConvert.SerializeObject(this, Formatting.Indented));
 }
