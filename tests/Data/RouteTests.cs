@@ -18,12 +18,14 @@ public class RouteTests
 
         Assert.Contains(FishingPools.Spots, s => s.Has("deviate"));
         var kalimdor = pools.ZonesFor(null, 1);
-        Assert.Equal([(1439, "Darkshore", 4), (1413, "Barrens", 3)], kalimdor.Select(z => (z.UiMapId, z.Zone, z.Nodes)));
+        Assert.Equal([(1439, "Darkshore", 4), (1446, "Tanaris", 4), (1413, "Barrens", 3)], kalimdor.Select(z => (z.UiMapId, z.Zone, z.Nodes)));
         Assert.Equal((10, 20), (kalimdor[0].MinLevel, kalimdor[0].MaxLevel));
         Assert.Equal([1413], pools.ZonesFor("deviate", 1).Select(z => z.UiMapId));
         // Darkshore has two firefin pools: fewer than MIN_SPOTS, so no zone qualifies.
         Assert.Empty(pools.ZonesFor("firefin", 1));
         Assert.Equal([1436], pools.ZonesFor("blackmouth", 0).Select(z => z.UiMapId));
+        // Every kind the fish picker offers lists a zone.
+        Assert.All(FishingPools.Kinds, k => Assert.NotEmpty(new[] { 0, 1 }.SelectMany(c => pools.ZonesFor(k.Key, c))));
     }
 
     [Fact]

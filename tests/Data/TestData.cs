@@ -13,6 +13,19 @@ internal static class TestData
         .AddInMemoryCollection(iconHost is null ? [] : new Dictionary<string, string?> { [IconDB.HOST_SETTING] = iconHost })
         .Build();
 
+    /// <summary>A copy of the shipped data folder under <paramref name="dir"/>, so what a start writes goes there.</summary>
+    public static string ShippedCopy(string dir)
+    {
+        string data = Path.Join(dir, "data");
+        foreach (string file in Directory.EnumerateFiles(Shipped.Root, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Join(data, Path.GetRelativePath(Shipped.Root, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        return data;
+    }
+
     public static string Scratch()
     {
         var dir = Path.Join(Path.GetTempPath(), "tilt-test-" + Guid.NewGuid().ToString("N"));

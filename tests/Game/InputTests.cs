@@ -41,6 +41,20 @@ public sealed class InputTests
             game.Input().Where(l => l.StartsWith("text ")));
     }
 
+    /// <summary>A mark left by an earlier run that ended early: the first Restore sends the settings back.</summary>
+    [Fact]
+    public async Task GameSettingsGuard_RestoresSettingsLeftByAnEarlierRun()
+    {
+        using var game = new StandInGame(start: false);
+        File.WriteAllText(GameBindingsFile.KEEP_FILE, "earlier run");
+        await using var sp = StandInGame.Services();
+
+        sp.GetRequiredService<GameSettingsGuard>().Restore();
+
+        Assert.False(File.Exists(GameBindingsFile.KEEP_FILE));
+        Assert.Equal(["text " + GameSettingsGuard.RESTORE_COMMAND], game.Input().Where(l => l.StartsWith("text ")));
+    }
+
     /// <summary>Escape closes the chat only when the addon reported after the closing Enter that the chat stayed open, and never over the game menu.</summary>
     [Theory]
     [InlineData(true, false, true)]

@@ -103,15 +103,7 @@ public sealed class GuideTests
     {
         using var game = new StandInGame(start: false);
         // A copy of the shipped data folder, with its base profiles, so the started profile is written there.
-        string data = Path.Join(game.Work, "data");
-        string shipped = Path.Join(AppContext.BaseDirectory, DataConfig.DEFAULT_FOLDER);
-        foreach (string file in Directory.EnumerateFiles(shipped, "*", SearchOption.AllDirectories))
-        {
-            string copy = Path.Join(data, Path.GetRelativePath(shipped, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
-        Environment.SetEnvironmentVariable(DataConfig.ENV_ROOT, data);
+        Environment.SetEnvironmentVariable(DataConfig.ENV_ROOT, Tests.Data.TestData.ShippedCopy(game.Work));
         try
         {
             await using var sp = StandInGame.Services();

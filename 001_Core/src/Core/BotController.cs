@@ -91,21 +91,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
 
     private void Start(ClassConfiguration config)
     {
-        cts = new CancellationTokenSource();
-        Wait wait = new(addonReader, cts);
-        ConfigurableInput input = new(wowInput, config, cts);
-        MountHandler mount = new(input, config, bits, player, wait);
-
-        // The goals of every mode, then each mode's own.
-        GoapGoal[] goals =
-        [
-            new WaitGoal(loggerFactory.CreateLogger<WaitGoal>(), wait),
-            new DismountSubGoal(mount),
-            .. config.Mode == Mode.Fish ? [Fishing(config, input, wait)] : Array.Empty<GoapGoal>(),
-            .. GatherGoals(config, input, wait),
-            .. GuideGoals(config, input, wait),
-            .. AuctionGoals(config, input, wait, mount),
-        ];
+        (GoapGoal[] goals, Wait wait) = NewRun(config);
         GoapAgent agent = new(loggerFactory.CreateLogger<GoapAgent>(), goals, new GoapWorldState(bits, player).Read);
         GoapAgent = agent;
         // The auction trip is taken once a run, when its key's requirement (full bags) holds.
@@ -118,6 +104,23 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         thread = new Thread(() => Run(agent, wait, recorder, token)) { IsBackground = true, Name = "GoapAgent" };
         active = true;
         thread.Start();
+    }
+
+    /// <summary>A new run of <paramref name="config"/>: the goals of every mode, then the mode's own, and the run's wait.</summary>
+    internal (GoapGoal[] Goals, Wait Wait) NewRun(ClassConfiguration config)
+    {
+        cts = new CancellationTokenSource();
+        Wait wait = new(addonReader, cts);
+        ConfigurableInput input = new(wowInput, config, cts);
+        MountHandler mount = new(input, config, bits, player, wait);
+        return ([
+            new WaitGoal(loggerFactory.CreateLogger<WaitGoal>(), wait),
+            new DismountSubGoal(mount),
+            .. config.Mode == Mode.Fish ? [Fishing(config, input, wait)] : Array.Empty<GoapGoal>(),
+            .. GatherGoals(config, input, wait),
+            .. GuideGoals(config, input, wait),
+            .. AuctionGoals(config, input, wait, mount),
+        ], wait);
     }
 
     /// <summary>The fishing goal of a run, with the run's input and a walk of its own to the water; the rest comes from the services.</summary>
@@ -228,11 +231,16 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
         => new(loggerFactory.CreateLogger<Navigation>(), player, input, direction ?? new PlayerDirection(input, player), new StopMoving(input),
             services.GetRequiredService<IPPather>(), cts!, TimeProvider.System);
 
-    /// <summary>Gathering: tracking switched by the bot when the profile asks for it, and the route walked for nodes.</summary>
+    /// <summary>
+    /// Gathering: tracking switched by the bot when the profile asks for it, and the route walked for nodes.
+    /// Pool fishing walks the zone's pool route with nothing to gather; the fishing goal takes over at each pool.
+    /// </summary>
     private IEnumerable<GoapGoal> GatherGoals(ClassConfiguration config, ConfigurableInput input, Wait wait)
     {
-        if (config.Mode is not (Mode.AutoGather or Mode.AttendedGather) || config.Gather is not { } gather)
+        bool pools = config.Mode == Mode.Fish && config.PoolFishing;
+        if (!pools && (config.Mode is not (Mode.AutoGather or Mode.AttendedGather) || config.Gather == null))
             yield break;
+        GatherSettings gather = pools ? new() : config.Gather!;
         // An empty gather key gathers with Interact.
         KeyAction gatherKey = string.IsNullOrWhiteSpace(config.GatherKey)
             ? new() { Name = "Gather", Key = config.Interact.Key, Modifier = config.Interact.Modifier }
@@ -246,7 +254,8 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
                 services.GetRequiredService<IMinimapImageProvider>(), services.GetService<AddonConfigurator>()?.Config.Title ?? string.Empty);
             yield return tracking;
         }
-        string route = Path.Join(dataConfig.Path, config.Paths.FirstOrDefault()?.PathFilename ?? string.Empty);
+        // Route names are written with a backslash (_gm\..., _fish\...).
+        string route = Path.Join(dataConfig.Path, (config.Paths.FirstOrDefault()?.PathFilename ?? string.Empty).Replace('\\', Path.DirectorySeparatorChar));
         yield return new AutoGatherGoal(loggerFactory.CreateLogger<AutoGatherGoal>(), input, player, bits, wait, NewNavigation(input),
             services.GetRequiredService<IScreenImageProvider>(), services.GetRequiredService<IMinimapImageProvider>(),
             services.GetRequiredService<WorldMapAreaDB>(), gather, gatherKey, tracking, route, config.Mode == Mode.AutoGather, TimeProvider.System);

@@ -15,10 +15,14 @@ public static class GameBindingsFile
     /// <summary>The game's install folder; the start points it at the running game's.</summary>
     public static Func<string> GameFolder { get; set; } = () => string.Empty;
 
-    public static bool HasApplied => File.Exists(KEEP_FILE);
+    private static bool cleared;
+
+    /// <summary>Settings applied and not restored: the mark is there, or the last Keep(false) found one, left by an earlier run.</summary>
+    public static bool HasApplied => cleared || File.Exists(KEEP_FILE);
 
     public static void Keep(bool keep)
     {
+        cleared = !keep && File.Exists(KEEP_FILE);
         if (keep) File.WriteAllText(KEEP_FILE, DateTime.UtcNow.ToString("O"));
         else File.Delete(KEEP_FILE);
     }

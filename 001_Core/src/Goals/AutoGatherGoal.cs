@@ -12,11 +12,12 @@ namespace Core.Goals;
 /// Walks the profile's route round and round and watches the minimap: a new yellow node dot is
 /// counted, and in automatic gathering walked to and gathered with the gather key; a node that
 /// cannot be reached or gathered is left. In attended gathering the player gathers, so the dot is
-/// only counted and the walk goes on.
+/// only counted and the walk goes on. With nothing to gather (pool fishing) the route is only walked.
 /// </summary>
 public sealed partial class AutoGatherGoal : GoapGoal, IDisposable
 {
-    public const float GOAL_COST = 18f;
+    /// <summary>Above pool fishing's cost (19): at a pool the fishing goal takes over from the walk.</summary>
+    public const float GOAL_COST = 20f;
 
     /// <summary>Closer than this to the node the minimap keeps its zoom (<see cref="GatherTrackingGoal"/>).</summary>
     public const float NEAR_NODE_YARDS = 20f;
@@ -110,7 +111,7 @@ public sealed partial class AutoGatherGoal : GoapGoal, IDisposable
         DisplayName = gatherNodes ? "Собирает узлы" : "Идёт по маршруту";
     }
 
-    public override bool CanRun() => (settings.Herbs || settings.Ore) && (mapRoute.Length > 0 || CurrentNode != null) && !bits.OnTaxi();
+    public override bool CanRun() => (settings.Herbs || settings.Ore || !gatherNodes) && (mapRoute.Length > 0 || CurrentNode != null) && !bits.OnTaxi();
 
     public override void OnEnter()
     {
@@ -160,6 +161,8 @@ public sealed partial class AutoGatherGoal : GoapGoal, IDisposable
     /// <summary>Takes the nearest new dot on the minimap: counted, and walked to when gathering.</summary>
     private Vector3? LookForNode(DateTime now)
     {
+        if (!settings.Herbs && !settings.Ore)
+            return null;
         seen.RemoveAll(s => (now - s.At).TotalMinutes >= RESPAWN_MINUTES);
         Vector3 here = player.WorldPos;
         Vector3? best = null;
