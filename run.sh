@@ -10,11 +10,12 @@ dotnet build TILT.sln -v q -clp:NoSummary
 export TILT_GAME_DIR=${TILT_GAME_DIR:-/tmp/tilt-game}
 export TILT_INPUT_LOG=${TILT_INPUT_LOG:-$PWD/input.log}
 export TILT_SCREEN_IMAGE=${TILT_SCREEN_IMAGE:-$PWD/stubs/AddonFrame/screen.png}
-# The stand-in screen's calibration; the program reads it from its working folder (here).
-[ -f frame_config.json ] || cp stubs/AddonFrame/frame_config.json .
+# TILT starts in its own folder, as on Windows; the stand-in screen's calibration goes there.
+BIN=003_BlazorServer/bin/Debug/net10.0
+[ -f $BIN/frame_config.json ] || cp stubs/AddonFrame/frame_config.json $BIN/
 GAME=$(stubs/WowClassic/start.sh "$TILT_GAME_DIR")
 dotnet run --no-build --project stubs/VendorServer -- 5180 "$PWD/telegram_sent.jsonl" &
 STANDIN=$!
 trap 'kill $STANDIN $GAME 2>/dev/null' EXIT
 export VendorServer=http://127.0.0.1:5180 TelegramApi=http://127.0.0.1:5180/bot IconHost=http://127.0.0.1:5180
-dotnet 003_BlazorServer/bin/Debug/net10.0/TILT.dll --no-window
+(cd $BIN && dotnet TILT.dll --no-window)
