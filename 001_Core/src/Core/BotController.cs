@@ -254,8 +254,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
                 services.GetRequiredService<IMinimapImageProvider>(), services.GetService<AddonConfigurator>()?.Config.Title ?? string.Empty);
             yield return tracking;
         }
-        // Route names are written with a backslash (_gm\..., _fish\...).
-        string route = Path.Join(dataConfig.Path, (config.Paths.FirstOrDefault()?.PathFilename ?? string.Empty).Replace('\\', Path.DirectorySeparatorChar));
+        string route = dataConfig.RouteFile(config.Paths.FirstOrDefault()?.PathFilename ?? string.Empty);
         yield return new AutoGatherGoal(loggerFactory.CreateLogger<AutoGatherGoal>(), input, player, bits, wait, NewNavigation(input),
             services.GetRequiredService<IScreenImageProvider>(), services.GetRequiredService<IMinimapImageProvider>(),
             services.GetRequiredService<WorldMapAreaDB>(), gather, gatherKey, tracking, route, config.Mode == Mode.AutoGather, TimeProvider.System);

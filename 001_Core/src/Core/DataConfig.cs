@@ -21,6 +21,9 @@ public sealed class DataConfig
         Root = root;
     }
 
+    /// <summary>A route file under <see cref="Path"/>; route names name their folder with '\' (GatherMateRoutes, FishingPools).</summary>
+    public string RouteFile(string name) => System.IO.Path.Join(Path, name.Replace('\\', System.IO.Path.DirectorySeparatorChar));
+
     public static string DefaultRoot()
     {
         string? env = Environment.GetEnvironmentVariable(ENV_ROOT);

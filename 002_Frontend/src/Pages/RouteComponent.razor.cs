@@ -34,8 +34,7 @@ public class RouteComponent : ComponentBase, IDisposable
         string file = paths is { Length: > 0 } ? paths[0].PathFilename : null;
         if (file == loaded) return;
         loaded = file;
-        // Route files name their folder with '\' (GatherMateRoutes, FishingPools).
-        string path = file == null ? null : Path.Join(dataConfig.Path, file.Replace('\\', Path.DirectorySeparatorChar));
+        string path = file == null ? null : dataConfig.RouteFile(file);
         route = path != null && File.Exists(path)
             ? JArray.Parse(File.ReadAllText(path)).Select(p => new Vector2((float)p["X"], (float)p["Y"])).ToArray()
             : [];
