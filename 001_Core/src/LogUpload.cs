@@ -333,6 +333,10 @@ public sealed partial class LogUploadService : IDisposable {
         return -1;
       }
       var parsed = await resp.Content.ReadFromJsonAsync<LogUploadResponse>(Json).ConfigureAwait(false);
+      if (parsed is { Ok: false }) {
+        LogSkip(logger, parsed.Error ?? "ok: false");
+        return -1;
+      }
       // With a JSON null body, the whole slice counts as stored: offset 1000 plus 500 bytes gives
       // 1500.
       return parsed?.Stored ?? chunk.Offset + raw.Length;

@@ -94,6 +94,7 @@ namespace Core
                 if (resp.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     Message = "Сервер не принял ключ - обновите ключ на вкладке «Лицензия».";
+                    Changed?.Invoke();
                     return;
                 }
                 // 204 means nothing is offered. Available and the UI stay as they are.

@@ -87,6 +87,25 @@ public sealed class FishingGoalTests
         Assert.False(kit.Goal.CanRun());
     }
 
+    /// <summary>Moved off the cast spot and swimming: the walk back is given up once and the goal casts from here.</summary>
+    [Fact]
+    public void AWalkBackThatCannotBeMadeCastsFromHere()
+    {
+        using var kit = new FishingKit();
+        kit.At(1439, 7252, 700);
+        kit.Goal.Update();
+        kit.Bits(channeling: true);
+        kit.Goal.Update();
+
+        kit.At(1439, 7258, 700);
+        kit.Bits(channeling: false, swimming: true);
+        kit.Goal.OnEnter();
+        kit.Run(600);
+
+        Assert.Single(kit.Log, l => l.Contains("до места заброса не дошёл (6 ярдов)"));
+        Assert.Equal(2, kit.Input().Count(l => l == "down D1"));
+    }
+
     /// <summary>Full bags stop the goal before any cast.</summary>
     [Fact]
     public void FullBagsStop()

@@ -99,11 +99,11 @@ internal sealed class FishingKit : IDisposable
                 img[x, y] = c;
     }
 
-    /// <summary>The addon's flags: bit 6 is channeling.</summary>
-    public void Bits(bool channeling)
+    /// <summary>The addon's flags: bit 6 is channeling, bit 4 swimming.</summary>
+    public void Bits(bool channeling, bool swimming = false)
     {
         int[] data = new int[AddonCells.COUNT];
-        data[AddonCells.BITS] = channeling ? 1 << 6 : 0;
+        data[AddonCells.BITS] = (channeling ? 1 << 6 : 0) | (swimming ? 1 << 4 : 0);
         Services.GetRequiredService<AddonBits>().Update(data);
     }
 

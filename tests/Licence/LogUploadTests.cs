@@ -11,8 +11,8 @@ namespace Tests.Licence;
 [Collection("Static")]
 public sealed class LogUploadTests(VendorStandIn vendor) : IClassFixture<VendorStandIn>
 {
-    /// <summary>Answers each upload as stored up to its end and keeps what it was sent.</summary>
-    private sealed class Receiver : HttpMessageHandler
+    /// <summary>Answers each upload as stored up to its end, or with ok false and no figure, and keeps what it was sent.</summary>
+    private sealed class Receiver(bool ok = true) : HttpMessageHandler
     {
         public readonly List<(Uri Url, Dictionary<string, string> Headers, byte[] Body)> Got = [];
 
@@ -24,7 +24,7 @@ public sealed class LogUploadTests(VendorStandIn vendor) : IClassFixture<VendorS
             var headers = req.Headers.ToDictionary(h => h.Key, h => string.Join(",", h.Value));
             Got.Add((req.RequestUri!, headers, body.ToArray()));
             var stored = long.Parse(headers[LogUploadService.HEADER_OFFSET]) + body.Length;
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$"""{"ok":true,"stored":{{stored}}}""") };
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(ok ? $$"""{"ok":true,"stored":{{stored}}}""" : """{"ok":false,"error":"quota"}""") };
         }
     }
 
@@ -82,6 +82,11 @@ public sealed class LogUploadTests(VendorStandIn vendor) : IClassFixture<VendorS
 
         await upload.Tick();
         Assert.Equal(0, LogUploadState.Load(Path.Combine(logs, TiltLogFiles.STATE_FILE)).OffsetOf("out.log"));
+
+        using (var stored = Service(box.Dir, new Receiver())) await stored.Tick();
+        File.AppendAllText(Path.Combine(logs, "out.log"), "more\n");
+        using (var notOk = Service(box.Dir, new Receiver(ok: false))) await notOk.Tick();   // a success status with ok false
+        Assert.Equal(5, LogUploadState.Load(Path.Combine(logs, TiltLogFiles.STATE_FILE)).OffsetOf("out.log"));
     }
 
     [Fact]

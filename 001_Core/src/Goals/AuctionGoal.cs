@@ -355,7 +355,7 @@ public sealed partial class AuctionGoal : GoapGoal, Core.GOAP.IGoapEventListener
             wait.Update();
             if (InteractWithAuctioneer())
                 opened = wait.Until(OPEN_TIMEOUT, () => bits.AuctionFrameShown()) >= 0;
-            if (!opened) wait.Until(500, () => bits.AuctionFrameShown()); // racey frame show
+            if (!opened) opened = wait.Until(500, () => bits.AuctionFrameShown()) >= 0; // racey frame show
         }
         bool interactOk = opened;
         if (!interactOk)

@@ -486,7 +486,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
                 return;
             }
             StopHomeNav();
-            if (dxy > HOME_NAV_YARDS)
+            if (dxy > HOME_NAV_YARDS && Elapsed < homeReturnMs && !bits.Swimming())
             {
                 // BeginReturnHome re-enters Return with a new route and a budget sized from this
                 // distance.
@@ -511,14 +511,12 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
             return;
         }
 
-        // Reached only once the budget is spent or while swimming. Starting over means the walk
-        // back is never abandoned.
+        // Reached only once the budget is spent or while swimming: the walk back is given up.
         if (dxy > HOME_ARRIVE_YARDS)
         {
-            // Budget used up or swimming: start the walk back over.
+            // Casting from here: the next channel records the new home.
             LogReturnFailed(logger, (int)dxy);
-            BeginReturnHome(dxy);
-            return;
+            homeWorld = default;
         }
 
         // Turns back to the facing recorded at the first successful cast.
