@@ -295,7 +295,7 @@ public sealed partial class DesktopWindowService(
         Message = "App window is gone - shutting the bot down")]
     private static partial void LogWindowGone(ILogger logger);
 
-    [LoggerMessage(EventId = 904, Level = LogLevel.Information,
+    [LoggerMessage(EventId = 906, Level = LogLevel.Information,
         Message = "No app window connected for {Seconds}s - shutting the bot down")]
     private static partial void LogUiGone(ILogger logger, int seconds);
 

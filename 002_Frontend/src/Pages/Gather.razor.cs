@@ -615,12 +615,15 @@ public class Gather : ComponentBase, IDisposable
 
     private void OnTick() {
         if (System.Threading.Interlocked.Exchange(ref ticking, 1) == 1) return;
-        try {
-            RefreshPlan();
-            OnChanged();
-        } finally {
-            System.Threading.Volatile.Write(ref ticking, 0);
-        }
+        // The plan is refreshed on the renderer, as the buttons refresh it.
+        _ = InvokeAsync(() => {
+            try {
+                RefreshPlan();
+                StateHasChanged();
+            } finally {
+                System.Threading.Volatile.Write(ref ticking, 0);
+            }
+        });
     }
 
     public void Dispose() {

@@ -39,6 +39,8 @@ namespace Frontend.Pages
         /// </summary>
         private SaleCategory saleMask = LevelingSaleSettings.Load();
         private bool saleError;
+        // Bumped by each failed save, so the checkboxes are drawn anew with the stored mask.
+        private int saleFailures;
         private string routeMode = "auto";
         private readonly CancellationTokenSource lifetime = new();
 
@@ -156,6 +158,7 @@ namespace Frontend.Pages
             foreach (var rule in saleRules)
             {
                 builder.OpenElement(0, "label");
+                builder.SetKey((rule.Flag, saleFailures));
                 builder.AddAttribute(1, "class", "form-check mb-2");
                 builder.AddAttribute(2, Scope);
                 builder.OpenElement(3, "input");
@@ -472,6 +475,7 @@ namespace Frontend.Pages
             {
                 saleMask = updated;
             }
+            else saleFailures++;
         }
 
         private static string ChapterTitle(string name)

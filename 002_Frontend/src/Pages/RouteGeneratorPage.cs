@@ -164,7 +164,13 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
         if (context == null) return;
         busy = true;
         // lap goes up before sampling, so each Re-roll draws the next variant of the same context.
-        try { lap++; await SampleAndDraw(); } finally { busy = false; }
+        try { error = ""; lap++; await SampleAndDraw(); }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            logger.LogError(ex, "Route generation failed");
+        }
+        finally { busy = false; }
     }
 
     private async Task SampleAndDraw()

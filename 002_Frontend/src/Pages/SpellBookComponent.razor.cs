@@ -171,6 +171,7 @@ namespace Frontend.Pages
             int prevCastbar = castbarCount;
             int prevHash = lastSpellbookHash;
             int prevTrainable = trainableCount;
+            var prevSlots = slotEntries;
 
             // Clear the dirty flag before reading the bar, not after. A TextureChanged that
             // arrives during RebuildActionBar sets it again and is picked up by a later pass
@@ -178,11 +179,13 @@ namespace Frontend.Pages
             bool slotsDirty = actionBarDirty;
             actionBarDirty = false;
             RebuildActionBar();
+            // A slot's cast time can change with its texture and the counts unchanged.
+            bool barChanged = !slotEntries.SequenceEqual(prevSlots);
 
             bool spellbookChanged = prevHash != spellBookReader.Hash;
             // The spellbook is rebuilt on bar changes too, because its cast times come from the
             // action bar slots (BuildSpellCastTimeLookup), not from the spellbook itself.
-            if (spellbookChanged || slotsDirty || prevCastbar != castbarCount)
+            if (spellbookChanged || slotsDirty || barChanged || prevCastbar != castbarCount)
                 RebuildSpellbook();
 
             // Trainer states depend on the player level as well as the spellbook. A level-up alone
@@ -192,7 +195,7 @@ namespace Frontend.Pages
 
             // Repaint only when something shown here changed; otherwise frequent addon events
             // would re-render an unchanged page.
-            if (slotsDirty || spellbookChanged || prevPopulated != populatedCount
+            if (slotsDirty || barChanged || spellbookChanged || prevPopulated != populatedCount
                 || prevCastbar != castbarCount || prevTrainable != trainableCount)
             {
                 StateHasChanged();

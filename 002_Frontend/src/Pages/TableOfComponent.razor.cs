@@ -100,7 +100,7 @@ public class TableOfComponent : ComponentBase
     foreach (PropertyInfo info in properties)
     {
       if (info.GetIndexParameters().Length > 0)
-        return result;
+        continue;
 
       // Properties whose value is null produce no row.
       object? value = info.GetValue(obj, null);
@@ -109,12 +109,12 @@ public class TableOfComponent : ComponentBase
 
       if (info.PropertyType.IsArray && info.PropertyType != typeof(ActionBarCost[]))
       {
-        if (value is object[] collection)
+        if (value is System.Collections.IList collection)
         {
           // Primitive elements get the index appended without brackets, e.g. "Player.Slots3".
           // Other elements recurse and are prefixed by their own ToString(), not by this
           // property's name.
-          for (int i = 0; i < collection.Length; i++)
+          for (int i = 0; i < collection.Count; i++)
           {
             if (collection[i] != null && collection[i].GetType().IsPrimitive)
             {
