@@ -164,11 +164,9 @@ namespace Frontend.Pages
 
         private void Rebuild()
         {
-            // Snapshot the counters and hash before any rebuild, because RebuildActionBar and
-            // RebuildSpellbook overwrite them. The comparisons below need the values from before
-            // this pass.
-            int prevPopulated = populatedCount;
-            int prevCastbar = castbarCount;
+            // Snapshot the slots, counters and hash before any rebuild, because RebuildActionBar,
+            // RebuildSpellbook and RebuildTrainer replace them. The comparisons below need the
+            // values from before this pass.
             int prevHash = lastSpellbookHash;
             int prevTrainable = trainableCount;
             var prevSlots = slotEntries;
@@ -179,13 +177,14 @@ namespace Frontend.Pages
             bool slotsDirty = actionBarDirty;
             actionBarDirty = false;
             RebuildActionBar();
-            // A slot's cast time can change with its texture and the counts unchanged.
+            // Equal slot lists have equal counts; a slot's cast time can also change with its
+            // texture and the counts unchanged.
             bool barChanged = !slotEntries.SequenceEqual(prevSlots);
 
             bool spellbookChanged = prevHash != spellBookReader.Hash;
             // The spellbook is rebuilt on bar changes too, because its cast times come from the
             // action bar slots (BuildSpellCastTimeLookup), not from the spellbook itself.
-            if (spellbookChanged || slotsDirty || barChanged || prevCastbar != castbarCount)
+            if (spellbookChanged || slotsDirty || barChanged)
                 RebuildSpellbook();
 
             // Trainer states depend on the player level as well as the spellbook. A level-up alone
@@ -195,8 +194,7 @@ namespace Frontend.Pages
 
             // Repaint only when something shown here changed; otherwise frequent addon events
             // would re-render an unchanged page.
-            if (slotsDirty || barChanged || spellbookChanged || prevPopulated != populatedCount
-                || prevCastbar != castbarCount || prevTrainable != trainableCount)
+            if (slotsDirty || barChanged || spellbookChanged || prevTrainable != trainableCount)
             {
                 StateHasChanged();
             }
