@@ -158,8 +158,8 @@ public sealed partial class DesktopWindowService(
 
         // Stale windows are closed before the launch, so the new window cannot match the title
         // search and be closed too.
-        var stalebrowser = CloseStaleWindows();
-        if (stalebrowser > 0) LogStaleClosed(logger, stalebrowser);
+        var staleBrowsers = CloseStaleWindows();
+        if (staleBrowsers > 0) LogStaleClosed(logger, staleBrowsers);
         try { window = Process.Start(psi); }
         catch (Exception e)
         {
@@ -273,8 +273,8 @@ public sealed partial class DesktopWindowService(
                 try
                 {
                     var name = Process.GetProcessById((int)pid).ProcessName;
-                    if ((name.Equals("msedge", StringComparison.OrdinalIgnoreCase)
-                        || name.Equals("chrome", StringComparison.OrdinalIgnoreCase)))
+                    if (name.Equals("msedge", StringComparison.OrdinalIgnoreCase)
+                        || name.Equals("chrome", StringComparison.OrdinalIgnoreCase))
                     {
                         found = true;
                         // This runs on every poll that finds the window, so the icon is posted
