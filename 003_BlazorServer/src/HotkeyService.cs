@@ -161,7 +161,7 @@ public sealed partial class HotkeyService : IHostedService, IDisposable
         LogToggled(logger, becameActive ? "продолжает" : "на паузе");
     }
 
-    private sealed class HotkeyWindow : System.Windows.Forms.NativeWindow
+    private sealed class HotkeyWindow : NativeWindow
     {
         private readonly Action<int> onHotkey;
 
@@ -172,7 +172,7 @@ public sealed partial class HotkeyService : IHostedService, IDisposable
             CreateHandle(new CreateParams { Parent = new IntPtr(-3) });
         }
 
-        protected override void WndProc(ref System.Windows.Forms.Message m)
+        protected override void WndProc(ref Message m)
         {
             if (m.Msg == WM_HOTKEY)
                 onHotkey((int)m.WParam);
