@@ -230,34 +230,34 @@ namespace Core
                         return false;
                     }
 
-                    string full = Path.Combine(dir, "files");
-                    ZipFile.ExtractToDirectory(zip, full);
+                    string extracted = Path.Combine(dir, "files");
+                    ZipFile.ExtractToDirectory(zip, extracted);
                     Set("Устанавливаю…");
                     string exe = Environment.ProcessPath ?? throw new InvalidOperationException("нет пути exe");
                     // For example, C:\App\TILT.exe becomes C:\App\TILT.old.exe.
                     string old = Path.ChangeExtension(exe, null) + OLD_SUFFIX;
-                    string neu = Path.Combine(full, "TILT.exe");
-                    if (!File.Exists(neu))
+                    string newExe = Path.Combine(extracted, "TILT.exe");
+                    if (!File.Exists(newExe))
                     {
                         throw new InvalidDataException("В обновлении нет TILT.exe");
                     }
                     changes = new UpdateFileChanges(Path.Combine(dir, "backup"));
-                    string jsonSrc = Path.Combine(full, "Json");
+                    string jsonSrc = Path.Combine(extracted, "Json");
                     if (Directory.Exists(jsonSrc))
                     {
                         DataUpdate.Result r = DataUpdate.Apply(jsonSrc, dataConfig.Root, rel.Version, changes);
                         LogData(logger, r.Updated, r.Kept, r.BackedUp);
                     }
-                    foreach (string f in Directory.EnumerateFiles(full, "*", SearchOption.AllDirectories))
+                    foreach (string f in Directory.EnumerateFiles(extracted, "*", SearchOption.AllDirectories))
                     {
-                        string rel2 = Path.GetRelativePath(full, f);
+                        string relativePath = Path.GetRelativePath(extracted, f);
                         // TILT.exe is placed last, after the running executable is moved aside.
                         // The Json subtree is handled by DataUpdate instead of plain copying.
-                        if (rel2.Equals("TILT.exe", StringComparison.OrdinalIgnoreCase) || rel2.StartsWith("Json" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        if (relativePath.Equals("TILT.exe", StringComparison.OrdinalIgnoreCase) || relativePath.StartsWith("Json" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             continue;
                         }
-                        string target = Path.Combine(baseDir, rel2);
+                        string target = Path.Combine(baseDir, relativePath);
                         // No archive entry may land on the running executable or its .old copy.
                         // Those two paths are handled only by the move and rollback steps below.
                         if (target.Equals(exe, StringComparison.OrdinalIgnoreCase) || target.Equals(old, StringComparison.OrdinalIgnoreCase))
@@ -281,7 +281,7 @@ namespace Core
                     // executable back only when it was actually moved.
                     executable = exe;
                     previousExecutable = old;
-                    changes.Copy(neu, exe);
+                    changes.Copy(newExe, exe);
                     Set("Перезапуск…");
                     using Process p = Process.Start(
                         new ProcessStartInfo(exe, WAIT_PID_ARG + " " + Environment.ProcessId) { UseShellExecute = false, WorkingDirectory = baseDir }
