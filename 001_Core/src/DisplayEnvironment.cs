@@ -53,8 +53,8 @@ namespace Core
                     for (uint outputIndex = 0; adapter.EnumOutputs(outputIndex, out var output).Success; outputIndex++)
                     using (output)
                     {
-                        var symLink = output.Description;
-                        if (symLink.Monitor != hmonitor)
+                        var description = output.Description;
+                        if (description.Monitor != hmonitor)
                             continue;
 
                         var hdr = false;
@@ -65,7 +65,7 @@ namespace Core
                             if (output6 != null)
                                 hdr = output6.Description1.ColorSpace == ColorSpaceType.RgbFullG2084NoneP2020;
 
-                        return new MonitorInfo(true, hdr, symLink.DeviceName, (int)adapterIndex, symLink.DesktopCoordinates);
+                        return new MonitorInfo(true, hdr, description.DeviceName, (int)adapterIndex, description.DesktopCoordinates);
                     }
             }
             catch (SharpGen.Runtime.SharpGenException)
