@@ -163,9 +163,9 @@ public sealed partial class GatherTrackingGoal : GoapGoal
         }
 
         /* Зум 3 — пока бот не у узла. */
-        var ms = minimap.MinimapSettings;
+        var minimapSettings = minimap.MinimapSettings;
         // A Width of 0 means the minimap settings hold no reading yet, so the zoom is left alone.
-        if (ms.Width > 0 && ms.Zoom != GATHER_MINIMAP_ZOOM && !AutoGatherGoal.NearNode)
+        if (minimapSettings.Width > 0 && minimapSettings.Zoom != GATHER_MINIMAP_ZOOM && !AutoGatherGoal.NearNode)
         {
             chat.Run($"/run Minimap:SetZoom({GATHER_MINIMAP_ZOOM})");
         }
@@ -175,10 +175,10 @@ public sealed partial class GatherTrackingGoal : GoapGoal
         // the rest of the line into a Lua comment.
         if (addonTitle.Length > 0)
         {
-            string info = $"/run {addonTitle}:{ADDON_TRACK}(\"" +
+            string command = $"/run {addonTitle}:{ADDON_TRACK}(\"" +
                           $"{(tracking == Tracking.Herbs ? TRACK_HERBS : TRACK_ORE)}\")--";
-            chat.Run(info);
-            LogSwitch(logger, tracking, info);
+            chat.Run(command);
+            LogSwitch(logger, tracking, command);
         }
         else if (key != null && (tracking != Current || spell.Length == 0))
         {
