@@ -7,7 +7,7 @@ namespace Core.Goals;
 // Waypoint bookkeeping for routes computed on the world map.
 public sealed class BattlegroundNavigation(IPPather pather)
 {
-    private IPPather wn = pather;
+    private IPPather pather = pather;
 
     // How often to recompute the world-map route, once a fresh position fix has arrived.
     public const int REPLAN_MS = 1500;
@@ -46,7 +46,7 @@ public sealed class BattlegroundNavigation(IPPather pather)
         // through them instead of querying again.
         if (floorMap != map || MapDistance(floorPosition, pos) > 4f)
         {
-            floorCandidates = wn.WalkableFloors(map, world);
+            floorCandidates = pather.WalkableFloors(map, world);
             // Without a known floor, or after a map change or a long move, start from the lowest level.
             if (StartFloor == 0 || floorMap != map || MapDistance(floorPosition, pos) > 10f)
                 Array.Sort(floorCandidates);
@@ -91,7 +91,7 @@ public sealed class BattlegroundNavigation(IPPather pather)
             plannedAt = now;
             fixUsed = fixTime;
             LastError = null;
-            try { route = wn.FindMapRoute(uiMap, new(pos, StartFloor), new(target, 0)); }
+            try { route = pather.FindMapRoute(uiMap, new(pos, StartFloor), new(target, 0)); }
             catch (Exception e) { route = []; LastError = e; }
             index = 0;
         }
