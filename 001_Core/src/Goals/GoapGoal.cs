@@ -57,8 +57,8 @@ public abstract partial class GoapGoal
         // Every "Goal" is removed, and a space goes before each capital. "GatherTrackingGoal"
         // becomes " Gather Tracking", so Name keeps a leading space and is trimmed below. A name
         // that is only "Goal" leaves an empty string, and friendly[0] throws.
-        string unprefixed = name.Replace("Goal", "");
-        string friendly = RegexGoalName().Replace(unprefixed, m => $" {m.Value.ToUpperInvariant()}");
+        string withoutGoal = name.Replace("Goal", "");
+        string friendly = RegexGoalName().Replace(withoutGoal, m => $" {m.Value.ToUpperInvariant()}");
         Name = friendly[0].ToString().ToUpper() + friendly[1..];
         DisplayName = RussianName(Name.Trim());
     }
