@@ -357,8 +357,7 @@ public sealed partial class AuctionGoal : GoapGoal, Core.GOAP.IGoapEventListener
                 opened = wait.Until(OPEN_TIMEOUT, () => bits.AuctionFrameShown()) >= 0;
             if (!opened) opened = wait.Until(500, () => bits.AuctionFrameShown()) >= 0; // racey frame show
         }
-        bool interactOk = opened;
-        if (!interactOk)
+        if (!opened)
         {
             LogWarn("Failed to interact with auctioneer");
             state = State.Finished;
