@@ -76,7 +76,7 @@ public sealed class TransportSoundListener : IDisposable
     {
         running = false;
         // Waits at most 200 ms; as a background thread it cannot keep the process alive.
-        thread?.Join(HISTORY);
+        thread?.Join(200);
         thread = null;
     }
 
