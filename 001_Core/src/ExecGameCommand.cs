@@ -49,7 +49,7 @@ namespace Core
             // One random delay is reused for all three pauses of this command.
             var delayMs = Random.Shared.Next(100, 250);
 
-            input.PressRandom(ConsoleKey.Enter, 40, token);
+            input.PressRandom(ConsoleKey.Enter, WowProcessInput.DEFAULT_PRESS_MS, token);
             // The wait ends early once the token is cancelled.
             token.WaitHandle.WaitOne(delayMs);
 
@@ -60,7 +60,7 @@ namespace Core
             // the addon has reported since. Without bits it is 0.
             var windowSampleBeforeClose = bits?.Sample ?? 0;
 
-            input.PressRandom(ConsoleKey.Enter, 40, token);
+            input.PressRandom(ConsoleKey.Enter, WowProcessInput.DEFAULT_PRESS_MS, token);
             token.WaitHandle.WaitOne(delayMs);
             EnsureChatClosed(windowSampleBeforeClose);
         }
@@ -86,7 +86,7 @@ namespace Core
                 return;
 
             logger.LogWarning("После команды поле чата осталось открытым, отменяю ввод");
-            input.PressRandom(ConsoleKey.Escape, 40, token);
+            input.PressRandom(ConsoleKey.Escape, WowProcessInput.DEFAULT_PRESS_MS, token);
         }
     }
 }

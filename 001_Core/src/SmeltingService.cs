@@ -73,8 +73,8 @@ public sealed partial class SmeltingService(
         token.WaitHandle.WaitOne(STEP_MS);
 
         // нажать клавишу слота с макросом
-        if (key.Modifier != ModifierKey.None) input.PressRandomWithModifier(key.ConsoleKey, key.Modifier, 40, token);
-        else input.PressRandom(key.ConsoleKey, 40, token);
+        if (key.Modifier != ModifierKey.None) input.PressRandomWithModifier(key.ConsoleKey, key.Modifier, Game.WowProcessInput.DEFAULT_PRESS_MS, token);
+        else input.PressRandom(key.ConsoleKey, Game.WowProcessInput.DEFAULT_PRESS_MS, token);
         token.WaitHandle.WaitOne(STEP_MS);
 
         for (var batch = 0; batch < MAX_BATCHES && !token.IsCancellationRequested; batch++)
@@ -94,7 +94,7 @@ public sealed partial class SmeltingService(
 
         // Escape is pressed after every loop exit, including a break or cancellation, but not
         // after the early returns.
-        input.PressRandom(ConsoleKey.Escape, 40, token);
+        input.PressRandom(ConsoleKey.Escape, Game.WowProcessInput.DEFAULT_PRESS_MS, token);
 
         return null;
     }
