@@ -2,8 +2,7 @@ namespace Core;
 
 /// <summary>
 /// A boat, zeppelin or flight the guide has the character ride: while <see cref="Riding"/> is on, goals
-/// that walk somewhere wait. The guide's own transit part sets it; none of the first commit's goals
-/// rides, so it stays off until that part comes.
+/// that walk somewhere wait. No goal rides yet, so nothing sets it and it stays off.
 /// </summary>
 public static class GuideTransit
 {
