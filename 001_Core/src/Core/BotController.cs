@@ -127,7 +127,7 @@ public sealed partial class BotController(ILogger<BotController> logger, ILogger
     private FishingGoal Fishing(ClassConfiguration config, ConfigurableInput input, Wait wait)
     {
         PlayerDirection direction = new(input, player);
-        return ActivatorUtilities.CreateInstance<FishingGoal>(services, input, wait, config, direction, cts!, NewNavigation(input, direction), (IBotController)this);
+        return ActivatorUtilities.CreateInstance<FishingGoal>(services, input, wait, config, direction, cts!, NewNavigation(input, direction), this);
     }
 
     /// <summary>
