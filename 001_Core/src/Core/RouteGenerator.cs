@@ -237,7 +237,7 @@ public sealed partial class RouteGenerator(ILogger<RouteGenerator> logger, DataC
     private static Vector3 Floor(Dictionary<(int, int), (float Floor, int Spawns)> walkable, Vector3 p, float cell)
     {
         var key = CellOf(p, cell);
-        if (!walkable.TryGetValue(key, out var c))
+        if (!walkable.TryGetValue(key, out _))
             key = walkable.Keys.MinBy(k => (k.Item1 - key.Item1) * (k.Item1 - key.Item1) + (k.Item2 - key.Item2) * (k.Item2 - key.Item2));
         return new Vector3(p.X, p.Y, walkable[key].Floor);
     }
