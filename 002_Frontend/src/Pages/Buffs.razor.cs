@@ -120,15 +120,11 @@ namespace Frontend.Pages
                 __builder.OpenElement(12, "p");
                 __builder.AddAttribute(13, "class", "text-muted small mb-2");
                 __builder.AddMarkupContent(14, "\r\n                Аддон присылает, где лежат кнопки баффов, бот вырезает иконки из кадра и сравнивает\r\n                с эталонами заклинаний, о которых спрашивает профиль (сходство от\r\n                ");
-                var __s15 = __builder;
                 // F2 and F0 format with the current culture, so the decimal separator shown can
                 // differ from the one in the literal.
-                var __v15 = 0.82f.ToString("F2");
-                __s15.AddContent(15, __v15);
+                __builder.AddContent(15, 0.82f.ToString("F2"));
                 __builder.AddMarkupContent(16, " и средняя разница до\r\n                ");
-                var __s17 = __builder;
-                var __v17 = 70f.ToString("F0");
-                __s17.AddContent(17, __v17);
+                __builder.AddContent(17, 70f.ToString("F0"));
                 __builder.AddMarkupContent(18, "). Проверить любое заклинание:\r\n            ");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(19, "\r\n            ");
@@ -194,9 +190,7 @@ namespace Frontend.Pages
                             __builder.CloseElement();
                             __builder.AddContent(56, " ");
                             __builder.OpenElement(57, "small");
-                            var __s58 = __builder;
-                            var __v58 = slot.Score.ToString("F2");
-                            __s58.AddContent(58, __v58);
+                            __builder.AddContent(58, slot.Score.ToString("F2"));
                             __builder.CloseElement();
                         }
                         else
@@ -213,13 +207,9 @@ namespace Frontend.Pages
                         __builder.AddContent(64, " ");
                         __builder.OpenElement(65, "small");
                         __builder.AddAttribute(66, "class", "text-muted");
-                        var __s67 = __builder;
-                        var __v67 = slot.BestScore.ToString("F2");
-                        __s67.AddContent(67, __v67);
+                        __builder.AddContent(67, slot.BestScore.ToString("F2"));
                         __builder.AddMarkupContent(68, ", разница ");
-                        var __s69 = __builder;
-                        var __v69 = slot.Mad.ToString("F0");
-                        __s69.AddContent(69, __v69);
+                        __builder.AddContent(69, slot.Mad.ToString("F0"));
                         __builder.CloseElement();
                         __builder.CloseElement();
                         __builder.AddMarkupContent(70, "\r\n                                ");
@@ -293,9 +283,7 @@ namespace Frontend.Pages
                             __builder.AddMarkupContent(109, "кнопка ");
                             __builder.AddContent(110, t.LastSlot);
                             __builder.AddMarkupContent(111, ", сходство ");
-                            var __s112 = __builder;
-                            var __v112 = t.LastScore.ToString("F2");
-                            __s112.AddContent(112, __v112);
+                            __builder.AddContent(112, t.LastScore.ToString("F2"));
                             __builder.CloseElement();
                         }
                         else
