@@ -121,10 +121,10 @@ namespace Frontend.Pages
                 __builder.AddAttribute(13, "class", "text-muted small mb-2");
                 __builder.AddMarkupContent(14, "\r\n                Аддон присылает, где лежат кнопки баффов, бот вырезает иконки из кадра и сравнивает\r\n                с эталонами заклинаний, о которых спрашивает профиль (сходство от\r\n                ");
                 // F2 and F0 format with the current culture, so the decimal separator shown can
-                // differ from the one in the literal.
-                __builder.AddContent(15, 0.82f.ToString("F2"));
+                // differ from the one in the constants' source.
+                __builder.AddContent(15, BuffBarRecognizer.MIN_CORRELATION.ToString("F2"));
                 __builder.AddMarkupContent(16, " и средняя разница до\r\n                ");
-                __builder.AddContent(17, 70f.ToString("F0"));
+                __builder.AddContent(17, BuffBarRecognizer.MAX_MAD.ToString("F0"));
                 __builder.AddMarkupContent(18, "). Проверить любое заклинание:\r\n            ");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(19, "\r\n            ");
