@@ -566,8 +566,8 @@ public class Gather : ComponentBase, IDisposable
         installMessage = null;
         try {
             var result = await installer.InstallAsync(AddonInstaller.GatherMate);
-            installOk = result.Item1;
-            installMessage = result.Item2;
+            installOk = result.Ok;
+            installMessage = result.Message;
         } finally {
             installing = false;
         }
