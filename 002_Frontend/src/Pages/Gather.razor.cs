@@ -34,7 +34,7 @@ public class Gather : ComponentBase, IDisposable
 
     public const int REFRESH_MS = 1000;
 
-    private int lastAmount;
+    private int lastNodeCount;
     private System.Threading.Timer timer;
     private GatherAutoStarter starter;
     private AddonInstaller installer;
@@ -643,13 +643,13 @@ public class Gather : ComponentBase, IDisposable
         }
     }
 
-    protected void NodeFoundHandler(int nodeFound) {
+    protected void NodeFoundHandler(int nodeCount) {
         if (!botController.IsBotActive || IsAuto) return;
 
-        if (lastAmount != nodeFound) {
-            lastAmount = nodeFound;
+        if (lastNodeCount != nodeCount) {
+            lastNodeCount = nodeCount;
 
-            if (nodeFound > 0) {
+            if (nodeCount > 0) {
                 botController.MinimapNodeFound();
                 JSRuntime.InvokeVoidAsync("play");
             } else {
