@@ -126,9 +126,9 @@ public class TableOfComponent : ComponentBase
             }
             else if (collection[i] != null)
             {
-              var c_result = GetPropertyValues(collection[i]);
-              if (c_result != null && c_result.Count > 0)
-                result.AddRange(c_result);
+              var elementFields = GetPropertyValues(collection[i]);
+              if (elementFields != null && elementFields.Count > 0)
+                result.AddRange(elementFields);
             }
           }
         }
@@ -141,8 +141,8 @@ public class TableOfComponent : ComponentBase
           // 8 looks up slot 3.
           for (int i = 0; i < collection.Length; i += 4)
           {
-            var binding_bar = KeyBindingDefaults.GetBySlot((i / 4) + 1);
-            string bar = binding_bar.HasValue ? binding_bar.Value.KeyName ?? "?" : "?";
+            var binding = KeyBindingDefaults.GetBySlot((i / 4) + 1);
+            string bar = binding.HasValue ? binding.Value.KeyName ?? "?" : "?";
             // Index and key name are right-aligned to two characters so rows line up, e.g. "[idx:
             // 8 | bar: ?]".
             string desc = $"[idx:{i,2} | bar:{bar,2}]";
@@ -172,15 +172,15 @@ public class TableOfComponent : ComponentBase
           var set = value as HashSet<int>;
           if (set != null)
           {
-            int id = 0;
+            int position = 0;
             foreach (var item in set)
             {
               result.Add(new ObjectField
               {
-                Name = $"    {prefix}{info.Name}[{id}]",
+                Name = $"    {prefix}{info.Name}[{position}]",
                 Value = $"{item}"
               });
-              id++;
+              position++;
             }
           }
         }
