@@ -181,13 +181,13 @@ public partial class History
     private static string RouteName(string path)
     {
         var name = System.IO.Path.GetFileNameWithoutExtension(path);
-        var legacy = name.Split('_', StringSplitOptions.RemoveEmptyEntries);
+        var parts = name.Split('_', StringSplitOptions.RemoveEmptyEntries);
         // Only names with a numeric first part and at least three parts are parsed. Any other name
         // is shown as it stands.
-        if (legacy.Length >= 3 && int.TryParse(legacy[0], out _))
+        if (parts.Length >= 3 && int.TryParse(parts[0], out _))
         {
-            var zone = WowNames.Zone(legacy[1]);
-            var goal = string.Join(" ", legacy.Skip(2).Where(p =>
+            var zone = WowNames.Zone(parts[1]);
+            var goal = string.Join(" ", parts.Skip(2).Where(p =>
                 p != "gm" && p != "vein" && p != "herb" && p != "both" && p != "pools"));
             return string.IsNullOrEmpty(goal) ? zone : $"{zone} · {goal}";
         }
