@@ -48,7 +48,7 @@ namespace Frontend.Shared
         private ILogger logger { set; get; } = default!;
 
         /// <summary>
-        /// Rebuilt on every sidebar data request; pd and pe append to this field.
+        /// Rebuilt on every sidebar data request; AddGroup and AddItem append to this field.
         /// </summary>
         List<NavItem> navItems = new();
 

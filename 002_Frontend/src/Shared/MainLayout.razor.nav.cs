@@ -180,7 +180,7 @@ namespace Frontend.Shared
         string tone = string.Empty;
 
         /// <summary>Section header; following items are placed under it.</summary>
-        private void pd(string id, string text, string icon, string t)
+        private void AddGroup(string id, string text, string icon, string t)
         {
             groupId = id;
             tone = t;
@@ -188,9 +188,9 @@ namespace Frontend.Shared
         }
 
         /// <summary>Section item under the most recent header.</summary>
-        private void pe(string id, string href, string text, string icon, NavLinkMatch match = NavLinkMatch.Prefix)
+        private void AddItem(string id, string href, string text, string icon, NavLinkMatch match = NavLinkMatch.Prefix)
         {
-            // Example: after pd("g1", …, "play"), pe("0", "/", "Старт", "play") gives
+            // Example: after AddGroup("g1", …, "play"), AddItem("0", "/", "Старт", "play") gives
             // CustomIconName "ti ti-play tc-play" and ParentId "g1".
             navItems.Add(new NavItem { Id = id, Href = href, Text = Loc.T(text), CustomIconName = "ti ti-" + icon + " tc-" + tone, Match = match, ParentId = groupId });
         }
@@ -207,75 +207,75 @@ namespace Frontend.Shared
             navItems = new();
             // Reset so items are not attached to the header of a previous build.
             groupId = string.Empty;   // ParentId stamped onto subsequent items
-            tone = string.Empty;   // section colour (tc-<tone>), set by pd
+            tone = string.Empty;   // section colour (tc-<tone>), set by AddGroup
 
             // --- Играть ---
-            pd("g1", "Играть", "play", "play");
+            AddGroup("g1", "Играть", "play", "play");
 
             // All match keeps "/" from being active on every page, because every path starts with
             // "/".
-            pe("0", "/", "Старт", "play", NavLinkMatch.All);
+            AddItem("0", "/", "Старт", "play", NavLinkMatch.All);
             if (gatheringPresets)        // see comment above
             {
-                pe("22", "/Leveling", "Прокачка", "guide");
-                pe("8", "/Gather", "Профессии", "ore");
+                AddItem("22", "/Leveling", "Прокачка", "guide");
+                AddItem("8", "/Gather", "Профессии", "ore");
             }
-            if (!HideClassConfig) pe("2", "/ClassConfigPage", "Свой профиль", "custom");
+            if (!HideClassConfig) AddItem("2", "/ClassConfigPage", "Свой профиль", "custom");
 
             // --- Сессия ---
-            pd("g2", "Сессия", "session", "session");
+            AddGroup("g2", "Сессия", "session", "session");
 
-            pe("16", "/History", "История", "history");
-            pe("4", "/Swag", "Сумки и экипировка", "bag");
-            pe("13", "/Log", "Журнал", "journal");
+            AddItem("16", "/History", "История", "history");
+            AddItem("4", "/Swag", "Сумки и экипировка", "bag");
+            AddItem("13", "/Log", "Журнал", "journal");
             // A null ClassConfig counts as no mail. The Mode check only runs when Mail is true, so
             // ClassConfig is not null there.
             if ((botController.ClassConfig?.Mail ?? false) &&
                 botController.ClassConfig.Mode != Core.Mode.MillAndSell)
             {
-                pe("17", "/Mail", "Почта", "mail");
+                AddItem("17", "/Mail", "Почта", "mail");
             }
 
             // --- Персонаж ---
-            pd("g3", "Персонаж", "character", "char");
+            AddGroup("g3", "Персонаж", "character", "char");
 
-            pe("18", "/Talents", "Таланты", "talents");
-            pe("15", "/SpellBook", "Заклинания", "spellbook");
+            AddItem("18", "/Talents", "Таланты", "talents");
+            AddItem("15", "/SpellBook", "Заклинания", "spellbook");
 
             // --- Мир ---
-            pd("g4", "Мир", "world", "world");
+            AddGroup("g4", "Мир", "world", "world");
 
-            if (hasLeaflet) pe("6", "/Leaflet", "Карта", "world");
-            if (!HideClassConfig) pe("5", "/RecordPath", "Редактор пути", "signpost");
+            if (hasLeaflet) AddItem("6", "/Leaflet", "Карта", "world");
+            if (!HideClassConfig) AddItem("5", "/RecordPath", "Редактор пути", "signpost");
 
             // --- Настройки ---
-            pd("g5", "Настройки", "settings", "set");
+            AddGroup("g5", "Настройки", "settings", "set");
 
-            pe("24", "/Setup", "Готовность", "check");
+            AddItem("24", "/Setup", "Готовность", "check");
 
-            pe("23", "/Automation", "Поведение бота", "cup");
+            AddItem("23", "/Automation", "Поведение бота", "cup");
 
-            pe("11", "/KeyBindings", "Клавиши", "keyboard");
+            AddItem("11", "/KeyBindings", "Клавиши", "keyboard");
 
-            pe("10", "/FrameConfiguration", "Калибровка", "calibrate");
+            AddItem("10", "/FrameConfiguration", "Калибровка", "calibrate");
 
-            pe("14", "/Settings", "Интерфейс", "settings");
+            AddItem("14", "/Settings", "Интерфейс", "settings");
 
             // Always listed, so the key can be reached from the full menu.
-            pe("26", "/License", "Ключ и обновления", "key");
+            AddItem("26", "/License", "Ключ и обновления", "key");
 
-            pe("27", "/Help", "Помощь", "journal");
+            AddItem("27", "/Help", "Помощь", "journal");
 
             // Developer items appear only while DevMode is on. The Leaflet-based route page also
             // needs a Leaflet client.
             if (UiPrefs.DevMode)
             {
-                pd("g6", "Для разработчика", "dev", "dev");
-                pe("3", "/Screenshot", "Экран игры", "screen");
-                pe("25", "/Buffs", "Баффы", "buffs");
-                if (hasLeaflet) pe("21", "/RouteGen", "Маршруты", "route");
-                pe("7", "/RawPlayerReader", "Сырые данные", "dev");
-                pe("20", "/RestartServer", "Перезапуск", "restart");
+                AddGroup("g6", "Для разработчика", "dev", "dev");
+                AddItem("3", "/Screenshot", "Экран игры", "screen");
+                AddItem("25", "/Buffs", "Баффы", "buffs");
+                if (hasLeaflet) AddItem("21", "/RouteGen", "Маршруты", "route");
+                AddItem("7", "/RawPlayerReader", "Сырые данные", "dev");
+                AddItem("20", "/RestartServer", "Перезапуск", "restart");
             }
 
             return navItems;
