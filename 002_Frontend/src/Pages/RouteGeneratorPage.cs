@@ -325,7 +325,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(35, "class", "form-control");
                 __builder4.AddAttribute(36, "placeholder", "Elwynn Forest");
                 __builder4.AddAttribute(37, "value", settings.Zone);
-                __builder4.AddAttribute(38, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Zone = (string)__value, settings.Zone), settings.Zone));
+                __builder4.AddAttribute(38, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Zone = __value, settings.Zone), settings.Zone));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.AddMarkupContent(39, "\r\n                    ");
@@ -339,7 +339,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(46, "class", "form-control");
                 __builder4.AddAttribute(47, "placeholder", "Northshire Valley");
                 __builder4.AddAttribute(48, "value", settings.Subzone);
-                __builder4.AddAttribute(49, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Subzone = (string)__value, settings.Subzone), settings.Subzone));
+                __builder4.AddAttribute(49, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Subzone = __value, settings.Subzone), settings.Subzone));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.AddMarkupContent(50, "\r\n                    ");
@@ -353,7 +353,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(57, "class", "form-control");
                 __builder4.AddAttribute(58, "placeholder", "Level >= PlayerLevel - 3 && Level <= PlayerLevel + 2 && !Elite");
                 __builder4.AddAttribute(59, "value", settings.Mobs);
-                __builder4.AddAttribute(60, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Mobs = (string)__value, settings.Mobs), settings.Mobs));
+                __builder4.AddAttribute(60, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Mobs = __value, settings.Mobs), settings.Mobs));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.AddMarkupContent(61, "\r\n                    ");
@@ -368,7 +368,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.OpenElement(69, "select");
                 __builder4.AddAttribute(70, "class", "form-select");
                 __builder4.AddAttribute(71, "value", settings.Mode);
-                __builder4.AddAttribute(72, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<global::Core.RouteGenMode>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Mode = (global::Core.RouteGenMode)__value, settings.Mode), settings.Mode));
+                __builder4.AddAttribute(72, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<global::Core.RouteGenMode>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Mode = __value, settings.Mode), settings.Mode));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.OpenElement(73, "option");
                 __builder4.AddAttribute(74, "value", RouteGenMode.Wander);
@@ -389,7 +389,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(85, "type", "number");
                 __builder4.AddAttribute(86, "class", "form-control");
                 __builder4.AddAttribute(87, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(settings.Stops, CultureInfo.InvariantCulture));
-                __builder4.AddAttribute(88, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<int>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Stops = (int)__value, settings.Stops), settings.Stops, CultureInfo.InvariantCulture));
+                __builder4.AddAttribute(88, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<int>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Stops = __value, settings.Stops), settings.Stops, CultureInfo.InvariantCulture));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.CloseElement();
@@ -403,7 +403,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.OpenElement(95, "select");
                 __builder4.AddAttribute(96, "class", "form-select");
                 __builder4.AddAttribute(97, "value", settings.Focus);
-                __builder4.AddAttribute(98, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<global::Core.RouteFocus>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Focus = (global::Core.RouteFocus)__value, settings.Focus), settings.Focus));
+                __builder4.AddAttribute(98, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<global::Core.RouteFocus>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.Focus = __value, settings.Focus), settings.Focus));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.OpenElement(99, "option");
                 __builder4.AddAttribute(100, "value", RouteFocus.Density);
@@ -431,7 +431,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(117, "type", "number");
                 __builder4.AddAttribute(118, "class", "form-control");
                 __builder4.AddAttribute(119, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(settings.WaypointSpacingYards, CultureInfo.InvariantCulture));
-                __builder4.AddAttribute(120, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.WaypointSpacingYards = (float)__value, settings.WaypointSpacingYards), settings.WaypointSpacingYards, CultureInfo.InvariantCulture));
+                __builder4.AddAttribute(120, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.WaypointSpacingYards = __value, settings.WaypointSpacingYards), settings.WaypointSpacingYards, CultureInfo.InvariantCulture));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.CloseElement();
@@ -446,7 +446,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(128, "type", "number");
                 __builder4.AddAttribute(129, "class", "form-control");
                 __builder4.AddAttribute(130, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(settings.PaddingYards, CultureInfo.InvariantCulture));
-                __builder4.AddAttribute(131, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.PaddingYards = (float)__value, settings.PaddingYards), settings.PaddingYards, CultureInfo.InvariantCulture));
+                __builder4.AddAttribute(131, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.PaddingYards = __value, settings.PaddingYards), settings.PaddingYards, CultureInfo.InvariantCulture));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.CloseElement();
@@ -458,7 +458,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(137, "type", "number");
                 __builder4.AddAttribute(138, "class", "form-control");
                 __builder4.AddAttribute(139, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(settings.MaxVerticalDelta, CultureInfo.InvariantCulture));
-                __builder4.AddAttribute(140, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.MaxVerticalDelta = (float)__value, settings.MaxVerticalDelta), settings.MaxVerticalDelta, CultureInfo.InvariantCulture));
+                __builder4.AddAttribute(140, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.MaxVerticalDelta = __value, settings.MaxVerticalDelta), settings.MaxVerticalDelta, CultureInfo.InvariantCulture));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.CloseElement();
@@ -473,7 +473,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(148, "type", "number");
                 __builder4.AddAttribute(149, "class", "form-control");
                 __builder4.AddAttribute(150, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(settings.MinSpacingYards, CultureInfo.InvariantCulture));
-                __builder4.AddAttribute(151, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.MinSpacingYards = (float)__value, settings.MinSpacingYards), settings.MinSpacingYards, CultureInfo.InvariantCulture));
+                __builder4.AddAttribute(151, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<float>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => settings.MinSpacingYards = __value, settings.MinSpacingYards), settings.MinSpacingYards, CultureInfo.InvariantCulture));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.CloseElement();
@@ -488,7 +488,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 __builder4.AddAttribute(160, "value", global::Microsoft.AspNetCore.Components.BindConverter.FormatValue(seed, CultureInfo.InvariantCulture));
                 // Binding to int? lets a cleared field become null, and SampleAndDraw turns null
                 // into a random seed.
-                __builder4.AddAttribute(161, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<int?>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => seed = (int?)__value, seed), seed, CultureInfo.InvariantCulture));
+                __builder4.AddAttribute(161, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<int?>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => seed = __value, seed), seed, CultureInfo.InvariantCulture));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.AddMarkupContent(162, "\r\n                        ");
@@ -528,7 +528,7 @@ public class RouteGeneratorPage : ComponentBase, IDisposable
                 // Shows the name Save will use if the field stays empty.
                 __builder4.AddAttribute(184, "placeholder", DefaultSaveName());
                 __builder4.AddAttribute(185, "value", saveName);
-                __builder4.AddAttribute(186, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => saveName = (string)__value, saveName), saveName));
+                __builder4.AddAttribute(186, "onchange", global::Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder<string>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredBindSetter(__value => saveName = __value, saveName), saveName));
                 __builder4.SetUpdatesAttributeName("value");
                 __builder4.CloseElement();
                 __builder4.CloseElement();
