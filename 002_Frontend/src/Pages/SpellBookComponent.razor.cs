@@ -73,7 +73,7 @@ namespace Frontend.Pages
         /// Slot numbers run from 1 to 120. Both the bar table and the cast-time lookup scan this
         /// whole range on every rebuild.
         /// </summary>
-        private const int totalSlots = 120;
+        private const int totalSlots = ActionBarTextureReader.SLOTS;
         /// <summary>
         /// Minimum gap between two rebuilds; 500 ms allows at most two rebuilds per second.
         /// </summary>
