@@ -139,16 +139,16 @@ public class TableOfComponent : ComponentBase
         {
           // Costs are read in groups of four. Group i/4 maps to key binding slot i/4 + 1; e.g. i =
           // 8 looks up slot 3.
-          for (int i = 0; i < collection.Length; i += 4)
+          for (int i = 0; i < collection.Length; i += ActionBarCostReader.COSTS_PER_SLOT)
           {
-            var binding = KeyBindingDefaults.GetBySlot((i / 4) + 1);
+            var binding = KeyBindingDefaults.GetBySlot((i / ActionBarCostReader.COSTS_PER_SLOT) + 1);
             string bar = binding.HasValue ? binding.Value.KeyName ?? "?" : "?";
             // Index and key name are right-aligned to two characters so rows line up, e.g. "[idx:
             // 8 | bar: ?]".
             string desc = $"[idx:{i,2} | bar:{bar,2}]";
             string values = string.Empty;
 
-            for (int k = i; k < i + 4; k++)
+            for (int k = i; k < i + ActionBarCostReader.COSTS_PER_SLOT; k++)
             {
               var cost = collection[k];
               // Entries equal to the reader's default cost are left out, and a group of only
