@@ -196,9 +196,9 @@ public partial class History
 
     protected override async Task OnInitializedAsync()
     {
-        var index = await grindSessionDAO.LoadAsync();
+        var loaded = await grindSessionDAO.LoadAsync();
         // Newest first. Outcome treats the first record as the current run, so this order must
         // hold.
-        sessions = index.OrderByDescending(s => s.SessionStart).ToList();
+        sessions = loaded.OrderByDescending(s => s.SessionStart).ToList();
     }
 }
