@@ -83,7 +83,7 @@ public sealed class BuffBarRecognizer
     private Rectangle lastArea = Rectangle.Empty;
 
     // Работа с кадром
-    private readonly BuffBarLayout.Slot[] slots = new BuffBarLayout.Slot[32];
+    private readonly BuffBarLayout.Slot[] slots = new BuffBarLayout.Slot[BuffBarLayout.MAX_SLOTS];
     private byte[] pixels = [];
     private long lastFrame;
     private long lastUpdate;
@@ -244,15 +244,15 @@ public sealed class BuffBarRecognizer
         int y = slot.Y - area.Y;
 
         // Кнопка слишком мала или не целиком на снимке - не разбираем.
-        if (slot.Size < 12 || x < 0 || y < 0 || x + slot.Size > area.Width || y + slot.Size > area.Height)
+        if (slot.Size < IconSignature.MIN_SIZE || x < 0 || y < 0 || x + slot.Size > area.Width || y + slot.Size > area.Height)
         {
             // Index is one-based, here and in LastSlot.
             return new SlotResult(index + 1, slot.X, slot.Y, slot.Size, slot.Texture, null, 0, null, 0, 0);
         }
 
         // Подпись кнопки в двух обрезках: внутренняя часть иконки и почти вся иконка.
-        IconSignature sig = IconSignature.From(pixels, stride, x, y, slot.Size, 0.12f);
-        IconSignature bar = IconSignature.From(pixels, stride, x, y, slot.Size, 0.05f);
+        IconSignature sig = IconSignature.From(pixels, stride, x, y, slot.Size, IconSignature.CROP);
+        IconSignature bar = IconSignature.From(pixels, stride, x, y, slot.Size, IconSignature.ALT_CROP);
 
         // Текстура кнопки известна и принадлежит отслеживаемому баффу - узнаём по ней, не сравнивая пиксели.
         if (slot.Texture > 0)

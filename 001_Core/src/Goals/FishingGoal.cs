@@ -142,7 +142,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
     // Longer walks back to the spot and to the water run through Navigation.
     private readonly Navigation navigation;
     private bool homeNav;
-    private int homeReturnMs = 25000;
+    private int homeReturnMs = HOME_RETURN_MS;
     private readonly PlayerReader playerReader;
     private readonly PlayerDirection playerDirection;
     private readonly ConfigurableInput moveInput;
