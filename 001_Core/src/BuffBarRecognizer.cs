@@ -354,8 +354,8 @@ public sealed class BuffBarRecognizer
 
         foreach (IconSignature icon in t.Live)
         {
-            // Item1 is the correlation score. The difference value is ignored here.
-            if (sig.Compare(icon).Item1 >= LIVE_SAME)
+            // Corr is the correlation score. The difference value is ignored here.
+            if (sig.Compare(icon).Corr >= LIVE_SAME)
             {
                 return;
             }
