@@ -342,12 +342,12 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
         if (DateTime.UtcNow < nextPoleCheck) return true;
 
         // Remember whatever IS in the hands - RestoreWeapons puts it back.
-        int main1 = equipment.Items[MAIN_HAND_SLOT].Entry;
+        int mainEntry = equipment.Items[MAIN_HAND_SLOT].Entry;
         // This runs only after PoleEquipped returned false, so the pole itself is never recorded
         // as the weapon. An empty hand keeps the earlier values.
-        if (main1 > 0)
+        if (mainEntry > 0)
         {
-            weaponMain = main1;
+            weaponMain = mainEntry;
             weaponOff = equipment.Items[17].Entry;
         }
 
@@ -840,9 +840,9 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
             if (!poolMode && homeWorld != default
                 && playerReader.WorldPos is var pos && pos.WorldDistanceXYTo(homeWorld) > HOME_RETURN_YARDS)
             {
-                var c = pos.WorldDistanceXYTo(homeWorld);
-                LogReturnHome(logger, (int)c);
-                BeginReturnHome(c);
+                var away = pos.WorldDistanceXYTo(homeWorld);
+                LogReturnHome(logger, (int)away);
+                BeginReturnHome(away);
                 return;
             }
             SetState(State.Cast);
