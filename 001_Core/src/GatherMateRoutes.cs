@@ -343,12 +343,12 @@ public sealed partial class GatherMateRoutes
     {
         // По умолчанию БЕЗ фильтра; miningSkill/herbSkill > 0 - фильтр по RequiredSkill,
         // only - только выбранные nodeId.
-        Func<int, bool>? ore_ = miningSkill > 0 || only != null
+        Func<int, bool>? mineOk = miningSkill > 0 || only != null
             ? id => (miningSkill <= 0 || RequiredSkill(id) <= miningSkill) && (only == null || Array.IndexOf(only, id) >= 0)
             : null;
         // Ids unknown to RequiredSkill give 0 and so pass any skill limit. `only` restricts both
         // the ore and the herb filter. A null filter lets ReadZone accept every node.
-        Func<int, bool>? herb_ = herbSkill > 0 || only != null
+        Func<int, bool>? herbOk = herbSkill > 0 || only != null
             ? id => (herbSkill <= 0 || RequiredSkill(id) <= herbSkill) && (only == null || Array.IndexOf(only, id) >= 0)
             : null;
 
@@ -383,7 +383,7 @@ public sealed partial class GatherMateRoutes
                 return previous.Result;
             }
 
-            var result = BuildUncached(wma, uiMapId, ore, herbs, playerMap, ore_, herb_, file, data, radiusYards, only);
+            var result = BuildUncached(wma, uiMapId, ore, herbs, playerMap, mineOk, herbOk, file, data, radiusYards, only);
             // A null result is cached as well. It is returned again until the key changes or the
             // player moves REBUILD_MOVE_YARDS away.
             lastBuild = new BuildCache(key, playerMap, result);
