@@ -274,19 +274,19 @@ public sealed partial class LogUploadService : IDisposable {
       var st = LogUploadState.Load(statePath);
 
       var present = new List<string>();
-      var by = new List<LogUploadPlanner.FileSize>();
+      var files = new List<LogUploadPlanner.FileSize>();
       // The wildcard only narrows the list. IsSessionLog decides.
       foreach (var path in Directory.EnumerateFiles(logsDir, "out*.log")) {
         var name = Path.GetFileName(path);
         if (!TiltLogFiles.IsSessionLog(name)) continue;
         present.Add(name);
-        by.Add(new LogUploadPlanner.FileSize(name, new FileInfo(path).Length, st.OffsetOf(name)));
+        files.Add(new LogUploadPlanner.FileSize(name, new FileInfo(path).Length, st.OffsetOf(name)));
       }
       // От новой к старой: при обрыве отправка успевает то, что важнее.
-      by.Sort((a, b) => File.GetLastWriteTimeUtc(Path.Combine(logsDir, b.Name))
+      files.Sort((a, b) => File.GetLastWriteTimeUtc(Path.Combine(logsDir, b.Name))
         .CompareTo(File.GetLastWriteTimeUtc(Path.Combine(logsDir, a.Name))));
 
-      foreach (var ch in LogUploadPlanner.Plan(by)) {
+      foreach (var ch in LogUploadPlanner.Plan(files)) {
         var stored = await Send(ch).ConfigureAwait(false);
         // Offsets confirmed earlier in this tick are still saved below.
         if (stored < 0) break; // сервер недоступен — повторим на следующем тике
