@@ -649,12 +649,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
     /// once the route runs out. Backs off when the walk ended swimming.</summary>
     private void ToWater()
     {
-        FishingPools.Spot p;
-        if (water is FishingPools.Spot spot)
-        {
-            p = spot;
-        }
-        else
+        if (water is not FishingPools.Spot p)
         {
             SetState(State.Cast);
             return;
@@ -719,8 +714,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
 
     private void Approach()
     {
-        FishingPools.Spot p;
-        if (pool is FishingPools.Spot spot) p = spot; else return;
+        if (pool is not FishingPools.Spot p) return;
         // The approach lasts at most 4 s. After that the cast is made from wherever the character
         // stands.
         if (PoolDistance(p) > POOL_CAST_MAX_YARDS && Elapsed < POOL_APPROACH_MS && !bits.Swimming())
@@ -767,8 +761,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
 
     private void LeavePool(string why)
     {
-        FishingPools.Spot p;
-        if (pool is FishingPools.Spot spot) p = spot; else return;
+        if (pool is not FishingPools.Spot p) return;
         poolsVisited++;
         if (poolFishHere > 0) poolsWithFish++;
         LogPoolLeave(logger, why, poolFishHere, poolCasts, poolsWithFish, poolsVisited);
