@@ -142,7 +142,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
     // Longer walks back to the spot and to the water run through Navigation.
     private readonly Navigation navigation;
     private bool homeNav;
-    private int homeReturnMs = 25000;
+    private int homeReturnMs = HOME_RETURN_MS;
     private readonly PlayerReader playerReader;
     private readonly PlayerDirection playerDirection;
     private readonly ConfigurableInput moveInput;
@@ -342,12 +342,12 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
         if (DateTime.UtcNow < nextPoleCheck) return true;
 
         // Remember whatever IS in the hands - RestoreWeapons puts it back.
-        int main1 = equipment.Items[MAIN_HAND_SLOT].Entry;
+        int mainEntry = equipment.Items[MAIN_HAND_SLOT].Entry;
         // This runs only after PoleEquipped returned false, so the pole itself is never recorded
         // as the weapon. An empty hand keeps the earlier values.
-        if (main1 > 0)
+        if (mainEntry > 0)
         {
-            weaponMain = main1;
+            weaponMain = mainEntry;
             weaponOff = equipment.Items[17].Entry;
         }
 
@@ -649,12 +649,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
     /// once the route runs out. Backs off when the walk ended swimming.</summary>
     private void ToWater()
     {
-        FishingPools.Spot p;
-        if (water is FishingPools.Spot spot)
-        {
-            p = spot;
-        }
-        else
+        if (water is not FishingPools.Spot p)
         {
             SetState(State.Cast);
             return;
@@ -719,8 +714,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
 
     private void Approach()
     {
-        FishingPools.Spot p;
-        if (pool is FishingPools.Spot spot) p = spot; else return;
+        if (pool is not FishingPools.Spot p) return;
         // The approach lasts at most 4 s. After that the cast is made from wherever the character
         // stands.
         if (PoolDistance(p) > POOL_CAST_MAX_YARDS && Elapsed < POOL_APPROACH_MS && !bits.Swimming())
@@ -767,8 +761,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
 
     private void LeavePool(string why)
     {
-        FishingPools.Spot p;
-        if (pool is FishingPools.Spot spot) p = spot; else return;
+        if (pool is not FishingPools.Spot p) return;
         poolsVisited++;
         if (poolFishHere > 0) poolsWithFish++;
         LogPoolLeave(logger, why, poolFishHere, poolCasts, poolsWithFish, poolsVisited);
@@ -840,9 +833,9 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
             if (!poolMode && homeWorld != default
                 && playerReader.WorldPos is var pos && pos.WorldDistanceXYTo(homeWorld) > HOME_RETURN_YARDS)
             {
-                var c = pos.WorldDistanceXYTo(homeWorld);
-                LogReturnHome(logger, (int)c);
-                BeginReturnHome(c);
+                var away = pos.WorldDistanceXYTo(homeWorld);
+                LogReturnHome(logger, (int)away);
+                BeginReturnHome(away);
                 return;
             }
             SetState(State.Cast);
