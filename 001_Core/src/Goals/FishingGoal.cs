@@ -630,7 +630,7 @@ public sealed partial class FishingGoal : GoapGoal, IGoapEventListener
             nearDist = d;
             near = s;
         }
-        if (near == null) { LogNoWater(logger, 2000); return false; }
+        if (near == null) { LogNoWater(logger, (int)WATER_MAX_YARDS); return false; }
 
         water = near;
         waterTried.Add(near.Value.World);
