@@ -88,7 +88,7 @@ public sealed class WowScreenDXGI(WowProcess process) : WowScreenBase
             {
                 if (x1 <= x0)
                     break;
-                var source = new ReadOnlySpan<Bgra32>((byte*)map.DataPointer + (long)(top + y) * map.RowPitch + (left + x0) * 4, x1 - x0);
+                var source = new ReadOnlySpan<Bgra32>((byte*)map.DataPointer + (top + y) * map.RowPitch + (left + x0) * 4, x1 - x0);
                 source.CopyTo(frame.DangerousGetPixelRowMemory(y).Span.Slice(x0));
             }
         }
