@@ -120,8 +120,8 @@ namespace Frontend.Pages
                 __builder.OpenElement(12, "p");
                 __builder.AddAttribute(13, "class", "text-muted small mb-2");
                 __builder.AddMarkupContent(14, "\r\n                Аддон присылает, где лежат кнопки баффов, бот вырезает иконки из кадра и сравнивает\r\n                с эталонами заклинаний, о которых спрашивает профиль (сходство от\r\n                ");
-                // F2 and F0 format with the current culture, so the decimal separator shown can
-                // differ from the one in the constants' source.
+                // F2 and F0 format with the current culture, so the decimal separator shown is the
+                // user's, not necessarily a point.
                 __builder.AddContent(15, BuffBarRecognizer.MIN_CORRELATION.ToString("F2"));
                 __builder.AddMarkupContent(16, " и средняя разница до\r\n                ");
                 __builder.AddContent(17, BuffBarRecognizer.MAX_MAD.ToString("F0"));
